@@ -58,6 +58,8 @@ namespace UnityEngine
 
         public static void Reset()
         {
+            foreach (var go in objects.ToList())
+                if (!go.destroyed && go.transform.parentField == null) DestroyNow(go);
             foreach (var go in objects.ToList()) MarkDestroyed(go);
             objects = new List<GameObject>();
             deferred = new List<Component>();
