@@ -27,7 +27,7 @@ public class AudioPool : MonoBehaviour
         }
     }
 
-    public void Play(AudioClip clip, Vector3 position, float volume = 1f, float pitch = 1f, bool is2D = false)
+    public void Play(AudioClip clip, Vector3 position, float volume = 1f, float pitch = 1f, bool is2D = false, bool forceOverride = false)
     {
         if (clip == null) return;
 
@@ -38,6 +38,8 @@ public class AudioPool : MonoBehaviour
         src.transform.position = position;
         src.spatialBlend = is2D ? 0f : 1f;
         src.pitch = pitch;
+        // A forced sound takes the top priority, so it is kept over the other pooled sounds when voices run out.
+        src.priority = forceOverride ? 0 : 128;
         src.volume = volume;
         src.clip = clip;
         src.Play();

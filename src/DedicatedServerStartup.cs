@@ -17,10 +17,12 @@ public class DedicatedServerStartup : MonoBehaviour
 
     void Awake()
     {
+        if (!Application.isBatchMode) enabled = false;
     }
 
     void Start()
     {
+        StartCoroutine(WaitAndStartServer());
     }
 
     private System.Collections.IEnumerator WaitAndStartServer()

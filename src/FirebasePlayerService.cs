@@ -315,7 +315,7 @@ public class FirebasePlayerService : MonoBehaviour
 
     private string GetDisplayName()
     {
-        return "Server";
+        return SaveManager.Instance != null ? SaveManager.Instance.Data.playerName : "Player";
     }
 
     private string GetUnityPlayerId()

@@ -696,7 +696,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
             inputToApply.steerPlayer = inputToApply.steerPlayer || cameraSteerMode;
 
             arcade.ApplyInputSnapshot(inputToApply);
-            arcade.Simulate(inputToApply, tickRate, preserveYaw: true, fullControl: false);
+            arcade.Simulate(inputToApply, tickRate, skipRotationCalculation: true, applyRotationToTransform: false);
 
             inputBuffer[bufferIndex] = inputToApply;
             PrototypeArcadeController.PlayerStateSnapshot predicted = arcade.GetStateSnapshot();
@@ -748,6 +748,31 @@ public partial class NetworkPlayerController : NetworkBehaviour
         renderAlpha = tickDeltaTime / tickRate;
     }
 
+    [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+    private void SendInputServerRpc(int clientTick, PrototypeArcadeController.PlayerInputSnapshot input)
+    {
+        arcade.Simulate(input, tickRate, skipRotationCalculation: true, applyRotationToTransform: false);
+        PrototypeArcadeController.PlayerStateSnapshot simulated = arcade.GetStateSnapshot();
+
+        serverState.Value = new NetworkPlayerState
+        {
+            tick = clientTick,
+            position = simulated.position,
+            yaw = Mathf.Repeat(simulated.yaw, 360f),
+            pitch = simulated.pitch,
+            velocity = simulated.velocity,
+            verticalVelocity = simulated.verticalVelocity,
+            isGrounded = arcade.IsGrounded,
+            jumpCount = arcade._currentJumpCount,
+            isGliding = simulated.isGliding,
+            isDashing = simulated.isDashing,
+            isWallRunning = simulated.isWallRunning,
+            isWallClimbing = simulated.isWallClimbing,
+            meshFwd = arcade.meshFwd,
+            upAxis = arcade.upAxis
+        };
+    }
+
     [HideInInspector] public Vector3 renderPrevPosition;
     [HideInInspector] public Vector3 renderCurrPosition;
     [HideInInspector] public float renderAlpha;
@@ -785,7 +810,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
                 if (replayDt <= 0.001f || replayDt > 0.5f)
                     replayDt = tickRate;
 
-                arcade.Simulate(replayInput, replayDt, preserveYaw: true, fullControl: false);
+                arcade.Simulate(replayInput, replayDt, skipRotationCalculation: true, applyRotationToTransform: false);
                 stateBuffer[i] = arcade.GetStateSnapshot();
             }
             return;

@@ -1981,6 +1981,18 @@ public class PrototypeArcadeController : MonoBehaviour
         steerPlayer = steerMode;
     }
 
+    // Mirrors the player's networked owned-weapon list; a weapon new to the list gets its ammo.
+    public void OnOwnedWeaponIndexChanged(NetworkListEvent<int> e)
+    {
+        if (npc == null) return;
+        ownedWeaponIndices.Clear();
+        foreach (int index in npc.OwnedWeaponIndices)
+        {
+            ownedWeaponIndices.Add(index);
+            InitAmmoForWeapon(index);
+        }
+    }
+
     public void InitAmmoForWeapon(int index)
     {
         if (index < 0 || index >= allWeapons.Count) return;

@@ -56,6 +56,7 @@ namespace UnityEngine
             finally { if (--deferDepth == 0) FlushDeferred(); }
         }
 
+        /// <summary>A fresh world: every object destroyed, the clock at zero, input, services and stores emptied.</summary>
         public static void Reset()
         {
             foreach (var go in objects.ToList())
@@ -74,6 +75,12 @@ namespace UnityEngine
             QuitRequested = false;
             PlayerPrefs.Unload();
             Physics.ClearContacts();
+            InputSystem.InputHost.Reset();
+            Unity.Services.Core.UnityServices.Reset();
+            Unity.Services.Authentication.AuthenticationService.Reset();
+            Unity.Services.Lobbies.LobbyService.Reset();
+            Firebase.Auth.FirebaseAuth.Reset();
+            Firebase.Firestore.FirebaseFirestore.Reset();
             while (syncContext.queue.TryDequeue(out _)) { }
             Resetting?.Invoke();
         }

@@ -180,6 +180,7 @@ namespace UnityEngine
         public Vector3 linearVelocity;
         public Vector3 angularVelocity;
         [NonSerialized] Vector3 pendingAcceleration;
+        [NonSerialized] bool sleeping;
 
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
@@ -188,9 +189,13 @@ namespace UnityEngine
         public void MoveRotation(Quaternion r) => transform.rotation = r;
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
+        /// <summary>A body with nothing acting on it and next to no speed sleeps until a force wakes it.</summary>
+        public bool IsSleeping() => sleeping;
+
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (isKinematic) return;
+            if (force != Vector3.zero) sleeping = false;
             switch (mode)
             {
                 case ForceMode.Force: pendingAcceleration += force / mass; break;
@@ -205,6 +210,8 @@ namespace UnityEngine
             if (isKinematic) { pendingAcceleration = Vector3.zero; return; }
             var a = pendingAcceleration + (useGravity ? Physics.gravity : Vector3.zero);
             pendingAcceleration = Vector3.zero;
+            sleeping = a == Vector3.zero && linearVelocity.sqrMagnitude < 0.0001f;
+            if (sleeping) return;
             linearVelocity += a * dt;
             linearVelocity *= 1f / (1f + linearDamping * dt);
             transform.position += linearVelocity * dt;
@@ -279,6 +286,8 @@ namespace UnityEngine
             => Sweep(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, null, out hitInfo);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => SweepAll(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, null).ToArray();
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Sweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, null, out _);
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Sweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, null, out hitInfo);
 

@@ -1,0 +1,84 @@
+// The player's input, read as lines by the start: a click on a button by object name, text typed
+// into a field, keys held for some frames, and frames run.
+using System;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
+using UnityEngine.UI;
+
+public static class Commands
+{
+    public static void Run(string line)
+    {
+        line = line.Trim();
+        if (line.Length == 0 || line.StartsWith("#")) return;
+        var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        string Arg(int i) => i < parts.Length ? parts[i] : "";
+        switch (parts[0])
+        {
+            case "click":
+                if (!EventSystem.Click(Find(Arg(1)))) Console.WriteLine("! " + Arg(1) + " does not take the click");
+                Frames(1);
+                break;
+            case "type":
+            case "submit":
+                var field = Find(Arg(1)).GetComponent<TMP_InputField>();
+                field.text = Arg(2);
+                if (parts[0] == "submit") field.Submit(); else field.EndEdit();
+                Frames(1);
+                break;
+            case "set":
+                var target = Find(Arg(1));
+                if (target.GetComponent<Slider>() is Slider slider) slider.value = float.Parse(Arg(2), System.Globalization.CultureInfo.InvariantCulture);
+                else if (target.GetComponent<Toggle>() is Toggle toggle) toggle.isOn = bool.Parse(Arg(2));
+                else target.GetComponent<TMP_Dropdown>().value = int.Parse(Arg(2));
+                Frames(1);
+                break;
+            case "drag":
+                var from = Find(Arg(1));
+                var to = Find(Arg(2));
+                EventSystem.Drag(from, from.transform.position, to.transform.position, to, 4);
+                Frames(1);
+                break;
+            case "key":
+                var keys = Arg(1).Split(',').Select(k => Enum.Parse<Key>(k, true)).ToArray();
+                foreach (var k in keys) Keyboard.current.SetKey(k, true);
+                Frames(int.Parse(Arg(2)));
+                foreach (var k in keys) Keyboard.current.SetKey(k, false);
+                Frames(1);
+                break;
+            case "mouse":
+                var moves = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var delta = new Vector2(float.Parse(moves[1]), float.Parse(moves[2]));
+                for (int i = 0; i < int.Parse(moves[3]); i++) { Mouse.current.SetDelta(delta); Frames(1); }
+                break;
+            case "fire":
+                Mouse.current.SetButton(MouseButton.Left, true);
+                Frames(2);
+                Mouse.current.SetButton(MouseButton.Left, false);
+                Frames(1);
+                break;
+            case "text":
+                Console.WriteLine(Arg(1) + ": " + Find(Arg(1)).GetComponent<TMP_Text>().text);
+                break;
+            case "wait": Frames(int.Parse(Arg(1))); break;
+            case "pause": Engine.SendToAll("OnApplicationPause", true); Frames(1); break;
+            case "resume": Engine.SendToAll("OnApplicationPause", false); Frames(1); break;
+            case "quit": Application.Quit(); break;
+            default: Console.WriteLine("! unknown command: " + parts[0]); break;
+        }
+    }
+
+    public static void Frames(int n)
+    {
+        for (int i = 0; i < n && !Engine.QuitRequested; i++) Engine.Frame();
+    }
+
+    /// <summary>The active object of that name; a missing one is an error the start reports.</summary>
+    public static GameObject Find(string name)
+        => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.gameObject
+           ?? throw new ArgumentException("no active object named " + name);
+}
