@@ -3,6 +3,8 @@
 using System;
 using System.Linq;
 using TMPro;
+using Unity.Netcode;
+using Unity.Services.Lobbies;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -64,12 +66,31 @@ public static class Commands
             case "text":
                 Console.WriteLine(Arg(1) + ": " + Find(Arg(1)).GetComponent<TMP_Text>().text);
                 break;
+            case "status": Status(); break;
             case "wait": Frames(int.Parse(Arg(1))); break;
             case "pause": Engine.SendToAll("OnApplicationPause", true); Frames(1); break;
             case "resume": Engine.SendToAll("OnApplicationPause", false); Frames(1); break;
             case "quit": Application.Quit(); break;
             default: Console.WriteLine("! unknown command: " + parts[0]); break;
         }
+    }
+
+    static void Status()
+    {
+        Console.WriteLine("scene: " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        var net = NetworkManager.Singleton;
+        if (net != null && net.IsListening)
+            Console.WriteLine($"network: {(net.IsHost ? "host" : net.IsServer ? "server" : "client")}, {net.ConnectedClientsIds.Count} client(s)");
+        if (NetworkGameRules.Instance != null)
+        {
+            var r = NetworkGameRules.Instance;
+            Console.WriteLine($"rules: gravity {r.Gravity.Value}, speed x{r.MovementSpeedMulti.Value}, jump x{r.JumpForceMulti.Value}, starting HP {r.StartingHP.Value}");
+        }
+        foreach (var p in UnityEngine.Object.FindObjectsByType<PlayerState>(FindObjectsSortMode.None))
+            Console.WriteLine($"player: {p.PlayerName.Value} ({p.SelectedCharacterId.Value}) HP {p.HP.Value}/{p.MaxHP.Value}");
+        if (Unity.Services.Authentication.AuthenticationService.Instance.IsSignedIn)
+            foreach (var l in LobbyService.Instance.QueryLobbiesAsync().Result.Results)
+                Console.WriteLine($"lobby: {l.Name} {l.Players.Count}/{l.MaxPlayers}{(l.HasPassword ? " (password)" : "")}");
     }
 
     public static void Frames(int n)

@@ -22,8 +22,12 @@ namespace Unity.Services.Core
     {
         public static ServicesInitializationState State { get; private set; }
 
+        /// <summary>Host setting: the machine cannot reach the services, so initializing fails as it does offline.</summary>
+        public static bool Unreachable { get; set; }
+
         public static Task InitializeAsync()
         {
+            if (Unreachable) return Task.FromException(new RequestFailedException(0, "Services are unreachable."));
             State = ServicesInitializationState.Initialized;
             return Task.CompletedTask;
         }
@@ -32,6 +36,7 @@ namespace Unity.Services.Core
         public static void Reset()
         {
             State = ServicesInitializationState.Uninitialized;
+            Unreachable = false;
         }
     }
 

@@ -831,7 +831,7 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        // The project's layer names by index; Unity's built-in ones here, the host adds the user layers.
+        // The project's layer names by index: Unity's built-in ones and the project's user layers.
         public static string[] layerNames = CreateBuiltInNames();
 
         static string[] CreateBuiltInNames()
@@ -842,6 +842,14 @@ namespace UnityEngine
             names[2] = "Ignore Raycast";
             names[4] = "Water";
             names[5] = "UI";
+            // The project's user layers, from its settings file beside the program.
+            string settings = System.IO.Path.Combine(AppContext.BaseDirectory, "ProjectSettings", "Layers.txt");
+            if (System.IO.File.Exists(settings))
+                foreach (string line in System.IO.File.ReadAllLines(settings))
+                {
+                    string[] parts = line.Trim().Split(' ', 2);
+                    if (parts.Length == 2 && int.TryParse(parts[0], out int index)) names[index] = parts[1];
+                }
             return names;
         }
 

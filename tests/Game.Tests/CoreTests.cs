@@ -126,3 +126,13 @@ public class WorldEffectTests : World
         Assert.NotEqual(0f, light.localPosition.y);
     }
 }
+
+public class ProjectSettingsTests : World
+{
+    [Fact]
+    public void ProjectLayersAreKnownByName()
+    {
+        Assert.Equal(7, LayerMask.NameToLayer("PlayerCombat"));
+        Assert.Equal((1 << 6) | (1 << 7), LayerMask.GetMask("Player", "PlayerCombat"));
+    }
+}
