@@ -17,6 +17,7 @@ public static class Commands
     {
         line = line.Trim();
         if (line.Length == 0 || line.StartsWith("#")) return;
+        if (lastLobbyId != null) line = line.Replace("$lobby", lastLobbyId);
         var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         string Arg(int i) => i < parts.Length ? parts[i] : "";
         switch (parts[0])
@@ -64,8 +65,10 @@ public static class Commands
                 Frames(1);
                 break;
             case "text":
-                Console.WriteLine(Arg(1) + ": " + Find(Arg(1)).GetComponent<TMP_Text>().text);
+                var shown = Find(Arg(1));
+                Console.WriteLine(Arg(1) + ": " + (shown.GetComponent<TMP_InputField>()?.text ?? shown.GetComponent<TMP_Text>().text));
                 break;
+            case "lobby": HostElsewhere(Arg(1), Arg(2)); break;
             case "status": Status(); break;
             case "wait": Frames(int.Parse(Arg(1))); break;
             case "pause": Engine.SendToAll("OnApplicationPause", true); Frames(1); break;
@@ -73,6 +76,20 @@ public static class Commands
             case "quit": Application.Quit(); break;
             default: Console.WriteLine("! unknown command: " + parts[0]); break;
         }
+    }
+
+    static string lastLobbyId;
+
+    /// <summary>Another player somewhere lists a lobby (NAME, optional PASSWORD); its id is typed as $lobby.</summary>
+    static void HostElsewhere(string name, string password)
+    {
+        using (Unity.Services.Authentication.AuthenticationService.AsAnotherPlayer())
+        {
+            Unity.Services.Authentication.AuthenticationService.Instance.SignInAnonymouslyAsync().Wait();
+            var options = new Unity.Services.Lobbies.CreateLobbyOptions { Password = password == "" ? null : password };
+            lastLobbyId = LobbyService.Instance.CreateLobbyAsync(name, 8, options).Result.Id;
+        }
+        Console.WriteLine($"lobby {name} listed elsewhere: {lastLobbyId}");
     }
 
     static void Status()
@@ -98,8 +115,12 @@ public static class Commands
         for (int i = 0; i < n && !Engine.QuitRequested; i++) Engine.Frame();
     }
 
-    /// <summary>The active object of that name; a missing one is an error the start reports.</summary>
+    /// <summary>The active object of that name (NAME#2 the second of them); a missing one is an error the start reports.</summary>
     public static GameObject Find(string name)
-        => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.gameObject
-           ?? throw new ArgumentException("no active object named " + name);
+    {
+        int index = 1, hash = name.LastIndexOf('#');
+        if (hash > 0 && int.TryParse(name.Substring(hash + 1), out index)) name = name.Substring(0, hash);
+        return UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name == name).Skip(index - 1).FirstOrDefault()?.gameObject
+            ?? throw new ArgumentException("no active object named " + name);
+    }
 }

@@ -197,8 +197,8 @@ public static partial class Scenes
         {
             settingsPanel,
             openSettingsButton = gear.gameObject,
-            sensitivitySlider = Slide("SensitivitySlider", settingsPanel.transform, 0f, 1f, 0f),
-            orbitSpeedSlider = Slide("OrbitSpeedSlider", settingsPanel.transform, 0f, 1f, 0f),
+            sensitivitySlider = Slide("SensitivitySlider", settingsPanel.transform, 0.3f, 4f, 1.6f),
+            orbitSpeedSlider = Slide("OrbitSpeedSlider", settingsPanel.transform, 0.2f, 3f, 1f),
             sensitivityValueText = Text("SensitivityText", settingsPanel.transform),
             orbitSpeedValueText = Text("OrbitSpeedText", settingsPanel.transform),
             muteAllToggle = Ui("MuteAllToggle", settingsPanel.transform, typeof(Image)).Add<Toggle>(),

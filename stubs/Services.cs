@@ -73,6 +73,21 @@ namespace Unity.Services.Authentication
             instance = new AnonymousAuthentication();
         }
 
+        /// <summary>Host call: acts as another player (signed out) until the result is disposed.</summary>
+        public static IDisposable AsAnotherPlayer()
+        {
+            var saved = instance;
+            instance = new AnonymousAuthentication();
+            return new Restore(() => instance = saved);
+        }
+
+        private sealed class Restore : IDisposable
+        {
+            private readonly Action undo;
+            public Restore(Action undo) { this.undo = undo; }
+            public void Dispose() => undo();
+        }
+
         private class AnonymousAuthentication : IAuthenticationService
         {
             public event Action SignedIn;
@@ -206,7 +221,7 @@ namespace Unity.Services.Lobbies
 
                 var stored = new StoredLobby
                 {
-                    Id = Guid.NewGuid().ToString("N").Substring(0, 22),
+                    Id = Guid.NewGuid().ToString("N").Substring(0, 20),
                     Name = name,
                     MaxPlayers = maxPlayers,
                     IsPrivate = options?.IsPrivate ?? false,

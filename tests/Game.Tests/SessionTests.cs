@@ -95,10 +95,12 @@ public class SessionTests : World
         MultiplayerManager.Instance.CreateLobbyAsServerAsync(settings).Wait();
         string lobbyId = LobbyService.Instance.QueryLobbiesAsync().Result.Results.Single().Id;
 
-        AuthenticationService.Reset();
-        AuthenticationService.Instance.SignInAnonymouslyAsync().Wait();
         string error = null;
-        MultiplayerManager.Instance.JoinLobbyByIdAsync(lobbyId, "wrong", e => error = e).Wait();
+        using (AuthenticationService.AsAnotherPlayer())
+        {
+            AuthenticationService.Instance.SignInAnonymouslyAsync().Wait();
+            MultiplayerManager.Instance.JoinLobbyByIdAsync(lobbyId, "wrong", e => error = e).Wait();
+        }
         Assert.NotNull(error);
         Assert.False(NetworkManager.Singleton.IsConnectedClient && !NetworkManager.Singleton.IsServer);
     }

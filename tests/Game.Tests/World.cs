@@ -43,9 +43,10 @@ public abstract class World : IDisposable
         return condition();
     }
 
+    /// <summary>Loads the scene (at the end of a frame) and runs the frame in which its Start calls come.</summary>
     protected static void Load(string scene)
     {
         SceneManager.LoadScene(scene);
-        Engine.Frame();
+        Frames(2);
     }
 }

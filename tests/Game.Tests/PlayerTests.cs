@@ -1,0 +1,60 @@
+using System.Linq;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+/// <summary>Jobs 2 and 9: character select in the menu, and the local player spawning in a solo session.</summary>
+public class PlayerTests : World
+{
+    static void Click(string name) { Assert.True(EventSystem.Click(Commands.Find(name)), name); Engine.Frame(); }
+
+    [Fact]
+    public void ArrowsCycleTheCharactersAndSaveTheChoice()
+    {
+        Load(Scenes.Menu);
+        Click("PrevCharacterButton");
+        Assert.Equal("character_2", SaveManager.Instance.Data.selectedCharacterId);
+        Click("NextCharacterButton");
+        Click("NextCharacterButton");
+        Assert.Equal("character_1", SaveManager.Instance.Data.selectedCharacterId);
+    }
+
+    [Fact]
+    public void BlankNameIsSavedAsPlayerAndHandedToTheSession()
+    {
+        Load(Scenes.Menu);
+        var field = Commands.Find("NameField").GetComponent<TMP_InputField>();
+        field.text = "  Zed ";
+        field.EndEdit();
+        Assert.Equal("Zed", MultiplayerManager.Instance.LocalPlayerName);
+        field.text = "   ";
+        field.EndEdit();
+        Assert.Equal("Player", SaveManager.Instance.Data.playerName);
+        Assert.Equal("Player", MultiplayerManager.Instance.LocalPlayerName);
+        Assert.Equal("Player", field.text);
+    }
+
+    [Fact]
+    public void SoloSessionSpawnsTheLocalPlayerWithSavedNameRulesHpAndHud()
+    {
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
+        var field = Commands.Find("NameField").GetComponent<TMP_InputField>();
+        field.text = "Ana";
+        field.EndEdit();
+        Click("NextCharacterButton");
+        Click("SoloPlayButton");
+        Commands.Find("HPSlider").GetComponent<UnityEngine.UI.Slider>().value = 300;
+        Click("SoloStartButton");
+
+        Assert.True(RunUntil(() => Object.FindObjectsByType<PlayerState>(FindObjectsSortMode.None).Any(p => p.HP.Value == 300)));
+        var state = Object.FindObjectsByType<PlayerState>(FindObjectsSortMode.None).Single();
+        Assert.True(state.NetworkObject.IsLocalPlayer);
+        Assert.Equal("Ana", state.PlayerName.Value.ToString());
+        Assert.Equal("character_1", state.SelectedCharacterId.Value.ToString());
+        Assert.Equal(300, state.MaxHP.Value);
+        Assert.NotNull(Object.FindFirstObjectByType<LocalHudController>());
+    }
+}
