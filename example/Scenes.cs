@@ -10,5 +10,6 @@ public static partial class Scenes
     public static void Register()
     {
         Engine.RegisterScene(Menu, BuildMenu);
+        RegisterMaps();
     }
 }

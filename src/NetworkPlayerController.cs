@@ -751,6 +751,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
     private void SendInputServerRpc(int clientTick, PrototypeArcadeController.PlayerInputSnapshot input)
     {
+        arcade.ApplyInputSnapshot(input);
         arcade.Simulate(input, tickRate, skipRotationCalculation: true, applyRotationToTransform: false);
         PrototypeArcadeController.PlayerStateSnapshot simulated = arcade.GetStateSnapshot();
 

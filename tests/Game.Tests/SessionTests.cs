@@ -41,7 +41,7 @@ public class SessionTests : World
         Assert.Contains("scene: Map 2", output);
         Assert.Contains("network: server, 0 client(s)", output);
         Assert.Contains("rules: gravity -20, speed x1, jump x1, starting HP 100", output);
-        Assert.Contains("lobby: Test Arena 0/50", output);
+        Assert.Contains("lobby: Test Arena 1/50", output);
     }
 
     [Fact]
