@@ -231,6 +231,7 @@ public static partial class Scenes
         config.characterPrefab = Engine.Prefab(name, r =>
         {
             r.Add<Animator>();
+            r.Add<AnimationEventBridge>();
             Obj("Visual", r.transform, typeof(MeshRenderer)).At(0f, 1f, 0f).Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.CharacterModel });
             Obj("weaponsocket", r.transform).At(0.3f, 1.2f, 0.3f).Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.WeaponSocket });
             Obj("LeftHandGrip", r.transform).At(-0.3f, 1.2f, 0.3f).Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.LeftHandGrip });

@@ -411,8 +411,6 @@ namespace Firebase.Firestore
 
         public int Count => documents.Count;
 
-        public IEnumerable<DocumentSnapshot> Documents => documents;
-
         public DocumentSnapshot this[int index] => documents[index];
 
         public IEnumerator<DocumentSnapshot> GetEnumerator() => documents.GetEnumerator();

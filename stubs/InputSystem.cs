@@ -494,11 +494,6 @@ namespace UnityEngine.InputSystem
             return action;
         }
 
-        public static void AddBinding(this InputAction action, string path)
-        {
-            action.AddBindingPath(path);
-        }
-
         public static CompositeSyntax AddCompositeBinding(this InputAction action, string composite)
         {
             return new CompositeSyntax(action.AddComposite(composite));
@@ -521,7 +516,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal bool pressed;
         private int pressFrame = int.MinValue;
-        private int releaseFrame = int.MinValue;
 
         internal ButtonControl(InputDevice device) : base(device)
         {
@@ -537,11 +531,6 @@ namespace UnityEngine.InputSystem.Controls
             get { device.Sync(); return pressFrame == Time.frameCount; }
         }
 
-        public bool wasReleasedThisFrame
-        {
-            get { device.Sync(); return releaseFrame == Time.frameCount; }
-        }
-
         internal void Apply(bool down, int frame)
         {
             if (down == pressed)
@@ -549,8 +538,6 @@ namespace UnityEngine.InputSystem.Controls
             pressed = down;
             if (down)
                 pressFrame = frame;
-            else
-                releaseFrame = frame;
         }
     }
 

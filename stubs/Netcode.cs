@@ -88,7 +88,6 @@ namespace Unity.Netcode
         readonly uint tickRate;
         internal NetworkTime(uint tickRate, double time) { this.tickRate = tickRate; this.time = time; }
         public double Time => time;
-        public float TimeAsFloat => (float)time;
         public int Tick => (int)Math.Floor(time * tickRate + 1e-9);
     }
 
@@ -438,7 +437,6 @@ namespace Unity.Netcode
         public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
         public void Spawn(bool destroyWithScene = false) => ServerSpawn(NetworkManager.ServerClientId, false, destroyWithScene);
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => ServerSpawn(clientId, false, destroyWithScene);
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => ServerSpawn(clientId, true, destroyWithScene);
 
         void ServerSpawn(ulong owner, bool player, bool destroyWithScene)
@@ -498,8 +496,6 @@ namespace Unity.Netcode
                 if (newOwnerClientId == local) Run(b.OnGainedOwnership);
             }
         }
-
-        public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
 
         // Destroying a spawned object despawns it, as NGO does.
         void OnDestroy()

@@ -27,14 +27,13 @@ namespace UnityEngine
         static float fixedAccumulator;
         static readonly EngineSyncContext syncContext = new EngineSyncContext();
         internal static bool BuildingAsset;
-        internal static bool InFixedStep;
 
         /// <summary>Raised by Reset() so that other stand-ins can drop their static state.</summary>
         public static event Action Resetting;
         /// <summary>True once Application.Quit() was called.</summary>
         public static bool QuitRequested { get; internal set; }
 
-        class InvokeEntry { public MonoBehaviour target; public string method; public float at; public float repeat; }
+        class InvokeEntry { public MonoBehaviour target; public string method; public float at; }
 
         // ── host calls ──────────────────────────────────────────────────────────────
         public static void RegisterScene(string name, Action build) => sceneBuilders[name] = build;
@@ -99,13 +98,11 @@ namespace UnityEngine
             while (fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
-                InFixedStep = true;
                 Time.deltaTime = Time.fixedDeltaTime;
                 Time.fixedTime += Time.fixedDeltaTime;
                 Broadcast("FixedUpdate");
                 Physics.Step();
                 ResumeCoroutines(Phase.Fixed);
-                InFixedStep = false;
             }
             Time.deltaTime = frameDelta;
 
@@ -350,7 +347,6 @@ namespace UnityEngine
                 case WaitForSecondsRealtime w: return phase == Phase.Update && Time.unscaledTime >= co.waitStartUnscaled + w.waitTime;
                 case CustomYieldInstruction c: return phase == Phase.Update && !c.keepWaiting;
                 case Coroutine other: return phase == Phase.Update && other.done;
-                case AsyncOperation op: return phase == Phase.Update && op.isDone;
                 default: return phase == Phase.Update && Time.frameCount > co.waitFrame;
             }
         }
@@ -362,10 +358,9 @@ namespace UnityEngine
         }
 
         // ── Invoke ──────────────────────────────────────────────────────────────────
-        internal static void AddInvoke(MonoBehaviour mb, string method, float time, float repeat)
-            => invokes.Add(new InvokeEntry { target = mb, method = method, at = Time.time + time, repeat = repeat });
+        internal static void AddInvoke(MonoBehaviour mb, string method, float time)
+            => invokes.Add(new InvokeEntry { target = mb, method = method, at = Time.time + time });
         internal static void CancelInvoke(MonoBehaviour mb, string method) => invokes.RemoveAll(i => i.target == (object)mb && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour mb, string method) => invokes.Any(i => i.target == (object)mb && i.method == method);
 
         static void RunInvokes()
         {
@@ -373,7 +368,7 @@ namespace UnityEngine
             {
                 if (inv.target.destroyed) { invokes.Remove(inv); continue; }
                 if (Time.time < inv.at || !invokes.Contains(inv)) continue;
-                if (inv.repeat > 0f) inv.at += inv.repeat; else invokes.Remove(inv);
+                invokes.Remove(inv);
                 Call(inv.target, inv.method);
             }
         }
@@ -628,14 +623,6 @@ namespace UnityEngine
         public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
         public override bool keepWaiting => predicate();
     }
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation = true;
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { isDone = true; completed?.Invoke(this); }
-    }
 
     public static class Time
     {
@@ -645,12 +632,10 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static double realtimeSinceStartupAsDouble => unscaledTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep => Engine.InFixedStep;
 
         internal static void BeginFrame(float dt)
         {
@@ -679,8 +664,6 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; }
         public Scene(string name) { this.name = name; }
-        public bool IsValid() => name != null;
-        public bool isLoaded => name != null;
     }
 
     public static class SceneManager

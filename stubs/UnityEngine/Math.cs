@@ -861,15 +861,6 @@ namespace UnityEngine
         public static int NameToLayer(string layerName) =>
             string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(layerNames, layerName);
 
-        public static string LayerToName(int layer)
-        {
-            if (layer < 0 || layer >= layerNames.Length)
-            {
-                return "";
-            }
-            return layerNames[layer] ?? "";
-        }
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

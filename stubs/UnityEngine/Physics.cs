@@ -20,7 +20,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     /// <summary>A collider's world shape: a segment a-b swept by radius, or an oriented box.</summary>
@@ -178,15 +177,11 @@ namespace UnityEngine
         public bool useGravity = true;
         public float linearDamping;
         public Vector3 linearVelocity;
-        public Vector3 angularVelocity;
         [NonSerialized] Vector3 pendingAcceleration;
         [NonSerialized] bool sleeping;
 
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         /// <summary>A body with nothing acting on it and next to no speed sleeps until a force wakes it.</summary>

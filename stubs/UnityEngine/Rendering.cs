@@ -78,8 +78,6 @@ namespace UnityEngine
         {
             block.colors = properties == null ? new Dictionary<int, Color>() : new Dictionary<int, Color>(properties.colors);
         }
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.colors = new Dictionary<int, Color>(block.colors);
     }
 
     /// <summary>Host type: the renderer a scene's mesh objects carry.</summary>
@@ -107,8 +105,6 @@ namespace UnityEngine
             if (index < 0 || index >= m_Positions.Length) { Debug.LogError("LineRenderer.SetPosition index out of bounds!"); return; }
             m_Positions[index] = position;
         }
-
-        public Vector3 GetPosition(int index) => m_Positions[index];
     }
 
     // ── particles ────────────────────────────────────────────────────────────────────────────
@@ -250,8 +246,6 @@ namespace UnityEngine
     {
         readonly string stateName, stateTag;
         internal AnimatorStateInfo(string stateName, string stateTag) { this.stateName = stateName; this.stateTag = stateTag; }
-
-        public bool IsName(string name) => stateName != null && stateName == name;
         public bool IsTag(string tag) => stateTag != null && stateTag == tag;
     }
 
@@ -274,14 +268,12 @@ namespace UnityEngine
         public void SetFloat(string name, float value, float dampTime, float deltaTime) => floats[name] = value;
         public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetInteger(string name, int value) => ints[name] = value;
-        public int GetInteger(string name) => ints.TryGetValue(name, out var v) ? v : 0;
         public void SetBool(string name, bool value) => bools[name] = value;
         public bool GetBool(string name) => bools.TryGetValue(name, out var v) && v;
         public void SetTrigger(string name) => bools[name] = true;
         public void ResetTrigger(string name) => bools[name] = false;
 
         public void SetLayerWeight(int layerIndex, float weight) => layerWeights[layerIndex] = weight;
-        public float GetLayerWeight(int layerIndex) => layerWeights.TryGetValue(layerIndex, out var w) ? w : layerIndex == 0 ? 1f : 0f;
 
         /// <summary>Records stateName as the layer's current state (layer -1 means layer 0).</summary>
         public void Play(string stateName, int layer = -1) => states[Math.Max(0, layer)] = stateName;
