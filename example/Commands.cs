@@ -69,6 +69,10 @@ public static class Commands
                 Console.WriteLine(Arg(1) + ": " + (shown.GetComponent<TMP_InputField>()?.text ?? shown.GetComponent<TMP_Text>().text));
                 break;
             case "lobby": HostElsewhere(Arg(1), Arg(2)); break;
+            case "link":
+                if (!EventSystem.ClickLink(Find(Arg(1)).GetComponent<TMP_Text>(), Arg(2))) Console.WriteLine("! no link " + Arg(2) + " in " + Arg(1));
+                Frames(1);
+                break;
             case "status": Status(); break;
             case "wait": Frames(int.Parse(Arg(1))); break;
             case "pause": Engine.SendToAll("OnApplicationPause", true); Frames(1); break;
@@ -104,7 +108,7 @@ public static class Commands
             Console.WriteLine($"rules: gravity {r.Gravity.Value}, speed x{r.MovementSpeedMulti.Value}, jump x{r.JumpForceMulti.Value}, starting HP {r.StartingHP.Value}");
         }
         foreach (var p in UnityEngine.Object.FindObjectsByType<PlayerState>(FindObjectsSortMode.None))
-            Console.WriteLine($"player: {p.PlayerName.Value} ({p.SelectedCharacterId.Value}) HP {p.HP.Value}/{p.MaxHP.Value}");
+            Console.WriteLine($"player: {p.PlayerName.Value} ({p.SelectedCharacterId.Value}) HP {p.HP.Value}/{p.MaxHP.Value} at {p.GetComponentInChildren<PrototypeArcadeController>().transform.position}");
         if (Unity.Services.Authentication.AuthenticationService.Instance.IsSignedIn)
             foreach (var l in LobbyService.Instance.QueryLobbiesAsync().Result.Results)
                 Console.WriteLine($"lobby: {l.Name} {l.Players.Count}/{l.MaxPlayers}{(l.HasPassword ? " (password)" : "")}");

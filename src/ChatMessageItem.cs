@@ -36,7 +36,8 @@ public class ChatMessageItem : MonoBehaviour
         }
         else
         {
-            messageText.text = EscapeRichText(message);
+            // A line without a sender is the game's own (the action log), whose colour and link tags must render.
+            messageText.text = message;
         }
 
         // Force the vertical container size update

@@ -58,3 +58,28 @@ public class PlayerTests : World
         Assert.NotNull(Object.FindFirstObjectByType<LocalHudController>());
     }
 }
+
+/// <summary>Job 14: the server's events reach the action log, names as links that open the name menu.</summary>
+public class ActionLogTests : World
+{
+    [Fact]
+    public void LoggedNamesAreLinksThatOpenTheContextMenu()
+    {
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
+        MultiplayerManager.Instance.StartSoloSession("Ana", "character_0", GameLaunchSettings.Default);
+        Assert.True(RunUntil(() => Object.FindFirstObjectByType<LocalHudController>() != null && NetworkGameRules.Instance != null));
+        Frames(10);
+
+        Assert.True(EventSystem.Click(Commands.Find("UnstuckButton")));
+        Frames(2);
+        var entry = Object.FindObjectsByType<ChatMessageItem>(FindObjectsSortMode.None).Single(m => m.messageText.text.Contains("used Unstuck"));
+        Assert.Contains("<color=#FFD700>Ana</color>", entry.messageText.text);
+        Assert.True(EventSystem.Click(Commands.Find("ChatOpenButton")));
+        Assert.True(EventSystem.Click(Commands.Find("ActionLogTabButton")));
+        Frames(2);
+        Assert.True(EventSystem.ClickLink(entry.messageText, "Ana"));
+        Assert.True(Commands.Find("ContextPanel").activeInHierarchy);
+        Assert.Equal("Ana", Commands.Find("ContextTitle").GetComponent<TMP_Text>().text);
+    }
+}
