@@ -87,11 +87,6 @@ public class ChatContextMenu : MonoBehaviour
             UISoundManager.Instance?.PlayPanelClose();
             panelRoot.SetActive(false);
         }
-
-        // Listeners are removed on every close, so kick and ban stop responding after the first
-        // Close until Initialize runs again.
-        if (kickButton != null) kickButton.onClick.RemoveAllListeners();
-        if (banButton != null) banButton.onClick.RemoveAllListeners();
     }
 
     private void OnKickClicked()

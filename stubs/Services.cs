@@ -6,7 +6,6 @@
 
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Threading.Tasks;
 
 namespace Unity.Services.Core
@@ -14,7 +13,6 @@ namespace Unity.Services.Core
     public enum ServicesInitializationState
     {
         Uninitialized,
-        Initializing,
         Initialized
     }
 
@@ -27,7 +25,7 @@ namespace Unity.Services.Core
 
         public static Task InitializeAsync()
         {
-            if (Unreachable) return Task.FromException(new RequestFailedException(0, "Services are unreachable."));
+            if (Unreachable) return Task.FromException(new Exception("Services are unreachable."));
             State = ServicesInitializationState.Initialized;
             return Task.CompletedTask;
         }
@@ -39,23 +37,12 @@ namespace Unity.Services.Core
             Unreachable = false;
         }
     }
-
-    public class RequestFailedException : Exception
-    {
-        public RequestFailedException(int errorCode, string message) : base(message)
-        {
-            ErrorCode = errorCode;
-        }
-
-        public int ErrorCode { get; }
-    }
 }
 
 namespace Unity.Services.Authentication
 {
     public interface IAuthenticationService
     {
-        event Action SignedIn;
         bool IsSignedIn { get; }
         string PlayerId { get; }
         Task SignInAnonymouslyAsync();
@@ -90,8 +77,6 @@ namespace Unity.Services.Authentication
 
         private class AnonymousAuthentication : IAuthenticationService
         {
-            public event Action SignedIn;
-
             public bool IsSignedIn => PlayerId != null;
 
             public string PlayerId { get; private set; }
@@ -101,7 +86,6 @@ namespace Unity.Services.Authentication
                 if (PlayerId == null)
                 {
                     PlayerId = Guid.NewGuid().ToString("N").Substring(0, 28);
-                    SignedIn?.Invoke();
                 }
                 return Task.CompletedTask;
             }
@@ -113,24 +97,21 @@ namespace Unity.Services.Lobbies
 {
     using System.Linq;
     using Unity.Services.Authentication;
-    using Unity.Services.Core;
     using Unity.Services.Lobbies.Models;
 
     public enum LobbyExceptionReason
     {
-        UnknownErrorCode = 0,
-        ValidationError = 16000,
-        LobbyNotFound = 16001,
-        PlayerNotFound = 16002,
-        LobbyFull = 16004,
-        LobbyLocked = 16005,
-        IncorrectPassword = 16009
+        ValidationError,
+        LobbyNotFound,
+        PlayerNotFound,
+        LobbyFull,
+        IncorrectPassword
     }
 
-    public class LobbyServiceException : RequestFailedException
+    public class LobbyServiceException : Exception
     {
         public LobbyServiceException(LobbyExceptionReason reason, string message)
-            : base((int)reason, message)
+            : base(message)
         {
             Reason = reason;
         }
@@ -141,40 +122,26 @@ namespace Unity.Services.Lobbies
     public class CreateLobbyOptions
     {
         public bool? IsPrivate { get; set; }
-        public bool? IsLocked { get; set; }
-        public Player Player { get; set; }
         public Dictionary<string, DataObject> Data { get; set; }
         public string Password { get; set; }
     }
 
-    public class QueryLobbiesOptions
-    {
-        public int Count { get; set; } = 10;
-        public int Skip { get; set; }
-        public List<QueryFilter> Filters { get; set; }
-    }
-
     public class JoinLobbyByIdOptions
     {
-        public Player Player { get; set; }
         public string Password { get; set; }
     }
 
     public class UpdateLobbyOptions
     {
-        public string Name { get; set; }
-        public int? MaxPlayers { get; set; }
-        public bool? IsPrivate { get; set; }
-        public bool? IsLocked { get; set; }
         public Dictionary<string, DataObject> Data { get; set; }
     }
 
     public interface ILobbyService
     {
         Task<Lobby> CreateLobbyAsync(string lobbyName, int maxPlayers, CreateLobbyOptions options = null);
-        Task<QueryResponse> QueryLobbiesAsync(QueryLobbiesOptions options = null);
+        Task<QueryResponse> QueryLobbiesAsync();
         Task<Lobby> GetLobbyAsync(string lobbyId);
-        Task<Lobby> JoinLobbyByIdAsync(string lobbyId, JoinLobbyByIdOptions options = null);
+        Task<Lobby> JoinLobbyByIdAsync(string lobbyId, JoinLobbyByIdOptions options);
         Task<Lobby> UpdateLobbyAsync(string lobbyId, UpdateLobbyOptions options);
         Task RemovePlayerAsync(string lobbyId, string playerId);
         Task DeleteLobbyAsync(string lobbyId);
@@ -200,9 +167,7 @@ namespace Unity.Services.Lobbies
             public string Name;
             public int MaxPlayers;
             public bool IsPrivate;
-            public bool IsLocked;
             public string Password;
-            public string HostId;
             public List<Player> Players = new List<Player>();
             public Dictionary<string, DataObject> Data = new Dictionary<string, DataObject>();
         }
@@ -225,26 +190,20 @@ namespace Unity.Services.Lobbies
                     Name = name,
                     MaxPlayers = maxPlayers,
                     IsPrivate = options?.IsPrivate ?? false,
-                    IsLocked = options?.IsLocked ?? false,
-                    Password = string.IsNullOrEmpty(options?.Password) ? null : options.Password,
-                    HostId = CallerId
+                    Password = string.IsNullOrEmpty(options?.Password) ? null : options.Password
                 };
-                stored.Players.Add(NewMember(options?.Player));
+                stored.Players.Add(NewMember());
                 if (options?.Data != null)
                     ApplyData(stored, options.Data);
                 lobbies.Add(stored);
                 return Task.FromResult(View(stored, CallerId));
             }
 
-            public Task<QueryResponse> QueryLobbiesAsync(QueryLobbiesOptions options = null)
+            public Task<QueryResponse> QueryLobbiesAsync()
             {
-                int count = options?.Count ?? 10;
-                int skip = options?.Skip ?? 0;
                 var results = lobbies
                     .Where(l => !l.IsPrivate)
-                    .Where(l => options?.Filters == null || options.Filters.All(f => f.Matches(View(l, null))))
-                    .Skip(skip)
-                    .Take(count)
+                    .Take(10)
                     .Select(l => View(l, null))
                     .ToList();
                 return Task.FromResult(new QueryResponse(results));
@@ -258,18 +217,16 @@ namespace Unity.Services.Lobbies
                 return Task.FromResult(View(stored, CallerId));
             }
 
-            public Task<Lobby> JoinLobbyByIdAsync(string lobbyId, JoinLobbyByIdOptions options = null)
+            public Task<Lobby> JoinLobbyByIdAsync(string lobbyId, JoinLobbyByIdOptions options)
             {
                 StoredLobby stored = Find(lobbyId);
                 if (stored == null)
                     return Fail<Lobby>(LobbyExceptionReason.LobbyNotFound, "lobby not found");
-                Player joining = NewMember(options?.Player);
+                Player joining = NewMember();
                 if (stored.Players.Any(p => p.Id == joining.Id))
                     return Task.FromResult(View(stored, CallerId));
                 if (stored.Password != null && options?.Password != stored.Password)
                     return Fail<Lobby>(LobbyExceptionReason.IncorrectPassword, "incorrect password");
-                if (stored.IsLocked)
-                    return Fail<Lobby>(LobbyExceptionReason.LobbyLocked, "lobby is locked");
                 if (stored.Players.Count >= stored.MaxPlayers)
                     return Fail<Lobby>(LobbyExceptionReason.LobbyFull, "lobby is full");
                 stored.Players.Add(joining);
@@ -281,14 +238,8 @@ namespace Unity.Services.Lobbies
                 StoredLobby stored = Find(lobbyId);
                 if (stored == null)
                     return Fail<Lobby>(LobbyExceptionReason.LobbyNotFound, "lobby not found");
-                if (options != null)
-                {
-                    if (options.Name != null) stored.Name = options.Name.Trim();
-                    if (options.MaxPlayers.HasValue) stored.MaxPlayers = options.MaxPlayers.Value;
-                    if (options.IsPrivate.HasValue) stored.IsPrivate = options.IsPrivate.Value;
-                    if (options.IsLocked.HasValue) stored.IsLocked = options.IsLocked.Value;
-                    if (options.Data != null) ApplyData(stored, options.Data);
-                }
+                if (options?.Data != null)
+                    ApplyData(stored, options.Data);
                 return Task.FromResult(View(stored, CallerId));
             }
 
@@ -302,8 +253,6 @@ namespace Unity.Services.Lobbies
                     return Fail<bool>(LobbyExceptionReason.PlayerNotFound, "player not found in lobby");
                 if (stored.Players.Count == 0)
                     lobbies.Remove(stored);
-                else if (stored.HostId == playerId)
-                    stored.HostId = stored.Players[0].Id;
                 return Task.CompletedTask;
             }
 
@@ -328,9 +277,9 @@ namespace Unity.Services.Lobbies
                 return lobbies.FirstOrDefault(l => l.Id == lobbyId);
             }
 
-            private static Player NewMember(Player given)
+            private static Player NewMember()
             {
-                return new Player(given?.Id ?? CallerId, given?.ConnectionInfo, CopyPlayerData(given?.Data));
+                return new Player(CallerId);
             }
 
             private static void ApplyData(StoredLobby stored, Dictionary<string, DataObject> data)
@@ -341,46 +290,31 @@ namespace Unity.Services.Lobbies
                     if (pair.Value == null)
                         stored.Data.Remove(pair.Key);
                     else
-                        stored.Data[pair.Key] = new DataObject(pair.Value.Visibility, pair.Value.Value, pair.Value.Index);
+                        stored.Data[pair.Key] = new DataObject(pair.Value.Visibility, pair.Value.Value);
                 }
             }
 
-            private static Dictionary<string, PlayerDataObject> CopyPlayerData(Dictionary<string, PlayerDataObject> data)
-            {
-                if (data == null) return null;
-                var copy = new Dictionary<string, PlayerDataObject>();
-                foreach (var pair in data)
-                    copy[pair.Key] = pair.Value == null ? null : new PlayerDataObject(pair.Value.Visibility, pair.Value.Value);
-                return copy;
-            }
-
-            // The lobby as seen by viewerId: public data for everyone, member data for members,
-            // private data for the host only (null viewer: a query result).
+            // The lobby as seen by viewerId: public data for everyone, member data for members
+            // (null viewer: a query result).
             private static Lobby View(StoredLobby stored, string viewerId)
             {
                 bool member = viewerId != null && stored.Players.Any(p => p.Id == viewerId);
-                bool host = viewerId != null && viewerId == stored.HostId;
                 var data = new Dictionary<string, DataObject>();
                 foreach (var pair in stored.Data)
                 {
                     var visibility = pair.Value.Visibility;
                     if (visibility == DataObject.VisibilityOptions.Public
-                        || (visibility == DataObject.VisibilityOptions.Member && member)
-                        || (visibility == DataObject.VisibilityOptions.Private && host))
-                        data[pair.Key] = new DataObject(visibility, pair.Value.Value, pair.Value.Index);
+                        || (visibility == DataObject.VisibilityOptions.Member && member))
+                        data[pair.Key] = new DataObject(visibility, pair.Value.Value);
                 }
-                var players = stored.Players.Select(p => new Player(p.Id, p.ConnectionInfo, CopyPlayerData(p.Data))).ToList();
+                var players = stored.Players.Select(p => new Player(p.Id)).ToList();
                 return new Lobby(
                     id: stored.Id,
                     name: stored.Name,
                     maxPlayers: stored.MaxPlayers,
-                    availableSlots: stored.MaxPlayers - stored.Players.Count,
-                    isPrivate: stored.IsPrivate,
-                    isLocked: stored.IsLocked,
                     hasPassword: stored.Password != null,
                     players: players,
-                    data: data,
-                    hostId: stored.HostId);
+                    data: data);
             }
 
             private static Task<T> Fail<T>(LobbyExceptionReason reason, string message)
@@ -393,184 +327,53 @@ namespace Unity.Services.Lobbies
 
 namespace Unity.Services.Lobbies.Models
 {
-    using System.Linq;
-
     public class Lobby
     {
-        public Lobby(string id = null, string name = null, int maxPlayers = 0, int availableSlots = 0,
-            bool isPrivate = false, bool isLocked = false, bool hasPassword = false,
-            List<Player> players = null, Dictionary<string, DataObject> data = null, string hostId = null)
+        public Lobby(string id, string name, int maxPlayers, bool hasPassword,
+            List<Player> players, Dictionary<string, DataObject> data)
         {
             Id = id;
             Name = name;
             MaxPlayers = maxPlayers;
-            AvailableSlots = availableSlots;
-            IsPrivate = isPrivate;
-            IsLocked = isLocked;
             HasPassword = hasPassword;
-            Players = players ?? new List<Player>();
+            Players = players;
             Data = data;
-            HostId = hostId;
         }
 
         public string Id { get; }
         public string Name { get; }
         public int MaxPlayers { get; }
-        public int AvailableSlots { get; }
-        public bool IsPrivate { get; }
-        public bool IsLocked { get; }
         public bool HasPassword { get; }
         public List<Player> Players { get; }
         public Dictionary<string, DataObject> Data { get; }
-        public string HostId { get; }
     }
 
     public class Player
     {
-        public Player(string id = null, string connectionInfo = null, Dictionary<string, PlayerDataObject> data = null)
+        public Player(string id)
         {
             Id = id;
-            ConnectionInfo = connectionInfo;
-            Data = data;
         }
 
-        public string Id { get; set; }
-        public string ConnectionInfo { get; set; }
-        public Dictionary<string, PlayerDataObject> Data { get; set; }
-    }
-
-    public class PlayerDataObject
-    {
-        public enum VisibilityOptions
-        {
-            Public = 1,
-            Member = 2,
-            Private = 3
-        }
-
-        public PlayerDataObject(VisibilityOptions visibility, string value = null)
-        {
-            Visibility = visibility;
-            Value = value;
-        }
-
-        public VisibilityOptions Visibility { get; set; }
-        public string Value { get; set; }
+        public string Id { get; }
     }
 
     public class DataObject
     {
         public enum VisibilityOptions
         {
-            Public = 1,
-            Member = 2,
-            Private = 3
+            Public,
+            Member
         }
 
-        public enum IndexOptions
-        {
-            S1 = 1, S2, S3, S4, S5,
-            N1, N2, N3, N4, N5
-        }
-
-        public DataObject(VisibilityOptions visibility, string value = null, IndexOptions index = 0)
+        public DataObject(VisibilityOptions visibility, string value)
         {
             Visibility = visibility;
             Value = value;
-            Index = index;
         }
 
         public VisibilityOptions Visibility { get; }
         public string Value { get; }
-        public IndexOptions Index { get; }
-    }
-
-    public class QueryFilter
-    {
-        public enum FieldOptions
-        {
-            MaxPlayers = 1,
-            AvailableSlots = 2,
-            Name = 3,
-            S1 = 6, S2, S3, S4, S5,
-            N1, N2, N3, N4, N5
-        }
-
-        public enum OpOptions
-        {
-            CONTAINS = 1,
-            EQ,
-            NE,
-            LT,
-            LE,
-            GT,
-            GE
-        }
-
-        public QueryFilter(FieldOptions field, string value, OpOptions op)
-        {
-            Field = field;
-            Value = value;
-            Op = op;
-        }
-
-        public FieldOptions Field { get; }
-        public string Value { get; }
-        public OpOptions Op { get; }
-
-        // Whether the lobby passes this filter; indexed data (S1..N5) is looked up by its index.
-        internal bool Matches(Lobby lobby)
-        {
-            string fieldValue;
-            bool numeric;
-            switch (Field)
-            {
-                case FieldOptions.MaxPlayers:
-                    fieldValue = lobby.MaxPlayers.ToString(CultureInfo.InvariantCulture);
-                    numeric = true;
-                    break;
-                case FieldOptions.AvailableSlots:
-                    fieldValue = lobby.AvailableSlots.ToString(CultureInfo.InvariantCulture);
-                    numeric = true;
-                    break;
-                case FieldOptions.Name:
-                    fieldValue = lobby.Name;
-                    numeric = false;
-                    break;
-                default:
-                    var index = (DataObject.IndexOptions)Enum.Parse(typeof(DataObject.IndexOptions), Field.ToString());
-                    fieldValue = lobby.Data?.Values.FirstOrDefault(d => d.Index == index)?.Value;
-                    numeric = Field >= FieldOptions.N1;
-                    break;
-            }
-            if (fieldValue == null) return false;
-
-            if (Op == OpOptions.CONTAINS)
-                return fieldValue.Contains(Value ?? "");
-
-            int comparison;
-            if (numeric)
-            {
-                if (!double.TryParse(fieldValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double a)
-                    || !double.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double b))
-                    return false;
-                comparison = a.CompareTo(b);
-            }
-            else
-            {
-                comparison = string.CompareOrdinal(fieldValue, Value);
-            }
-
-            switch (Op)
-            {
-                case OpOptions.EQ: return comparison == 0;
-                case OpOptions.NE: return comparison != 0;
-                case OpOptions.LT: return comparison < 0;
-                case OpOptions.LE: return comparison <= 0;
-                case OpOptions.GT: return comparison > 0;
-                default: return comparison >= 0;
-            }
-        }
     }
 
     public class QueryResponse

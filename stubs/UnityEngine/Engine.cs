@@ -113,7 +113,13 @@ namespace UnityEngine
             Broadcast("LateUpdate");
             ResumeCoroutines(Phase.EndOfFrame);
             RunDestroys();
-            if (pendingScene != null) { var s = pendingScene; pendingScene = null; LoadSceneNow(s); }
+            if (pendingScene != null)
+            {
+                var s = pendingScene;
+                pendingScene = null;
+                LoadSceneNow(s);
+                RunDestroys(); // what the new scene's Awake destroyed goes before any Start
+            }
         }
 
         /// <summary>Sends a message such as OnApplicationPause(true) to every active behaviour, as the player does.</summary>
