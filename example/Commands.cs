@@ -58,6 +58,15 @@ public static class Commands
                 var delta = new Vector2(float.Parse(moves[1]), float.Parse(moves[2]));
                 for (int i = 0; i < int.Parse(moves[3]); i++) { Mouse.current.SetDelta(delta); Frames(1); }
                 break;
+            case "touch":
+                var t = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                var finger = new Vector2(t[0], t[1]);
+                Touchscreen.current.BeginTouch(1, finger);
+                Frames(1);
+                for (int i = 0; i < (int)t[4]; i++) { finger += new Vector2(t[2], t[3]); Touchscreen.current.MoveTouch(1, finger); Frames(1); }
+                Touchscreen.current.EndTouch(1);
+                Frames(1);
+                break;
             case "fire":
                 Mouse.current.SetButton(MouseButton.Left, true);
                 Frames(2);
