@@ -87,34 +87,9 @@ namespace Firebase.Firestore
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
     public sealed class FirestorePropertyAttribute : Attribute
     {
-        public FirestorePropertyAttribute()
-        {
-        }
-
-        public FirestorePropertyAttribute(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
     }
 
-    public enum FirestoreError
-    {
-        NotFound = 5
-    }
-
-    public sealed class FirestoreException : Exception
-    {
-        public FirestoreException(FirestoreError errorCode, string message) : base(message)
-        {
-            ErrorCode = errorCode;
-        }
-
-        public FirestoreError ErrorCode { get; }
-    }
-
-    public struct Timestamp : IComparable<Timestamp>, IEquatable<Timestamp>
+    public struct Timestamp
     {
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
@@ -138,14 +113,6 @@ namespace Firebase.Firestore
         public DateTime ToDateTime() => new DateTime(Epoch.Ticks + ticks, DateTimeKind.Utc);
 
         public int CompareTo(Timestamp other) => ticks.CompareTo(other.ticks);
-
-        public bool Equals(Timestamp other) => ticks == other.ticks;
-
-        public override bool Equals(object obj) => obj is Timestamp other && Equals(other);
-
-        public override int GetHashCode() => ticks.GetHashCode();
-
-        public override string ToString() => ToDateTime().ToString("o", CultureInfo.InvariantCulture);
     }
 
     public sealed class SetOptions
@@ -167,8 +134,6 @@ namespace Firebase.Firestore
         internal object IncrementBy { get; }
 
         public static FieldValue Increment(long value) => new FieldValue(value);
-
-        public static FieldValue Increment(double value) => new FieldValue(value);
     }
 
     public sealed class ListenerRegistration
@@ -303,14 +268,8 @@ namespace Firebase.Firestore
                 return fields;
             });
             if (!found)
-                return Task.FromException(new FirestoreException(FirestoreError.NotFound,
-                    "No document to update: " + Key));
+                return Task.FromException(new Exception("No document to update: " + Key));
             return Task.CompletedTask;
-        }
-
-        public Task UpdateAsync(string field, object value)
-        {
-            return UpdateAsync(new Dictionary<string, object> { { field, value } });
         }
 
         public ListenerRegistration Listen(Action<DocumentSnapshot> callback)
@@ -400,7 +359,7 @@ namespace Firebase.Firestore
         }
     }
 
-    public sealed class QuerySnapshot : IEnumerable<DocumentSnapshot>
+    public sealed class QuerySnapshot
     {
         private readonly List<DocumentSnapshot> documents;
 
@@ -412,10 +371,6 @@ namespace Firebase.Firestore
         public int Count => documents.Count;
 
         public DocumentSnapshot this[int index] => documents[index];
-
-        public IEnumerator<DocumentSnapshot> GetEnumerator() => documents.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     // Conversion between the game's values and the stored form: null, bool, long, double, string,
@@ -644,8 +599,7 @@ namespace Firebase.Firestore
             public Action<object, object> Set;
         }
 
-        // The [FirestoreProperty] fields and properties of a [FirestoreData] type, named by the
-        // attribute when it gives a name.
+        // The [FirestoreProperty] fields and properties of a [FirestoreData] type.
         private static IEnumerable<Member> Members(Type type)
         {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -655,7 +609,7 @@ namespace Firebase.Firestore
                 if (attribute == null) continue;
                 yield return new Member
                 {
-                    Name = attribute.Name ?? property.Name,
+                    Name = property.Name,
                     Type = property.PropertyType,
                     Get = property.GetValue,
                     Set = property.SetValue
@@ -667,7 +621,7 @@ namespace Firebase.Firestore
                 if (attribute == null) continue;
                 yield return new Member
                 {
-                    Name = attribute.Name ?? field.Name,
+                    Name = field.Name,
                     Type = field.FieldType,
                     Get = field.GetValue,
                     Set = field.SetValue

@@ -65,28 +65,17 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    // Only the keys the host drives; control paths name them in lower camel case ("<Keyboard>/space",
-    // "<Keyboard>/leftShift", "<Keyboard>/w", "<Keyboard>/1").
+    // Only the keys the game's bindings name; control paths name them in lower camel case
+    // ("<Keyboard>/space", "<Keyboard>/leftShift", "<Keyboard>/w").
     public enum Key
     {
-        None,
         Space,
-        Enter,
-        Tab,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
+        A, D, E, S, W,
         LeftShift,
-        RightShift,
-        LeftAlt,
-        RightAlt,
-        LeftCtrl,
-        RightCtrl,
-        Escape,
         LeftArrow,
         RightArrow,
         UpArrow,
         DownArrow,
-        Backspace,
     }
 
     public class Keyboard : InputDevice
@@ -270,7 +259,6 @@ namespace UnityEngine.InputSystem
     {
         Value,
         Button,
-        PassThrough,
     }
 
     // An action reads its bindings' controls on the current devices. A value action gives the bound
@@ -287,13 +275,11 @@ namespace UnityEngine.InputSystem
         private readonly List<Binding> bindings = new List<Binding>();
 
         public string name { get; }
-        public InputActionType type { get; }
         public bool enabled { get; private set; }
 
-        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
+        public InputAction(string name = null, string binding = null)
         {
             this.name = name;
-            this.type = type;
             if (binding != null)
                 AddBindingPath(binding);
         }
@@ -412,8 +398,8 @@ namespace UnityEngine.InputSystem
         }
 
         // Control paths the stand-in knows: "<Keyboard>/" and a key ("w", "space", "leftShift",
-        // "upArrow", "1"), "<Mouse>/" and leftButton, rightButton, position, delta or scroll. Any
-        // other path binds nothing, as a binding to a device that is not there.
+        // "upArrow"), "<Mouse>/" and leftButton or delta. Any other path binds nothing, as a
+        // binding to a device that is not there.
         private static InputControl FindControl(string path)
         {
             int slash = path.IndexOf('/');
@@ -424,8 +410,6 @@ namespace UnityEngine.InputSystem
 
             if (device == "<Keyboard>" && Keyboard.current != null)
             {
-                if (control.Length == 1 && char.IsDigit(control[0]))
-                    control = "Digit" + control;
                 if (control.Length > 0 && !char.IsDigit(control[0]) && Enum.TryParse(control, true, out Key key))
                     return Keyboard.current[key];
             }
@@ -434,10 +418,7 @@ namespace UnityEngine.InputSystem
                 switch (control)
                 {
                     case "leftButton": return Mouse.current.leftButton;
-                    case "rightButton": return Mouse.current.rightButton;
-                    case "position": return Mouse.current.position;
                     case "delta": return Mouse.current.delta;
-                    case "scroll": return Mouse.current.scroll;
                 }
             }
             return null;
@@ -448,11 +429,8 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputAction> actions = new List<InputAction>();
 
-        public string name { get; }
-
-        public InputActionMap(string name = null)
+        public InputActionMap(string name)
         {
-            this.name = name;
         }
 
         public void Enable()
@@ -489,7 +467,7 @@ namespace UnityEngine.InputSystem
         public static InputAction AddAction(this InputActionMap map, string name,
             InputActionType type = InputActionType.Value, string binding = null)
         {
-            var action = new InputAction(name, type, binding);
+            var action = new InputAction(name, binding);
             map.actions.Add(action);
             return action;
         }

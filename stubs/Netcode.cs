@@ -34,16 +34,11 @@ namespace Unity.Collections
     {
         readonly string value;
         public FixedString32Bytes(string source) { value = FixedStringBytes.Check(source, 29, nameof(FixedString32Bytes)); }
-        /// <summary>Length in UTF-8 bytes, as Unity's.</summary>
-        public int Length => Encoding.UTF8.GetByteCount(ToString());
-        public bool IsEmpty => Length == 0;
         public override string ToString() => value ?? "";
         public static implicit operator FixedString32Bytes(string s) => new FixedString32Bytes(s);
         public bool Equals(FixedString32Bytes other) => ToString() == other.ToString();
         public override bool Equals(object obj) => obj is FixedString32Bytes o && Equals(o);
         public override int GetHashCode() => ToString().GetHashCode();
-        public static bool operator ==(FixedString32Bytes a, FixedString32Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString32Bytes a, FixedString32Bytes b) => !a.Equals(b);
     }
 
     /// <summary>A string of at most 61 UTF-8 bytes.</summary>
@@ -51,16 +46,10 @@ namespace Unity.Collections
     {
         readonly string value;
         public FixedString64Bytes(string source) { value = FixedStringBytes.Check(source, 61, nameof(FixedString64Bytes)); }
-        /// <summary>Length in UTF-8 bytes, as Unity's.</summary>
-        public int Length => Encoding.UTF8.GetByteCount(ToString());
-        public bool IsEmpty => Length == 0;
         public override string ToString() => value ?? "";
-        public static implicit operator FixedString64Bytes(string s) => new FixedString64Bytes(s);
         public bool Equals(FixedString64Bytes other) => ToString() == other.ToString();
         public override bool Equals(object obj) => obj is FixedString64Bytes o && Equals(o);
         public override int GetHashCode() => ToString().GetHashCode();
-        public static bool operator ==(FixedString64Bytes a, FixedString64Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString64Bytes a, FixedString64Bytes b) => !a.Equals(b);
     }
 }
 
@@ -96,16 +85,14 @@ namespace Unity.Netcode
     {
         readonly NetworkManager manager;
         internal NetworkTickSystem(NetworkManager manager) { this.manager = manager; }
-        public uint TickRate => manager.NetworkConfig.TickRate;
         public NetworkTime LocalTime => manager.LocalTime;
-        public NetworkTime ServerTime => manager.ServerTime;
     }
 
-    public enum SceneEventProgressStatus { None, Started, SceneEventInProgress, ServerOnlyAction }
+    public enum SceneEventProgressStatus { Started, SceneEventInProgress, ServerOnlyAction }
 
     /// <summary>
     /// Loads through UnityEngine's SceneManager (end of frame). As in NGO, spawned objects that are not
-    /// DestroyWithScene (players, and Spawn() without destroyWithScene) are carried into the new scene;
+    /// DestroyWithScene (players, and Spawn()) are carried into the new scene;
     /// the new scene's NetworkObjects are spawned once it has loaded.
     /// </summary>
     public class NetworkSceneManager
@@ -212,7 +199,6 @@ namespace Unity.Netcode
         public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
-        public bool ShutdownInProgress { get; private set; }
         public ulong LocalClientId { get; private set; }
         public string DisconnectReason { get; private set; } = "";
 
@@ -302,10 +288,9 @@ namespace Unity.Netcode
         }
 
         /// <summary>Stops at once: spawned objects are despawned (the dynamically spawned ones destroyed).</summary>
-        public void Shutdown(bool discardMessageQueue = false)
+        public void Shutdown()
         {
             if (!IsListening) return;
-            ShutdownInProgress = true;
             bool wasConnected = IsConnectedClient;
             ulong local = LocalClientId;
             DisconnectReason = "";
@@ -315,7 +300,6 @@ namespace Unity.Netcode
             clients.Clear(); clientList.Clear(); clientIds.Clear(); pending.Clear();
             IsServer = IsClient = IsListening = IsConnectedClient = false;
             NetworkTickSystem = null;
-            ShutdownInProgress = false;
             if (wasConnected) OnClientDisconnectCallback?.Invoke(local);
         }
 
@@ -434,17 +418,16 @@ namespace Unity.Netcode
         [field: NonSerialized] internal bool DestroyWithScene { get; private set; }
         public bool IsOwner => IsSpawned && manager != null && manager.IsListening && OwnerClientId == manager.LocalClientId;
         public bool IsLocalPlayer => IsPlayerObject && IsOwner;
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
-        public void Spawn(bool destroyWithScene = false) => ServerSpawn(NetworkManager.ServerClientId, false, destroyWithScene);
-        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => ServerSpawn(clientId, true, destroyWithScene);
+        public void Spawn() => ServerSpawn(NetworkManager.ServerClientId, false);
+        public void SpawnAsPlayerObject(ulong clientId) => ServerSpawn(clientId, true);
 
-        void ServerSpawn(ulong owner, bool player, bool destroyWithScene)
+        void ServerSpawn(ulong owner, bool player)
         {
             var nm = NetworkManager.Singleton;
             if (nm == null || !nm.IsServer) { Debug.LogError("[Netcode] Only the server can spawn NetworkObjects."); return; }
             if (IsSpawned) { Debug.LogWarning("[Netcode] " + name + " is already spawned."); return; }
-            SpawnInternal(nm, owner, player, destroyWithScene, false);
+            SpawnInternal(nm, owner, player, false, false);
         }
 
         internal void SpawnInternal(NetworkManager nm, ulong owner, bool player, bool destroyWithScene, bool sceneObject)
@@ -486,15 +469,7 @@ namespace Unity.Netcode
         public void ChangeOwnership(ulong newOwnerClientId)
         {
             if (manager == null || !manager.IsServer || !IsSpawned) { Debug.LogError("[Netcode] Only the server can change the ownership of a spawned object."); return; }
-            ulong previous = OwnerClientId;
-            if (previous == newOwnerClientId) return;
             OwnerClientId = newOwnerClientId;
-            ulong local = manager.LocalClientId;
-            foreach (var b in Behaviours())
-            {
-                if (previous == local) Run(b.OnLostOwnership);
-                if (newOwnerClientId == local) Run(b.OnGainedOwnership);
-            }
         }
 
         // Destroying a spawned object despawns it, as NGO does.
@@ -526,19 +501,16 @@ namespace Unity.Netcode
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public bool IsLocalPlayer => NetworkObject != null && NetworkObject.IsLocalPlayer;
-        public bool IsOwnedByServer => NetworkObject != null && NetworkObject.IsOwnedByServer;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
-        public virtual void OnGainedOwnership() { }
-        public virtual void OnLostOwnership() { }
         public virtual void OnDestroy() { }
     }
 
     // ── NetworkVariable and NetworkList ─────────────────────────────────────────────
-    public enum NetworkVariableReadPermission { Everyone, Owner }
+    public enum NetworkVariableReadPermission { Everyone }
     public enum NetworkVariableWritePermission { Server, Owner }
 
     /// <summary>One value shared by every in-process client; OnValueChanged fires when a set changes it.</summary>
@@ -571,11 +543,6 @@ namespace Unity.Netcode
 
     public struct NetworkListEvent<T>
     {
-        public enum EventType : byte { Add, Remove, RemoveAt, Value, Clear }
-        public EventType Type;
-        public T Value;
-        public T PreviousValue;
-        public int Index;
     }
 
     /// <summary>One list shared by every in-process client; OnListChanged fires for each change.</summary>
@@ -586,61 +553,21 @@ namespace Unity.Netcode
 
         readonly List<T> list = new List<T>();
 
-        public int Count => list.Count;
-
-        public T this[int index]
-        {
-            get => list[index];
-            set
-            {
-                T previous = list[index];
-                if (EqualityComparer<T>.Default.Equals(previous, value)) return;
-                list[index] = value;
-                Raise(NetworkListEvent<T>.EventType.Value, value, index, previous);
-            }
-        }
-
         public void Add(T item)
         {
             list.Add(item);
-            Raise(NetworkListEvent<T>.EventType.Add, item, list.Count - 1, default);
-        }
-
-        public bool Remove(T item)
-        {
-            int index = list.IndexOf(item);
-            if (index < 0) return false;
-            list.RemoveAt(index);
-            Raise(NetworkListEvent<T>.EventType.Remove, item, index, default);
-            return true;
-        }
-
-        public void RemoveAt(int index)
-        {
-            T item = list[index];
-            list.RemoveAt(index);
-            Raise(NetworkListEvent<T>.EventType.RemoveAt, item, index, default);
-        }
-
-        public void Clear()
-        {
-            list.Clear();
-            Raise(NetworkListEvent<T>.EventType.Clear, default, 0, default);
+            OnListChanged?.Invoke(new NetworkListEvent<T>());
         }
 
         public bool Contains(T item) => list.Contains(item);
-        public int IndexOf(T item) => list.IndexOf(item);
         public IEnumerator<T> GetEnumerator() => list.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        void Raise(NetworkListEvent<T>.EventType type, T value, int index, T previous)
-            => OnListChanged?.Invoke(new NetworkListEvent<T> { Type = type, Value = value, Index = index, PreviousValue = previous });
     }
 
     // ── RPCs: in one process an RPC is a direct call; these are its attributes and parameters ──
     public enum SendTo { Server, Everyone, ClientsAndHost, SpecifiedInParams }
     public enum RpcInvokePermission { Server, Owner, Everyone }
-    public enum RpcTargetUse { Temp, Persistent }
+    public enum RpcTargetUse { Temp }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute
@@ -660,18 +587,12 @@ namespace Unity.Netcode
 
     public class BaseRpcTarget
     {
-        internal readonly ulong[] clientIds;
-        internal BaseRpcTarget(ulong[] clientIds) { this.clientIds = clientIds; }
+        internal BaseRpcTarget() { }
     }
 
     public class RpcTarget
     {
-        public static BaseRpcTarget Single(ulong clientId, RpcTargetUse use) => new BaseRpcTarget(new[] { clientId });
-    }
-
-    public struct RpcSendParams
-    {
-        public BaseRpcTarget Target;
+        public static BaseRpcTarget Single(ulong clientId, RpcTargetUse use) => new BaseRpcTarget();
     }
 
     public struct RpcReceiveParams
@@ -692,9 +613,8 @@ namespace Unity.Netcode
 
     public struct RpcParams
     {
-        public RpcSendParams Send;
         public RpcReceiveParams Receive;
-        public static implicit operator RpcParams(BaseRpcTarget target) => new RpcParams { Send = new RpcSendParams { Target = target } };
+        public static implicit operator RpcParams(BaseRpcTarget target) => new RpcParams();
     }
 
     public struct ServerRpcReceiveParams
@@ -730,7 +650,6 @@ namespace Unity.Netcode
 
     public interface INetworkSerializable
     {
-        void NetworkSerialize<T>(BufferSerializer<T> serializer) where T : IReaderWriter;
     }
 
     public struct BufferSerializer<TReaderWriter> where TReaderWriter : IReaderWriter
@@ -755,18 +674,9 @@ namespace Unity.Netcode.Transports.UTP
 {
     public class UnityTransport : NetworkTransport
     {
-        public struct ConnectionAddressData
-        {
-            public string Address;
-            public ushort Port;
-            public string ServerListenAddress;
-        }
-
-        public ConnectionAddressData ConnectionData = new ConnectionAddressData { Address = "127.0.0.1", Port = 7777 };
-
+        /// <summary>Everything is in one process: the address is not used.</summary>
         public void SetConnectionData(string ipv4Address, ushort port, string listenAddress = null)
         {
-            ConnectionData = new ConnectionAddressData { Address = ipv4Address, Port = port, ServerListenAddress = listenAddress };
         }
 
         /// <summary>Everything is in one process: no round trip.</summary>

@@ -131,8 +131,7 @@ namespace TMPro
         [System.Serializable]
         public class OptionData
         {
-            public string text { get; set; }
-            public OptionData(string text) { this.text = text; }
+            public OptionData(string text) { }
         }
 
         public List<OptionData> options { get; set; } = new List<OptionData>();

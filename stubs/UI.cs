@@ -2,7 +2,7 @@
 // RectTransform: plain working replacement so the game's scripts build and run outside Unity.
 // Nothing is drawn. Values are kept, Slider and Toggle follow Unity's rules (clamping, whole
 // numbers, callbacks only on a change), and the host drives the UI as a player would through the
-// static EventSystem calls (Click, ClickLink, Drag, SetPointerOver).
+// static EventSystem calls (Click, ClickLink, Drag).
 //
 // Screen space: canvases are "screen space overlay", so a RectTransform's world position is in
 // screen pixels. Anchors and pivot are Unity's defaults (both at the centre), so anchoredPosition
@@ -73,7 +73,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
         public void RemoveListener(UnityAction<T0> call) => calls.RemoveAll(c => c.Equals(call));
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg0) { foreach (var c in calls.ToArray()) c(arg0); }
     }
 }
@@ -216,8 +215,8 @@ namespace UnityEngine.EventSystems
 
     /// <summary>
     /// The scene's event system (EventSystem.current is the first enabled one). Nothing is drawn,
-    /// so the host says what each pointer is over (SetPointerOver, or the object given to Click /
-    /// Drag); RaycastAll and IsPointerOverGameObject answer from that. Add one to each scene with
+    /// so the pointer is over the object the host gives to Click / Drag while it lasts; RaycastAll
+    /// and IsPointerOverGameObject answer from that. Add one to each scene with
     /// UI, as Unity's scenes have.
     ///
     /// Host side, as a player would: Click(go) presses and releases the pointer on go, sending
@@ -263,11 +262,11 @@ namespace UnityEngine.EventSystems
 
         // ── host side ───────────────────────────────────────────────────────────────
 
-        /// <summary>Host call: the pointer (mouse -1, or a touch id) is now over target; null for nothing.</summary>
-        public static void SetPointerOver(GameObject target, int pointerId = MousePointerId)
+        // The mouse pointer is now over target; null for nothing.
+        static void SetPointerOver(GameObject target)
         {
-            if (target == null) pointerOver.Remove(pointerId);
-            else pointerOver[pointerId] = target;
+            if (target == null) pointerOver.Remove(MousePointerId);
+            else pointerOver[MousePointerId] = target;
         }
 
         /// <summary>Host call: a left click on target. False when it cannot be reached or nothing handles the click.</summary>

@@ -34,7 +34,6 @@ namespace UnityEngine
         }
 
         public Vector2 mainTextureOffset { get; set; }
-        public void SetColor(int nameID, Color value) => colors[nameID] = value;
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out var c) ? c : default;
     }
 
@@ -43,7 +42,6 @@ namespace UnityEngine
         internal Dictionary<int, Color> colors = new Dictionary<int, Color>();
 
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
-        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out var c) ? c : default;
     }
 
     // ── renderers ────────────────────────────────────────────────────────────────────────────
@@ -172,7 +170,7 @@ namespace UnityEngine
 
     // ── audio ────────────────────────────────────────────────────────────────────────────────
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioClip : Object
     {
@@ -244,8 +242,8 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        readonly string stateName, stateTag;
-        internal AnimatorStateInfo(string stateName, string stateTag) { this.stateName = stateName; this.stateTag = stateTag; }
+        readonly string stateTag;
+        internal AnimatorStateInfo(string stateTag) { this.stateTag = stateTag; }
         public bool IsTag(string tag) => stateTag != null && stateTag == tag;
     }
 
@@ -266,7 +264,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => floats[name] = value;
         /// <summary>No damping: the value is set at once.</summary>
         public void SetFloat(string name, float value, float dampTime, float deltaTime) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetInteger(string name, int value) => ints[name] = value;
         public void SetBool(string name, bool value) => bools[name] = value;
         public bool GetBool(string name) => bools.TryGetValue(name, out var v) && v;
@@ -283,7 +280,7 @@ namespace UnityEngine
             states.TryGetValue(layerIndex, out var state);
             string tag = null;
             if (state != null) runtimeAnimatorController?.stateTags.TryGetValue(state, out tag);
-            return new AnimatorStateInfo(state, tag);
+            return new AnimatorStateInfo(tag);
         }
     }
 
