@@ -78,6 +78,19 @@ public static class Commands
                 Console.WriteLine(Arg(1) + ": " + (shown.GetComponent<TMP_InputField>()?.text ?? shown.GetComponent<TMP_Text>().text));
                 break;
             case "lobby": HostElsewhere(Arg(1), Arg(2)); break;
+            case "client":
+                var payload = $"{{\"playerName\":\"{Arg(1)}\",\"characterId\":\"character_1\",\"password\":\"{Arg(2)}\"}}";
+                ulong id = NetworkManager.Singleton.ConnectExtraClient(System.Text.Encoding.UTF8.GetBytes(payload));
+                Console.WriteLine(NetworkManager.Singleton.ConnectedClients.ContainsKey(id) ? $"{Arg(1)} joined as client {id}" : $"{Arg(1)} refused: {NetworkManager.Singleton.DisconnectReason}");
+                Frames(1);
+                break;
+            case "event":
+                // The local player's clip reaches an animation event: the scripts beside its Animator get the call.
+                var local = UnityEngine.Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None).First(p => p.IsOwner);
+                foreach (var mb in local.GetComponentInChildren<PrototypeArcadeController>().animator.GetComponents<MonoBehaviour>())
+                    mb.GetType().GetMethod(Arg(1), Type.EmptyTypes)?.Invoke(mb, null);
+                Frames(1);
+                break;
             case "link":
                 if (!EventSystem.ClickLink(Find(Arg(1)).GetComponent<TMP_Text>(), Arg(2))) Console.WriteLine("! no link " + Arg(2) + " in " + Arg(1));
                 Frames(1);

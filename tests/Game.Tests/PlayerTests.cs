@@ -83,3 +83,47 @@ public class ActionLogTests : World
         Assert.Equal("Ana", Commands.Find("ContextTitle").GetComponent<TMP_Text>().text);
     }
 }
+
+/// <summary>Job 11: a melee hit on another player, damage less defence, death and respawn.</summary>
+public class CombatTests : World
+{
+    [Fact]
+    public void MeleeHitsAnotherPlayerKillsAndRespawns()
+    {
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
+        var settings = GameLaunchSettings.Default;
+        settings.StartingHP = 20;
+        MultiplayerManager.Instance.StartLanHostSession("Ana", "character_0", settings);
+        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
+        ulong bobId = NetworkManager.Singleton.ConnectExtraClient(System.Text.Encoding.UTF8.GetBytes("{\"playerName\":\"Bob\",\"characterId\":\"character_2\"}"));
+        Frames(90);
+
+        var players = Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None);
+        var ana = players.Single(p => p.IsOwner);
+        var bob = players.Single(p => p.OwnerClientId == bobId);
+        var anaBody = ana.GetComponentInChildren<PrototypeArcadeController>();
+        var bobBody = bob.GetComponentInChildren<PrototypeArcadeController>();
+        var bobState = bob.GetComponent<PlayerState>();
+        Assert.Equal(20, bobState.HP.Value);
+        bobBody.TeleportTo(anaBody.transform.position + anaBody.meshFwd.normalized * 2f);
+        bob.AbsorbSnapIntoRenderPositions();
+        Frames(2);
+
+        // Each swing's hit frame, as the clip's animation event calls it: the attacker's damage less the defence.
+        int hit = ana.DamageProxy.Value - bob.DefenseProxy.Value;
+        anaBody.OnMeleeHitFrame();
+        Assert.True(RunUntil(() => bobState.HP.Value == 20 - hit, 30));
+        Assert.Equal(0, bobState.Deaths.Value);
+        for (int swing = 0; swing < 10 && bobState.HP.Value > 0; swing++)
+        {
+            Frames(60);
+            anaBody.OnMeleeHitFrame();
+            Frames(2);
+        }
+        Assert.Equal(1, bobState.Deaths.Value);
+        Assert.Equal(1, ana.GetComponent<PlayerState>().Kills.Value);
+
+        Assert.True(RunUntil(() => bobState.HP.Value == 20, 60 * 7));
+    }
+}
