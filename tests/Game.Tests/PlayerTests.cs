@@ -127,3 +127,27 @@ public class CombatTests : World
         Assert.True(RunUntil(() => bobState.HP.Value == 20, 60 * 7));
     }
 }
+
+/// <summary>Job 13: an admin kicks a player from the name menu, which keeps working after it was closed once.</summary>
+public class AdminTests : World
+{
+    [Fact]
+    public void AdminKicksFromTheNameMenuAfterClosingItOnce()
+    {
+        string uid = Firebase.Auth.FirebaseAuth.DefaultInstance.SignInAnonymouslyAsync().Result.User.UserId;
+        Firebase.Firestore.FirebaseFirestore.DefaultInstance.Collection("players").Document(uid)
+            .SetAsync(new System.Collections.Generic.Dictionary<string, object> { { "displayName", "Mod" }, { "isAdmin", true } }).Wait();
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized && FirebasePlayerService.Instance.IsReady));
+        MultiplayerManager.Instance.StartLanHostSession("Mod", "character_0", GameLaunchSettings.Default);
+        Assert.True(RunUntil(() => NetworkGameRules.Instance != null && ChatContextMenu.Instance != null));
+        ulong bob = NetworkManager.Singleton.ConnectExtraClient(System.Text.Encoding.UTF8.GetBytes("{\"playerName\":\"Bob\"}"));
+        Frames(10);
+
+        ChatContextMenu.Instance.Show("Bob", Vector2.zero);
+        Assert.True(EventSystem.Click(Commands.Find("ContextCloseButton")));
+        ChatContextMenu.Instance.Show("Bob", Vector2.zero);
+        Assert.True(EventSystem.Click(Commands.Find("ContextKickButton")));
+        Assert.True(RunUntil(() => !NetworkManager.Singleton.ConnectedClients.ContainsKey(bob), 120));
+    }
+}
