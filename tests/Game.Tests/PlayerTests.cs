@@ -151,3 +151,28 @@ public class AdminTests : World
         Assert.True(RunUntil(() => !NetworkManager.Singleton.ConnectedClients.ContainsKey(bob), 120));
     }
 }
+
+/// <summary>Jobs 15 and 16: an equipped emote played from the HUD, and the scoreboard's live row.</summary>
+public class EmoteAndScoreboardTests : World
+{
+    [Fact]
+    public void HudEmoteShowsTheBubbleAndChatLineAndTheScoreboardListsThePlayer()
+    {
+        Load(Scenes.Menu);
+        EmoteManager.Instance.SaveEquippedEmotes(new System.Collections.Generic.List<string> { "Wave" });
+        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
+        MultiplayerManager.Instance.StartSoloSession("Ana", "character_0", GameLaunchSettings.Default);
+        Assert.True(RunUntil(() => NetworkGameRules.Instance != null && Object.FindFirstObjectByType<EmoteHUD>() != null));
+        Frames(5);
+
+        Assert.True(EventSystem.Click(Commands.Find("EmoteButton")));
+        Assert.True(EventSystem.Click(Commands.Find("EmoteSlotButton0")));
+        Frames(5);
+        Assert.Equal("Waving", Commands.Find("BubbleText").GetComponent<TMP_Text>().text);
+        Assert.Contains(Object.FindObjectsByType<ChatMessageItem>(FindObjectsSortMode.None), m => m.messageText.text.EndsWith("Ana waved."));
+
+        Assert.True(EventSystem.Click(Commands.Find("ScoreboardButton")));
+        Frames(2);
+        Assert.Equal("Ana", Commands.Find("RowNameText").GetComponent<TMP_Text>().text);
+    }
+}

@@ -117,3 +117,22 @@ public class MenuSettingsTests : World
         Assert.Equal(ids, EmoteManager.Instance.GetEquippedEmotes());
     }
 }
+
+/// <summary>Job 17: the session's play time reaches the player's record when the app is paused.</summary>
+public class SessionTimeTests : World
+{
+    [Fact]
+    public void PlayTimeReachesTheRecordOnPause()
+    {
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized && FirebasePlayerService.Instance.IsReady));
+        MultiplayerManager.Instance.StartSoloSession("Ana", "character_0", GameLaunchSettings.Default);
+        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
+        Frames(600);
+
+        Engine.SendToAll("OnApplicationPause", true);
+        var record = FirebaseFirestore.DefaultInstance.Collection("players").Document(FirebaseAuth.DefaultInstance.CurrentUser.UserId);
+        Assert.True(RunUntil(() => record.GetSnapshotAsync().Result.GetValue<long>("totalTimePlayed") >= 10));
+        Assert.True(record.GetSnapshotAsync().Result.GetValue<long>("totalTimePlayed") <= 11);
+    }
+}
