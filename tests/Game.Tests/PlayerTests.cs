@@ -176,3 +176,53 @@ public class EmoteAndScoreboardTests : World
         Assert.Equal("Ana", Commands.Find("RowNameText").GetComponent<TMP_Text>().text);
     }
 }
+
+/// <summary>Job 10: keyboard input walks and jumps the player through the fixed-step prediction; a planet bends gravity.</summary>
+public class MovementTests : World
+{
+    static PrototypeArcadeController StartSolo()
+    {
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
+        MultiplayerManager.Instance.StartSoloSession("Ana", "character_0", GameLaunchSettings.Default);
+        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
+        Frames(90);
+        return Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None).Single().GetComponentInChildren<PrototypeArcadeController>();
+    }
+
+    static void Hold(UnityEngine.InputSystem.Key key, int frames)
+    {
+        UnityEngine.InputSystem.Keyboard.current.SetKey(key, true);
+        Frames(frames);
+        UnityEngine.InputSystem.Keyboard.current.SetKey(key, false);
+        Frames(1);
+    }
+
+    [Fact]
+    public void WalkAndJumpOnTheFloor()
+    {
+        var body = StartSolo();
+        var start = body.transform.position;
+        Hold(UnityEngine.InputSystem.Key.W, 60);
+        var walked = body.transform.position - start;
+        Assert.True(new Vector3(walked.x, 0f, walked.z).magnitude > 3f);
+        Assert.True(Mathf.Abs(walked.y) < 0.2f);
+
+        float ground = body.transform.position.y;
+        Hold(UnityEngine.InputSystem.Key.Space, 2);
+        Frames(10);
+        Assert.True(body.transform.position.y > ground + 0.5f);
+        Frames(120);
+        Assert.True(Mathf.Abs(body.transform.position.y - ground) < 0.2f);
+    }
+
+    [Fact]
+    public void ThePlanetPullsThePlayerTowardItsCentre()
+    {
+        var body = StartSolo();
+        var planet = Commands.Find("Planet").transform.position;
+        body.TeleportTo(planet + new Vector3(0f, 0f, -6.5f));
+        Frames(30);
+        Assert.True(Vector3.Angle(body.upAxis, new Vector3(0f, 0f, -1f)) < 30f);
+    }
+}
