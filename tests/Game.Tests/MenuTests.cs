@@ -1,0 +1,49 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>Jobs 3, 7 and 8: the menu's panels, the emote loadout by drag and drop, the settings.</summary>
+public class MenuTests : World
+{
+    static void Click(string name) { Assert.True(EventSystem.Click(Commands.Find(name)), name); Frames(30); }
+    static float Alpha(string panel) => Commands.Find(panel).GetComponent<CanvasGroup>().alpha;
+
+    [Fact]
+    public void PanelsOpenAndClose()
+    {
+        Load(Scenes.Menu);
+        Assert.Equal(0f, Alpha("PlayPanel"));
+        Click("PlayButton");
+        Assert.Equal(1f, Alpha("PlayPanel"));
+        Click("SoloPlayButton");
+        Assert.Equal(0f, Alpha("PlayPanel"));
+        Assert.Equal(1f, Alpha("SoloPlayPanel"));
+        Click("CloseSoloPlayButton");
+        Assert.Equal(0f, Alpha("SoloPlayPanel"));
+    }
+
+    [Fact]
+    public void DraggingAnEmoteOntoASlotEquipsAndSavesIt()
+    {
+        Load(Scenes.Menu);
+        Click("EmotesButton");
+        var item = Commands.Find("EmoteItem(Clone)");
+        var slot = Commands.Find("EmoteSlot2");
+        Assert.True(EventSystem.Drag(item, item.transform.position, slot.transform.position, slot, 4));
+        Frames(2);
+        Assert.Contains(item.GetComponent<EmoteUIItem>().emoteId, SaveManager.Instance.Data.equippedEmotes);
+        Assert.Equal(string.Join(",", SaveManager.Instance.Data.equippedEmotes), PlayerPrefs.GetString("EquippedEmotes"));
+    }
+
+    [Fact]
+    public void SettingsReachTheInputAndSound()
+    {
+        Load(Scenes.Menu);
+        Click("SettingsButton");
+        Commands.Find("SensitivitySlider").GetComponent<Slider>().value = 2.5f;
+        Commands.Find("MuteAllToggle").GetComponent<Toggle>().isOn = true;
+        Assert.Equal(2.5f, MobileInputManager.Instance.cameraSensitivity);
+        Assert.True(UISoundManager.Instance.MuteAll);
+    }
+}
