@@ -121,13 +121,20 @@ public class SessionTests : World
     }
 
     [Fact]
-    public void OfflineModeOffersTheLanPanel()
+    public void OfflineModeOffersTheLanPanelAndJoinsByIp()
     {
         Unity.Services.Core.UnityServices.Unreachable = true;
         Load(Scenes.Menu);
         Assert.True(RunUntil(() => MultiplayerManager.Instance.IsOfflineModeActive));
         Click("PlayButton");
         Assert.True(Named("LanPanel").activeInHierarchy);
+
+        var ip = Named("LanIpField").GetComponent<TMPro.TMP_InputField>();
+        ip.text = " 127.0.0.1 ";
+        ip.EndEdit();
+        Click("LanJoinButton");
+        Assert.True(RunUntil(() => NetworkManager.Singleton.IsConnectedClient));
+        Assert.False(NetworkManager.Singleton.IsServer);
     }
 
     [Fact]
