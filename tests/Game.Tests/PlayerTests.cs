@@ -226,3 +226,27 @@ public class MovementTests : World
         Assert.True(Vector3.Angle(body.upAxis, new Vector3(0f, 0f, -1f)) < 30f);
     }
 }
+
+/// <summary>Jobs 9 and 15: a clashing name gets " (n)", and a leaving player's row goes.</summary>
+public class PlayerListTests : World
+{
+    [Fact]
+    public void ClashingNamesAreNumberedAndRowsFollowThePlayers()
+    {
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
+        MultiplayerManager.Instance.StartLanHostSession("Ana", "character_0", GameLaunchSettings.Default);
+        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
+        ulong second = NetworkManager.Singleton.ConnectExtraClient(System.Text.Encoding.UTF8.GetBytes("{\"playerName\":\"Ana\"}"));
+        Frames(30);
+
+        var names = Object.FindObjectsByType<PlayerState>(FindObjectsSortMode.None).Select(p => p.PlayerName.Value.ToString()).OrderBy(n => n).ToArray();
+        Assert.Equal(new[] { "Ana", "Ana (1)" }, names);
+        string[] Rows() => Object.FindObjectsByType<PlayerListEntryController>(FindObjectsSortMode.None).Select(r => r.nameText.text).OrderBy(n => n).ToArray();
+        Assert.Equal(names, Rows());
+
+        NetworkManager.Singleton.DisconnectClient(second);
+        Frames(10);
+        Assert.Equal(new[] { "Ana" }, Rows());
+    }
+}
