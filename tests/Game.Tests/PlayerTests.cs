@@ -84,14 +84,14 @@ public class ActionLogTests : World
     }
 }
 
-/// <summary>Job 11: a melee hit on another player, damage less defence, death and respawn.</summary>
+/// <summary>Job 11: a melee hit on another player, damage less defence, death, the kill on record, respawn.</summary>
 public class CombatTests : World
 {
     [Fact]
     public void MeleeHitsAnotherPlayerKillsAndRespawns()
     {
         Load(Scenes.Menu);
-        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
+        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized && FirebasePlayerService.Instance.IsReady));
         var settings = GameLaunchSettings.Default;
         settings.StartingHP = 20;
         MultiplayerManager.Instance.StartLanHostSession("Ana", "character_0", settings);
@@ -123,6 +123,8 @@ public class CombatTests : World
         }
         Assert.Equal(1, bobState.Deaths.Value);
         Assert.Equal(1, ana.GetComponent<PlayerState>().Kills.Value);
+        var record = Firebase.Firestore.FirebaseFirestore.DefaultInstance.Collection("players").Document(Firebase.Auth.FirebaseAuth.DefaultInstance.CurrentUser.UserId);
+        Assert.True(RunUntil(() => record.GetSnapshotAsync().Result.GetValue<long>("totalKills") == 1));
 
         Assert.True(RunUntil(() => bobState.HP.Value == 20, 60 * 7));
     }
@@ -248,5 +250,39 @@ public class PlayerListTests : World
         NetworkManager.Singleton.DisconnectClient(second);
         Frames(10);
         Assert.Equal(new[] { "Ana" }, Rows());
+    }
+}
+
+/// <summary>Job 11: a picked-up weapon becomes equippable; the pistol fires its ammo and reloads.</summary>
+public class WeaponTests : World
+{
+    static string Ammo() => Commands.Find("AmmoText").GetComponent<TMP_Text>().text;
+
+    [Fact]
+    public void PickedUpPistolSwitchesInFiresAndReloads()
+    {
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
+        MultiplayerManager.Instance.StartSoloSession("Ana", "character_0", GameLaunchSettings.Default);
+        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
+        Frames(90);
+        var ana = Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None).Single();
+        var body = ana.GetComponentInChildren<PrototypeArcadeController>();
+
+        ana.PickupWeaponServerRpc(1);
+        Frames(2);
+        Assert.True(EventSystem.Click(Commands.Find("WeaponSwitchButton")));
+        Frames(2);
+        Assert.Equal("Pistol", body.currentWeapon.weaponName);
+        string full = Ammo();
+
+        UnityEngine.InputSystem.Mouse.current.SetButton(UnityEngine.InputSystem.LowLevel.MouseButton.Left, true);
+        Frames(3);
+        UnityEngine.InputSystem.Mouse.current.SetButton(UnityEngine.InputSystem.LowLevel.MouseButton.Left, false);
+        Frames(5);
+        Assert.NotEqual(full, Ammo());
+
+        Assert.True(EventSystem.Click(Commands.Find("ReloadButton")));
+        Assert.True(RunUntil(() => Ammo() == full, 180));
     }
 }
