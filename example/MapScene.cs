@@ -314,7 +314,6 @@ public static partial class Scenes
     {
         r.AddComponent<RectTransform>();
         r.Add<Canvas>();
-        var calls = r.Add<PersistentCalls>();
         var bridge = r.Add<UIButtonBridge>();
         var t = r.transform;
 
@@ -324,17 +323,17 @@ public static partial class Scenes
         {
             panelRoot = contextPanel,
             titleText = Text("ContextTitle", contextPanel.transform),
-            whisperButton = calls.Wire(Btn("ContextWhisperButton", contextPanel.transform), context, nameof(ChatContextMenu.OnWhisperClicked)),
-            ignoreButton = calls.Wire(Btn("ContextIgnoreButton", contextPanel.transform), context, nameof(ChatContextMenu.OnIgnoreClicked)),
+            whisperButton = Btn("ContextWhisperButton", contextPanel.transform, context.OnWhisperClicked),
+            ignoreButton = Btn("ContextIgnoreButton", contextPanel.transform, context.OnIgnoreClicked),
             kickButton = Btn("ContextKickButton", contextPanel.transform),
             banButton = Btn("ContextBanButton", contextPanel.transform),
         });
         context.ignoreButtonText = Text("ContextIgnoreText", context.ignoreButton.transform, "Ignore");
-        calls.Wire(Btn("ContextCloseButton", contextPanel.transform), context, nameof(ChatContextMenu.Close));
+        Btn("ContextCloseButton", contextPanel.transform, context.Close);
 
         var hud = r.Add<LocalHudController>();
-        var sprint = Btn("SprintButton", t);
-        var autoAttack = Btn("AutoAttackButton", t);
+        var sprint = Btn("SprintButton", t, bridge.TriggerSprint);
+        var autoAttack = Btn("AutoAttackButton", t, bridge.ToggleAutoAttack);
         var announcer = Ui("Announcer", t).Add<CanvasGroup>();
         Set(hud, new
         {
@@ -352,17 +351,17 @@ public static partial class Scenes
             JumpButton = Btn("JumpButton", t),
             DashButton = Btn("DashButton", t),
             AttackButton = Btn("AttackButton", t),
-            SprintButton = calls.Wire(sprint, bridge, nameof(UIButtonBridge.TriggerSprint)),
+            SprintButton = sprint,
             CameraToggleButton = Btn("CameraToggleButton", t),
             contextMenu = context,
             UnstuckButton = Btn("UnstuckButton", t),
             sprintButtonOutline = Ui("SprintOutline", sprint.transform, typeof(Image)).GetComponent<Image>(),
-            AutoAttackButton = calls.Wire(autoAttack, bridge, nameof(UIButtonBridge.ToggleAutoAttack)),
+            AutoAttackButton = autoAttack,
             AutoAttackButtonOutline = Ui("AutoAttackOutline", autoAttack.transform, typeof(Image)).GetComponent<Image>(),
             announcerText = Text("AnnouncerText", announcer.transform),
             announcerGroup = announcer,
         });
-        calls.Wire(Btn("BackToMenuButton", t), hud, nameof(LocalHudController.OnBackToMenuClicked));
+        Btn("BackToMenuButton", t, hud.OnBackToMenuClicked);
 
         // Chat: open / close buttons, the chat and action-log tabs, the input and the whisper bar.
         var messagePrefab = MessagePrefab();
@@ -372,10 +371,10 @@ public static partial class Scenes
         var chatScroll = Ui("ChatScroll", chatPanel.transform).Add<ScrollRect>();
         var logScroll = Ui("ActionLogScroll", logPanel.transform).Add<ScrollRect>();
         var input = Field("ChatInput", chatPanel.transform);
-        calls.WireSubmit(input, chat, nameof(ChatUI.OnSendClicked));
-        calls.Wire(Btn("SendButton", chatPanel.transform), chat, nameof(ChatUI.OnSendClicked));
+        input.onSubmit.AddPersistentListener(chat.OnSendClicked);
+        Btn("SendButton", chatPanel.transform, chat.OnSendClicked);
         var whisperBar = Ui("WhisperBar", chatPanel.transform);
-        calls.Wire(Btn("ExitWhisperButton", whisperBar.transform), chat, nameof(ChatUI.ExitWhisperMode));
+        Btn("ExitWhisperButton", whisperBar.transform, chat.ExitWhisperMode);
         Set(chat, new
         {
             actionLogPanel = logPanel.gameObject,
@@ -384,10 +383,10 @@ public static partial class Scenes
             messagePrefab,
             input,
             scrollRect = chatScroll,
-            chatOpenButton = calls.Wire(Btn("ChatOpenButton", t), chat, nameof(ChatUI.OpenInterface)).gameObject,
-            chatCloseButton = calls.Wire(Btn("ChatCloseButton", t), chat, nameof(ChatUI.CloseInterface)).gameObject,
-            ActionLogButton = calls.Wire(Btn("ActionLogTabButton", chat.transform), chat, nameof(ChatUI.SwitchToActionLog)).gameObject,
-            ChatLogButton = calls.Wire(Btn("ChatTabButton", chat.transform), chat, nameof(ChatUI.SwitchToChat)).gameObject,
+            chatOpenButton = Btn("ChatOpenButton", t, chat.OpenInterface).gameObject,
+            chatCloseButton = Btn("ChatCloseButton", t, chat.CloseInterface).gameObject,
+            ActionLogButton = Btn("ActionLogTabButton", chat.transform, chat.SwitchToActionLog).gameObject,
+            ChatLogButton = Btn("ChatTabButton", chat.transform, chat.SwitchToChat).gameObject,
             whisperBar,
             whisperLabel = Text("WhisperLabel", whisperBar.transform),
         });
@@ -406,13 +405,13 @@ public static partial class Scenes
             Text("EmoteSlotLabel" + i, slots[i].transform);
         }
         Set(emotes, new { emotePanel, hudButtons = slots });
-        calls.Wire(Btn("EmoteButton", t), emotes, nameof(EmoteHUD.ToggleEmotePanel));
+        Btn("EmoteButton", t, emotes.ToggleEmotePanel);
 
         // Scoreboard: its panel holds the player list.
         var board = Ui("Scoreboard", t).Add<ScoreboardUI>();
         var boardPanel = Ui("ScoreboardPanel", board.transform, typeof(Image)).Add<CanvasGroup>();
         board.scoreboardPanel = boardPanel;
-        calls.Wire(Btn("ScoreboardButton", t), board, nameof(ScoreboardUI.ToggleScoreboard));
+        Btn("ScoreboardButton", t, board.ToggleScoreboard);
         var list = Ui("PlayerList", boardPanel.transform);
         list.Add<PlayerListManager>(new { listParent = Ui("PlayerListContent", list.transform).transform, playerItemPrefab = PlayerRowPrefab() });
     });
@@ -462,42 +461,4 @@ public static partial class Scenes
             nameButton = Btn("RowNameButton", r.transform),
         });
     });
-}
-
-/// <summary>
-/// The inspector's OnClick / OnSubmit entries of a prefab. Instantiate copies no listeners (as in
-/// Unity, only persistent calls survive), so each clone adds its own at Awake, before the scripts
-/// on the same object add theirs.
-/// </summary>
-public class PersistentCalls : MonoBehaviour
-{
-    [Serializable]
-    public class Call
-    {
-        public Component source;
-        public MonoBehaviour target;
-        public string method;
-    }
-
-    public List<Call> calls = new List<Call>();
-
-    public Button Wire(Button button, MonoBehaviour target, string method)
-    {
-        calls.Add(new Call { source = button, target = target, method = method });
-        return button;
-    }
-
-    public void WireSubmit(TMP_InputField field, MonoBehaviour target, string method)
-        => calls.Add(new Call { source = field, target = target, method = method });
-
-    void Awake()
-    {
-        foreach (var call in calls)
-        {
-            var target = call.target;
-            var method = target.GetType().GetMethod(call.method, Type.EmptyTypes);
-            if (call.source is Button button) button.onClick.AddListener(() => method.Invoke(target, null));
-            else if (call.source is TMP_InputField field) field.onSubmit.AddListener(_ => method.Invoke(target, null));
-        }
-    }
 }

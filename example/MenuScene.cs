@@ -2,7 +2,7 @@
 // Firebase, ban screen, session and network managers, dedicated-server start), the menu canvas
 // with character select, the six panels and their buttons, the lobby browser, solo play, emote
 // loadout and settings, and the animated backdrop. Buttons whose handlers are public methods the
-// code does not wire get the listener the inspector's OnClick would hold. No art and no layout:
+// code does not wire get the persistent call the inspector's OnClick would hold. No art and no layout:
 // sprites, clips and textures are blank placeholders, and only the few positions a drag needs are set.
 using System;
 using System.Reflection;
@@ -205,7 +205,7 @@ public static partial class Scenes
             muteUIIngameToggle = Ui("MuteUIToggle", settingsPanel.transform, typeof(Image)).Add<Toggle>(),
             dynamicFollowToggle = Ui("DynamicFollowToggle", settingsPanel.transform, typeof(Image)).Add<Toggle>(),
         });
-        gear.onClick.AddListener(settings.OpenSettings);
+        gear.onClick.AddPersistentListener(settings.OpenSettings);
         Btn("CloseSettingsButton", settingsPanel.transform, settings.CloseSettings);
 
         // Extra panel: TextMeshPro's dropdown sample.
@@ -252,7 +252,7 @@ public static partial class Scenes
     static Button Btn(string name, Transform parent, UnityAction onClick = null)
     {
         var button = Ui(name, parent, typeof(Image)).Add<Button>();
-        if (onClick != null) button.onClick.AddListener(onClick);
+        if (onClick != null) button.onClick.AddPersistentListener(onClick);
         return button;
     }
 

@@ -58,22 +58,58 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
-    /// <summary>Runtime listeners only; like Unity, Instantiate does not copy them.</summary>
-    public class UnityEvent
+    /// <summary>
+    /// A persistent call, as the inspector's event list holds it: a target object and a method name.
+    /// It is serialized, so Instantiate copies it and points it at the clone's target.
+    /// </summary>
+    [Serializable]
+    public class PersistentCall
     {
-        readonly List<UnityAction> calls = new List<UnityAction>();
+        public Object target;
+        public string methodName;
+
+        internal void Invoke(object[] args)
+        {
+            if (target == null) return;
+            var method = target.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)
+                .First(m => m.Name == methodName && m.GetParameters().Length <= args.Length);
+            method.Invoke(target, method.GetParameters().Length == 0 ? null : args);
+        }
+    }
+
+    /// <summary>Persistent calls (serialized) run first, then runtime listeners, which Instantiate does not copy.</summary>
+    [Serializable]
+    public abstract class UnityEventBase
+    {
+        [SerializeField] List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
+
+        /// <summary>Host call: what the editor's event list holds (a method of a component or asset).</summary>
+        public void AddPersistentListener(UnityAction call)
+            => m_PersistentCalls.Add(new PersistentCall { target = (Object)call.Target, methodName = call.Method.Name });
+
+        protected void InvokePersistent(params object[] args)
+        {
+            foreach (var c in m_PersistentCalls.ToArray()) c.Invoke(args);
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        [NonSerialized] readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => calls.Add(call);
         public void RemoveListener(UnityAction call) => calls.RemoveAll(c => c.Equals(call));
         public void RemoveAllListeners() => calls.Clear();
-        public void Invoke() { foreach (var c in calls.ToArray()) c(); }
+        public void Invoke() { InvokePersistent(); foreach (var c in calls.ToArray()) c(); }
     }
 
-    public class UnityEvent<T0>
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
     {
-        readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
+        [NonSerialized] readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
         public void RemoveListener(UnityAction<T0> call) => calls.RemoveAll(c => c.Equals(call));
-        public void Invoke(T0 arg0) { foreach (var c in calls.ToArray()) c(arg0); }
+        public void Invoke(T0 arg0) { InvokePersistent(arg0); foreach (var c in calls.ToArray()) c(arg0); }
     }
 }
 
