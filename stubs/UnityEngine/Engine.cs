@@ -95,14 +95,12 @@ namespace UnityEngine
 
             fixedAccumulator += Time.deltaTime;
             float frameDelta = Time.deltaTime;
-            while (fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
+            while (fixedAccumulator >= Time.fixedDeltaTime)
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Time.deltaTime = Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime;
                 Broadcast("FixedUpdate");
                 Physics.Step();
-                ResumeCoroutines(Phase.Fixed);
             }
             Time.deltaTime = frameDelta;
 
@@ -287,7 +285,7 @@ namespace UnityEngine
         }
 
         // ── coroutines ──────────────────────────────────────────────────────────────
-        enum Phase { Update, Fixed, EndOfFrame }
+        enum Phase { Update, EndOfFrame }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -347,7 +345,6 @@ namespace UnityEngine
         {
             switch (co.wait)
             {
-                case WaitForFixedUpdate _: return phase == Phase.Fixed;
                 case WaitForEndOfFrame _: return phase == Phase.EndOfFrame;
                 case WaitForSeconds w: return phase == Phase.Update && Time.time >= co.waitStart + w.seconds;
                 case WaitForSecondsRealtime w: return phase == Phase.Update && Time.unscaledTime >= co.waitStartUnscaled + w.waitTime;
@@ -593,7 +590,6 @@ namespace UnityEngine
     }
     public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -623,12 +619,6 @@ namespace UnityEngine
         public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
         public override bool keepWaiting => !predicate();
     }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
 
     public static class Time
     {
@@ -638,8 +628,7 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get; internal set; }
+        internal const float fixedDeltaTime = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
 
@@ -654,10 +643,9 @@ namespace UnityEngine
 
         internal static void ResetClock()
         {
-            time = deltaTime = unscaledTime = unscaledDeltaTime = fixedTime = 0f;
+            time = deltaTime = unscaledTime = unscaledDeltaTime = 0f;
             frameCount = 0;
             timeScale = 1f;
-            fixedDeltaTime = 0.02f;
         }
     }
 }
