@@ -96,8 +96,12 @@ public class MultiplayerManager : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Tells the menu (and the log, which is all a dedicated server shows) of progress and errors.
+    /// </summary>
     private void Status(string message)
     {
+        Debug.Log("[Multiplayer] " + message);
         OnStatusMessage?.Invoke(message);
     }
 
