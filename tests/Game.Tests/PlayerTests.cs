@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
 
-/// <summary>Jobs 2 and 9: character select in the menu, and the local player spawning in a solo session.</summary>
+/// <summary>Jobs 2 and 9: character select in the menu (choice saved, preview shown), and the local player spawning in a solo session.</summary>
 public class PlayerTests : World
 {
     static void Click(string name) { Assert.True(EventSystem.Click(Commands.Find(name)), name); Engine.Frame(); }
@@ -19,6 +19,9 @@ public class PlayerTests : World
         Click("NextCharacterButton");
         Click("NextCharacterButton");
         Assert.Equal("character_1", SaveManager.Instance.Data.selectedCharacterId);
+        Assert.Equal("Ranger", Commands.Find("CharacterNameLabel").GetComponent<TMP_Text>().text);
+        var shown = Commands.Find("PreviewSocket").GetComponentsInChildren<Animator>();
+        Assert.Equal("Ranger(Clone)", Assert.Single(shown).name);
     }
 
     [Fact]
