@@ -22,14 +22,11 @@ public class ChatTests : World
             FirebaseFirestore.DefaultInstance.Collection("players").Document(uid)
                 .SetAsync(new Dictionary<string, object> { { "displayName", "Ana" }, { "isAdmin", true } }).Wait();
         }
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized && FirebasePlayerService.Instance.IsReady));
-        MultiplayerManager.Instance.StartLanHostSession("Ana", "character_0", GameLaunchSettings.Default);
-        Assert.True(RunUntil(() => NetworkGameRules.Instance != null && ChatNetworkRelay.Instance != null));
+        Host("Ana", lan: true);
+        Assert.True(RunUntil(() => ChatNetworkRelay.Instance != null));
         bob = NetworkManager.Singleton.ConnectExtraClient(Encoding.UTF8.GetBytes("{\"playerName\":\"Bob\"}"));
         Frames(10);
-        Assert.True(EventSystem.Click(Commands.Find("ChatOpenButton")));
-        Frames(1);
+        Click("ChatOpenButton");
     }
 
     static void Say(string text)
@@ -61,7 +58,7 @@ public class ChatTests : World
         Assert.True(Shown(": hi Ana"));
 
         ChatContextMenu.Instance.Show("Bob", Vector2.zero);
-        Assert.True(EventSystem.Click(Commands.Find("ContextIgnoreButton")));
+        Click("ContextIgnoreButton", 0);
         BobSays("can you hear me");
         Assert.False(Shown(": can you hear me"));
         Say("still here");

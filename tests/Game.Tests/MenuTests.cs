@@ -6,7 +6,6 @@ using Xunit;
 /// <summary>Jobs 3, 7 and 8: the menu's panels, the emote loadout by drag and drop, the settings.</summary>
 public class MenuTests : World
 {
-    static void Click(string name) { Assert.True(EventSystem.Click(Commands.Find(name)), name); Frames(30); }
     static float Alpha(string panel) => Commands.Find(panel).GetComponent<CanvasGroup>().alpha;
 
     [Fact]
@@ -14,12 +13,12 @@ public class MenuTests : World
     {
         Load(Scenes.Menu);
         Assert.Equal(0f, Alpha("PlayPanel"));
-        Click("PlayButton");
+        Click("PlayButton", 30);
         Assert.Equal(1f, Alpha("PlayPanel"));
-        Click("SoloPlayButton");
+        Click("SoloPlayButton", 30);
         Assert.Equal(0f, Alpha("PlayPanel"));
         Assert.Equal(1f, Alpha("SoloPlayPanel"));
-        Click("CloseSoloPlayButton");
+        Click("CloseSoloPlayButton", 30);
         Assert.Equal(0f, Alpha("SoloPlayPanel"));
     }
 
@@ -27,7 +26,7 @@ public class MenuTests : World
     public void DraggingAnEmoteOntoASlotEquipsAndSavesIt()
     {
         Load(Scenes.Menu);
-        Click("EmotesButton");
+        Click("EmotesButton", 30);
         var item = Commands.Find("EmoteItem(Clone)");
         var slot = Commands.Find("EmoteSlot2");
         Assert.True(EventSystem.Drag(item, item.transform.position, slot.transform.position, slot, 4));
@@ -40,7 +39,7 @@ public class MenuTests : World
     public void SettingsReachTheInputAndSound()
     {
         Load(Scenes.Menu);
-        Click("SettingsButton");
+        Click("SettingsButton", 30);
         Commands.Find("SensitivitySlider").GetComponent<Slider>().value = 2.5f;
         Commands.Find("MuteAllToggle").GetComponent<Toggle>().isOn = true;
         Assert.Equal(2.5f, MobileInputManager.Instance.cameraSensitivity);

@@ -8,8 +8,6 @@ using Xunit;
 /// <summary>Jobs 2 and 9: character select in the menu (choice saved, preview shown), and the local player spawning in a solo session.</summary>
 public class PlayerTests : World
 {
-    static void Click(string name) { Assert.True(EventSystem.Click(Commands.Find(name)), name); Engine.Frame(); }
-
     [Fact]
     public void ArrowsCycleTheCharactersAndSaveTheChoice()
     {
@@ -68,18 +66,16 @@ public class ActionLogTests : World
     [Fact]
     public void LoggedNamesAreLinksThatOpenTheContextMenu()
     {
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
-        MultiplayerManager.Instance.StartSoloSession("Ana", "character_0", GameLaunchSettings.Default);
-        Assert.True(RunUntil(() => Object.FindFirstObjectByType<LocalHudController>() != null && NetworkGameRules.Instance != null));
+        Host("Ana");
+        Assert.True(RunUntil(() => Object.FindFirstObjectByType<LocalHudController>() != null));
         Frames(10);
 
-        Assert.True(EventSystem.Click(Commands.Find("UnstuckButton")));
+        Click("UnstuckButton", 0);
         Frames(2);
         var entry = Object.FindObjectsByType<ChatMessageItem>(FindObjectsSortMode.None).Single(m => m.messageText.text.Contains("used Unstuck"));
         Assert.Contains("<color=#FFD700>Ana</color>", entry.messageText.text);
-        Assert.True(EventSystem.Click(Commands.Find("ChatOpenButton")));
-        Assert.True(EventSystem.Click(Commands.Find("ActionLogTabButton")));
+        Click("ChatOpenButton", 0);
+        Click("ActionLogTabButton", 0);
         Frames(2);
         Assert.True(EventSystem.ClickLink(entry.messageText, "Ana"));
         Assert.True(Commands.Find("ContextPanel").activeInHierarchy);
@@ -93,12 +89,9 @@ public class CombatTests : World
     [Fact]
     public void MeleeHitsAnotherPlayerKillsAndRespawns()
     {
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized && FirebasePlayerService.Instance.IsReady));
         var settings = GameLaunchSettings.Default;
         settings.StartingHP = 20;
-        MultiplayerManager.Instance.StartLanHostSession("Ana", "character_0", settings);
-        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
+        Host("Ana", settings, lan: true);
         ulong bobId = NetworkManager.Singleton.ConnectExtraClient(System.Text.Encoding.UTF8.GetBytes("{\"playerName\":\"Bob\",\"characterId\":\"character_2\"}"));
         Frames(90);
 
@@ -142,17 +135,15 @@ public class AdminTests : World
         string uid = Firebase.Auth.FirebaseAuth.DefaultInstance.SignInAnonymouslyAsync().Result.User.UserId;
         Firebase.Firestore.FirebaseFirestore.DefaultInstance.Collection("players").Document(uid)
             .SetAsync(new System.Collections.Generic.Dictionary<string, object> { { "displayName", "Mod" }, { "isAdmin", true } }).Wait();
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized && FirebasePlayerService.Instance.IsReady));
-        MultiplayerManager.Instance.StartLanHostSession("Mod", "character_0", GameLaunchSettings.Default);
-        Assert.True(RunUntil(() => NetworkGameRules.Instance != null && ChatContextMenu.Instance != null));
+        Host("Mod", lan: true);
+        Assert.True(RunUntil(() => ChatContextMenu.Instance != null));
         ulong bob = NetworkManager.Singleton.ConnectExtraClient(System.Text.Encoding.UTF8.GetBytes("{\"playerName\":\"Bob\"}"));
         Frames(10);
 
         ChatContextMenu.Instance.Show("Bob", Vector2.zero);
-        Assert.True(EventSystem.Click(Commands.Find("ContextCloseButton")));
+        Click("ContextCloseButton", 0);
         ChatContextMenu.Instance.Show("Bob", Vector2.zero);
-        Assert.True(EventSystem.Click(Commands.Find("ContextKickButton")));
+        Click("ContextKickButton", 0);
         Assert.True(RunUntil(() => !NetworkManager.Singleton.ConnectedClients.ContainsKey(bob), 120));
     }
 }
@@ -165,18 +156,17 @@ public class EmoteAndScoreboardTests : World
     {
         Load(Scenes.Menu);
         EmoteManager.Instance.SaveEquippedEmotes(new System.Collections.Generic.List<string> { "Wave" });
-        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
-        MultiplayerManager.Instance.StartSoloSession("Ana", "character_0", GameLaunchSettings.Default);
-        Assert.True(RunUntil(() => NetworkGameRules.Instance != null && Object.FindFirstObjectByType<EmoteHUD>() != null));
+        Host("Ana");
+        Assert.True(RunUntil(() => Object.FindFirstObjectByType<EmoteHUD>() != null));
         Frames(5);
 
-        Assert.True(EventSystem.Click(Commands.Find("EmoteButton")));
-        Assert.True(EventSystem.Click(Commands.Find("EmoteSlotButton0")));
+        Click("EmoteButton", 0);
+        Click("EmoteSlotButton0", 0);
         Frames(5);
         Assert.Equal("Waving", Commands.Find("BubbleText").GetComponent<TMP_Text>().text);
         Assert.Contains(Object.FindObjectsByType<ChatMessageItem>(FindObjectsSortMode.None), m => m.messageText.text.EndsWith("Ana waved."));
 
-        Assert.True(EventSystem.Click(Commands.Find("ScoreboardButton")));
+        Click("ScoreboardButton", 0);
         Frames(2);
         Assert.Equal("Ana", Commands.Find("RowNameText").GetComponent<TMP_Text>().text);
     }
@@ -187,10 +177,7 @@ public class MovementTests : World
 {
     static PrototypeArcadeController StartSolo()
     {
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
-        MultiplayerManager.Instance.StartSoloSession("Ana", "character_0", GameLaunchSettings.Default);
-        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
+        Host("Ana");
         Frames(90);
         return Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None).Single().GetComponentInChildren<PrototypeArcadeController>();
     }
@@ -238,10 +225,7 @@ public class PlayerListTests : World
     [Fact]
     public void ClashingNamesAreNumberedAndRowsFollowThePlayers()
     {
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
-        MultiplayerManager.Instance.StartLanHostSession("Ana", "character_0", GameLaunchSettings.Default);
-        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
+        Host("Ana", lan: true);
         ulong second = NetworkManager.Singleton.ConnectExtraClient(System.Text.Encoding.UTF8.GetBytes("{\"playerName\":\"Ana\"}"));
         Frames(30);
 
@@ -264,17 +248,14 @@ public class WeaponTests : World
     [Fact]
     public void PickedUpPistolSwitchesInFiresAndReloads()
     {
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
-        MultiplayerManager.Instance.StartSoloSession("Ana", "character_0", GameLaunchSettings.Default);
-        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
+        Host("Ana");
         Frames(90);
         var ana = Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None).Single();
         var body = ana.GetComponentInChildren<PrototypeArcadeController>();
 
         ana.PickupWeaponServerRpc(1);
         Frames(2);
-        Assert.True(EventSystem.Click(Commands.Find("WeaponSwitchButton")));
+        Click("WeaponSwitchButton", 0);
         Frames(2);
         Assert.Equal("Pistol", body.currentWeapon.weaponName);
         string full = Ammo();
@@ -285,7 +266,7 @@ public class WeaponTests : World
         Frames(5);
         Assert.NotEqual(full, Ammo());
 
-        Assert.True(EventSystem.Click(Commands.Find("ReloadButton")));
+        Click("ReloadButton", 0);
         Assert.True(RunUntil(() => Ammo() == full, 180));
     }
 }

@@ -16,7 +16,6 @@ using Xunit;
 public class SessionTests : World
 {
     static GameObject Named(string name) => Commands.Find(name);
-    static void Click(string name) { Assert.True(EventSystem.Click(Named(name)), name); Engine.Frame(); }
     static byte[] Payload(string name, string password)
         => Encoding.UTF8.GetBytes($"{{\"playerName\":\"{name}\",\"characterId\":\"character_1\",\"authId\":\"{name}-auth\",\"password\":\"{password}\"}}");
 

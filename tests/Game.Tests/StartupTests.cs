@@ -124,10 +124,7 @@ public class SessionTimeTests : World
     [Fact]
     public void PlayTimeReachesTheRecordOnPause()
     {
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized && FirebasePlayerService.Instance.IsReady));
-        MultiplayerManager.Instance.StartSoloSession("Ana", "character_0", GameLaunchSettings.Default);
-        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
+        Host("Ana");
         Frames(600);
 
         Engine.SendToAll("OnApplicationPause", true);

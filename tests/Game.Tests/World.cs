@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -41,6 +43,23 @@ public abstract class World : IDisposable
             Thread.Sleep(1);
         }
         return condition();
+    }
+
+    /// <summary>The player clicks the active object of that name (NAME#2 the second), then frames run.</summary>
+    protected static void Click(string name, int frames = 1)
+    {
+        Assert.True(EventSystem.Click(Commands.Find(name)), name);
+        Frames(frames);
+    }
+
+    /// <summary>From the menu, the player hosts a solo (or LAN) session, run until the map's rules are spawned.</summary>
+    protected static void Host(string name, GameLaunchSettings settings = null, bool lan = false)
+    {
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized && FirebasePlayerService.Instance.IsReady));
+        if (lan) MultiplayerManager.Instance.StartLanHostSession(name, "character_0", settings ?? GameLaunchSettings.Default);
+        else MultiplayerManager.Instance.StartSoloSession(name, "character_0", settings ?? GameLaunchSettings.Default);
+        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
     }
 
     /// <summary>Loads the scene (at the end of a frame) and runs the frame in which its Start calls come.</summary>
