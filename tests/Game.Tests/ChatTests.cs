@@ -6,7 +6,6 @@ using Firebase.Firestore;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 /// <summary>Jobs 12 and 13: chat, whispers, ignore through the name menu, and an admin's announcement.</summary>
