@@ -172,7 +172,7 @@ public class EmoteAndScoreboardTests : World
     }
 }
 
-/// <summary>Job 10: keyboard input walks and jumps the player through the fixed-step prediction; a planet bends gravity.</summary>
+/// <summary>Job 10: keyboard and touch joystick walk and jump the player through the fixed-step prediction; a planet bends gravity.</summary>
 public class MovementTests : World
 {
     static PrototypeArcadeController StartSolo()
@@ -206,6 +206,20 @@ public class MovementTests : World
         Assert.True(body.transform.position.y > ground + 0.5f);
         Frames(120);
         Assert.True(Mathf.Abs(body.transform.position.y - ground) < 0.2f);
+    }
+
+    [Fact]
+    public void TheTouchJoystickWalks()
+    {
+        var body = StartSolo();
+        var start = body.transform.position;
+        var touch = UnityEngine.InputSystem.Touchscreen.current;
+        var finger = new Vector2(300f, 300f);
+        touch.BeginTouch(1, finger);
+        for (int i = 0; i < 60; i++) { finger.y += 4f; touch.MoveTouch(1, finger); Frames(1); }
+        touch.EndTouch(1);
+        Frames(2);
+        Assert.True(Vector3.Distance(start, body.transform.position) > 3f);
     }
 
     [Fact]
