@@ -5,6 +5,7 @@ using System.Linq;
 using TMPro;
 using Unity.Netcode;
 using Unity.Services.Lobbies;
+using Unity.Services.Lobbies.Models;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -75,7 +76,7 @@ public static class Commands
                 break;
             case "text":
                 var shown = Find(Arg(1));
-                Console.WriteLine(Arg(1) + ": " + (shown.GetComponent<TMP_InputField>()?.text ?? shown.GetComponent<TMP_Text>().text));
+                Console.WriteLine(Arg(1) + ": " + (shown.GetComponent<TMP_InputField>()?.text ?? shown.GetComponent<TMP_Text>()?.text ?? string.Join(" | ", GUILayout.LabelsOf(shown))));
                 break;
             case "lobby": HostElsewhere(Arg(1), Arg(2)); break;
             case "client":
@@ -112,7 +113,17 @@ public static class Commands
         using (Unity.Services.Authentication.AuthenticationService.AsAnotherPlayer())
         {
             Unity.Services.Authentication.AuthenticationService.Instance.SignInAnonymouslyAsync().Wait();
-            var options = new Unity.Services.Lobbies.CreateLobbyOptions { Password = password == "" ? null : password };
+            // The data every lobby of the game's servers carries: where to connect (on this machine).
+            var options = new Unity.Services.Lobbies.CreateLobbyOptions
+            {
+                Password = password == "" ? null : password,
+                Data = new System.Collections.Generic.Dictionary<string, DataObject>
+                {
+                    { "IsOfficial", new DataObject(DataObject.VisibilityOptions.Public, "false") },
+                    { "Address", new DataObject(DataObject.VisibilityOptions.Member, "127.0.0.1") },
+                    { "Port", new DataObject(DataObject.VisibilityOptions.Member, "7777") },
+                },
+            };
             lastLobbyId = LobbyService.Instance.CreateLobbyAsync(name, 8, options).Result.Id;
         }
         Console.WriteLine($"lobby {name} listed elsewhere: {lastLobbyId}");

@@ -123,6 +123,14 @@ public class MultiplayerManager : MonoBehaviour
     public void SetPlayerName(string playerName)
     {
         LocalPlayerName = string.IsNullOrWhiteSpace(playerName) ? "Player" : playerName.Trim();
+
+        // The record carries the name too, so that admins find the player by it.
+        PlayerRecord record = FirebasePlayerService.Instance?.LocalRecord;
+        if (record != null && record.displayName != LocalPlayerName)
+        {
+            record.displayName = LocalPlayerName;
+            FirebasePlayerService.Instance.SaveFullRecord();
+        }
     }
 
     public void SetPendingPassword(string password)

@@ -212,8 +212,10 @@ public class PlayerUIPresenter : MonoBehaviour
 		if (!isOwner || localHudPrefab == null || localHudInstance != null)
 			return;
 
-		// Not parented to the player, so OnDestroy must destroy it explicitly.
+		// Not parented to the player, so OnDestroy must destroy it explicitly; kept across the map
+		// load as the player is.
 		localHudInstance = Instantiate(localHudPrefab);
+		DontDestroyOnLoad(localHudInstance);
 		localHud = localHudInstance.GetComponent<LocalHudController>();
 
 		if (localHud != null)

@@ -1,17 +1,23 @@
 // Stand-in for the Firebase Unity SDK (Firebase App, Firebase.Auth, Firebase.Firestore): plain
 // working replacement so the game's scripts build and run outside Unity. Dependencies are always
-// available, anonymous sign-in gives a fresh uid, and Firestore is a store kept in memory in this
-// process (values normalized as Firestore stores them: whole numbers as long, fractions as double,
-// maps and lists). Every call returns a completed or faulted Task.
+// available. As the SDK keeps the signed-in user on the device, the anonymous user's uid is kept in
+// firebase_user.txt under Application.persistentDataPath. Firestore is a store in this process (values
+// normalized as Firestore stores them: whole numbers as long, fractions as double, maps and lists),
+// kept in firestore.json there: {"collection": {"document id": {fields}}}, a Timestamp written as
+// {"$timestamp": "ISO 8601 UTC"}. The file is read when the store is first used and written after
+// each change, so an operator may edit it between runs. Every call returns a completed or faulted Task.
 // Host calls: FirebaseAuth.Reset(), FirebaseFirestore.Reset().
 
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.Json;
 using System.Threading.Tasks;
+using UnityEngine;
 
 namespace Firebase
 {
@@ -61,17 +67,27 @@ namespace Firebase.Auth
 
         public FirebaseUser CurrentUser { get; private set; }
 
-        /// <summary>Host call: signed out; the next sign-in gets a fresh uid.</summary>
+        /// <summary>Host call: signed out; the next sign-in takes the user kept on the device, or a fresh uid.</summary>
         public static void Reset()
         {
             DefaultInstance = new FirebaseAuth();
         }
 
-        // An anonymous user already signed in is returned again, as Firebase does.
+        // An anonymous user already signed in, or kept on the device, is returned again, as Firebase does.
         public Task<AuthResult> SignInAnonymouslyAsync()
         {
             if (CurrentUser == null)
-                CurrentUser = new FirebaseUser(Guid.NewGuid().ToString("N").Substring(0, 28));
+            {
+                string file = Path.Combine(Application.persistentDataPath, "firebase_user.txt");
+                string uid = File.Exists(file) ? File.ReadAllText(file).Trim() : "";
+                if (uid.Length == 0)
+                {
+                    uid = Guid.NewGuid().ToString("N").Substring(0, 28);
+                    Directory.CreateDirectory(Application.persistentDataPath);
+                    File.WriteAllText(file, uid);
+                }
+                CurrentUser = new FirebaseUser(uid);
+            }
             return Task.FromResult(new AuthResult(CurrentUser));
         }
     }
@@ -159,14 +175,36 @@ namespace Firebase.Firestore
         internal readonly Dictionary<string, List<Action<DocumentSnapshot>>> Listeners =
             new Dictionary<string, List<Action<DocumentSnapshot>>>();
         internal readonly object Gate = new object();
+        private string file;
 
-        /// <summary>Host call: an empty store with no listeners.</summary>
+        /// <summary>Host call: a store with no listeners, read again from the save folder when first used.</summary>
         public static void Reset()
         {
             DefaultInstance = new FirebaseFirestore();
         }
 
-        public CollectionReference Collection(string path) => new CollectionReference(this, path);
+        public CollectionReference Collection(string path)
+        {
+            lock (Gate)
+            {
+                if (file == null)
+                {
+                    file = Path.Combine(Application.persistentDataPath, "firestore.json");
+                    if (File.Exists(file))
+                        foreach (var collection in (Dictionary<string, object>)FirestoreValues.FromJson(JsonDocument.Parse(File.ReadAllText(file)).RootElement))
+                            Collections[collection.Key] = new SortedDictionary<string, Dictionary<string, object>>(
+                                ((Dictionary<string, object>)collection.Value).ToDictionary(d => d.Key, d => (Dictionary<string, object>)d.Value), StringComparer.Ordinal);
+                }
+            }
+            return new CollectionReference(this, path);
+        }
+
+        // Called under Gate after each change.
+        internal void Save()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, JsonSerializer.Serialize(FirestoreValues.ToJson(Collections), new JsonSerializerOptions { WriteIndented = true }));
+        }
     }
 
     public class Query
@@ -317,6 +355,7 @@ namespace Firebase.Firestore
                 var fields = change(old);
                 if (fields == null) return false;
                 collection[Id] = fields;
+                store.Save();
                 snapshot = new DocumentSnapshot(Id, fields);
                 listeners = store.Listeners.TryGetValue(Key, out var list) ? list.ToArray() : new Action<DocumentSnapshot>[0];
             }
@@ -489,6 +528,45 @@ namespace Firebase.Firestore
             }
 
             throw new ArgumentException("Cannot convert a stored " + value.GetType().Name + " to " + type.Name);
+        }
+
+        // The file's form of stored values: maps and lists as they are, a Timestamp as {"$timestamp": ISO 8601}.
+        public static object ToJson(object value)
+        {
+            if (value is IDictionary map)
+            {
+                var result = new SortedDictionary<string, object>(StringComparer.Ordinal);
+                foreach (DictionaryEntry entry in map)
+                    result[(string)entry.Key] = ToJson(entry.Value);
+                return result;
+            }
+            if (value is List<object> list)
+                return list.Select(ToJson).ToList();
+            if (value is Timestamp timestamp)
+                return new Dictionary<string, object> { { "$timestamp", timestamp.ToDateTime().ToString("o", CultureInfo.InvariantCulture) } };
+            return value;
+        }
+
+        public static object FromJson(JsonElement json)
+        {
+            switch (json.ValueKind)
+            {
+                case JsonValueKind.Object:
+                    if (json.TryGetProperty("$timestamp", out JsonElement iso))
+                        return Timestamp.FromDateTime(DateTime.Parse(iso.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal));
+                    return json.EnumerateObject().ToDictionary(p => p.Name, p => FromJson(p.Value));
+                case JsonValueKind.Array:
+                    return json.EnumerateArray().Select(FromJson).ToList();
+                case JsonValueKind.String:
+                    return json.GetString();
+                case JsonValueKind.Number:
+                    return json.TryGetInt64(out long whole) ? whole : (object)json.GetDouble();
+                case JsonValueKind.True:
+                case JsonValueKind.False:
+                    return json.GetBoolean();
+                default:
+                    return null;
+            }
         }
 
         // A deep copy of stored maps and lists (other stored values are immutable).

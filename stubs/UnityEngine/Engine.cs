@@ -1,5 +1,5 @@
 // Stand-in for Unity's player loop: the frame loop (Awake / OnEnable / Start / FixedUpdate / Update /
-// LateUpdate, coroutines, Invoke, end-of-frame Destroy), Instantiate's hierarchy clone, scenes and
+// LateUpdate, OnGUI, coroutines, Invoke, end-of-frame Destroy), Instantiate's hierarchy clone, scenes and
 // Time. `Engine` is the host's side: Frame() advances one frame, Reset() gives a fresh world,
 // RegisterScene() names the scene builders, Prefab() builds an asset outside the scene.
 using System;
@@ -73,6 +73,7 @@ namespace UnityEngine
             Time.ResetClock();
             QuitRequested = false;
             PlayerPrefs.Unload();
+            GUILayout.Reset();
             Physics.ClearContacts();
             InputSystem.InputHost.Reset();
             Unity.Services.Core.UnityServices.Reset();
@@ -109,6 +110,8 @@ namespace UnityEngine
             ResumeCoroutines(Phase.Update);
             RunInvokes();
             Broadcast("LateUpdate");
+            foreach (var mb in ActiveBehaviours().ToList())
+                if (mb.started && mb.isActiveAndEnabled && FindMethod(mb.GetType(), "OnGUI") != null) { GUILayout.BeginOnGUI(mb.gameObject); Call(mb, "OnGUI"); }
             ResumeCoroutines(Phase.EndOfFrame);
             RunDestroys();
             if (pendingScene != null)

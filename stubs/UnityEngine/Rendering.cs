@@ -297,11 +297,20 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
     }
 
-    /// <summary>Draws nothing.</summary>
+    /// <summary>Draws nothing; Label keeps the lines each object drew in its last OnGUI, for the host to read.</summary>
     public static class GUILayout
     {
+        static readonly Dictionary<GameObject, List<string>> drawn = new Dictionary<GameObject, List<string>>();
+        static List<string> current;
+
+        internal static void BeginOnGUI(GameObject go) => drawn[go] = current = new List<string>();
+        internal static void Reset() { drawn.Clear(); current = null; }
+
+        /// <summary>Host call: the labels the object drew in its last OnGUI.</summary>
+        public static IReadOnlyList<string> LabelsOf(GameObject go) => drawn.TryGetValue(go, out var lines) ? lines : new List<string>();
+
         public static void BeginArea(Rect screenRect) { }
         public static void EndArea() { }
-        public static void Label(string text) { }
+        public static void Label(string text) => current?.Add(text);
     }
 }

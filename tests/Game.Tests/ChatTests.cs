@@ -1,26 +1,20 @@
-using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Firebase.Auth;
 using Firebase.Firestore;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 12 and 13: chat, whispers, ignore through the name menu, and an admin's announcement.</summary>
+/// <summary>Jobs 12 and 13: chat, whispers, ignore through the name menu, and an admin's commands (records as the operator saved them).</summary>
 public class ChatTests : World
 {
     ulong bob;
 
     void StartWithBob(bool admin = false)
     {
-        if (admin)
-        {
-            string uid = FirebaseAuth.DefaultInstance.SignInAnonymouslyAsync().Result.User.UserId;
-            FirebaseFirestore.DefaultInstance.Collection("players").Document(uid)
-                .SetAsync(new Dictionary<string, object> { { "displayName", "Ana" }, { "isAdmin", true } }).Wait();
-        }
+        // Rival played here before; the operator may have made Ana an admin.
+        SavedRecords("ana-uid", $"'ana-uid': {{'displayName': 'Ana', 'isAdmin': {(admin ? "true" : "false")}}}, 'rival-uid': {{'displayName': 'Rival', 'isBanned': false}}");
         Host("Ana", lan: true);
         Assert.True(RunUntil(() => ChatNetworkRelay.Instance != null));
         bob = NetworkManager.Singleton.ConnectExtraClient(Encoding.UTF8.GetBytes("{\"playerName\":\"Bob\"}"));
@@ -43,6 +37,8 @@ public class ChatTests : World
         Frames(2);
     }
 
+    static bool RivalBanned() => FirebaseFirestore.DefaultInstance.Collection("players").Document("rival-uid").GetSnapshotAsync().Result.GetValue<bool>("isBanned");
+
     static bool Shown(string text) => Object.FindObjectsByType<ChatMessageItem>(FindObjectsSortMode.None).Any(m => m.messageText.text.EndsWith(text));
 
     [Fact]
@@ -62,13 +58,25 @@ public class ChatTests : World
         Assert.False(Shown(": can you hear me"));
         Say("still here");
         Assert.True(Shown(": still here"));
+
+        // Not an admin: the command is plain chat.
+        Say("/ban Rival");
+        Assert.True(Shown(": /ban Rival"));
+        Frames(10);
+        Assert.False(RivalBanned());
     }
 
     [Fact]
-    public void AdminAnnouncementReachesTheHud()
+    public void AdminCommandsAnnounceBanUnbanAndKick()
     {
         StartWithBob(admin: true);
         Say("/announce Server restart soon");
         Assert.True(RunUntil(() => Commands.Find("AnnouncerText").GetComponent<TMP_Text>().text == "Server restart soon", 120));
+        Say("/ban Rival");
+        Assert.True(RunUntil(RivalBanned));
+        Say("/unban Rival");
+        Assert.True(RunUntil(() => !RivalBanned()));
+        Say("/kick Bob");
+        Assert.True(RunUntil(() => !NetworkManager.Singleton.ConnectedClients.ContainsKey(bob), 120));
     }
 }

@@ -60,7 +60,7 @@ public class PlayerTests : World
     }
 }
 
-/// <summary>Job 14: the server's events reach the action log, names as links that open the name menu.</summary>
+/// <summary>Job 14: the player's own join line and the server's events reach the action log, names as links that open the name menu.</summary>
 public class ActionLogTests : World
 {
     [Fact]
@@ -69,6 +69,8 @@ public class ActionLogTests : World
         Host("Ana");
         Assert.True(RunUntil(() => Object.FindFirstObjectByType<LocalHudController>() != null));
         Frames(10);
+        Assert.Single(Object.FindObjectsByType<LocalHudController>(FindObjectsSortMode.None));
+        Assert.Contains(Object.FindObjectsByType<ChatMessageItem>(FindObjectsSortMode.None), m => m.messageText.text.Contains("You have joined"));
 
         Click("UnstuckButton", 0);
         Frames(2);
@@ -132,9 +134,7 @@ public class AdminTests : World
     [Fact]
     public void AdminKicksFromTheNameMenuAfterClosingItOnce()
     {
-        string uid = Firebase.Auth.FirebaseAuth.DefaultInstance.SignInAnonymouslyAsync().Result.User.UserId;
-        Firebase.Firestore.FirebaseFirestore.DefaultInstance.Collection("players").Document(uid)
-            .SetAsync(new System.Collections.Generic.Dictionary<string, object> { { "displayName", "Mod" }, { "isAdmin", true } }).Wait();
+        SavedRecords("mod-uid", "'mod-uid': {'displayName': 'Mod', 'isAdmin': true}");
         Host("Mod", lan: true);
         Assert.True(RunUntil(() => ChatContextMenu.Instance != null));
         ulong bob = NetworkManager.Singleton.ConnectExtraClient(System.Text.Encoding.UTF8.GetBytes("{\"playerName\":\"Bob\"}"));

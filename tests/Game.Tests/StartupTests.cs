@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using Firebase.Auth;
 using Firebase.Firestore;
@@ -10,11 +9,6 @@ public class StartupTests : World
 {
     static DocumentSnapshot Record(string uid)
         => FirebaseFirestore.DefaultInstance.Collection("players").Document(uid).GetSnapshotAsync().Result;
-
-    static string SignedInUid() => FirebaseAuth.DefaultInstance.SignInAnonymouslyAsync().Result.User.UserId;
-
-    static void Seed(string uid, Dictionary<string, object> fields)
-        => FirebaseFirestore.DefaultInstance.Collection("players").Document(uid).SetAsync(fields).Wait();
 
     [Fact]
     public void FirstRunCreatesTheRecordWithTheSavedNameAndBecomesReady()
@@ -30,15 +24,39 @@ public class StartupTests : World
     }
 
     [Fact]
-    public void BannedRecordShowsTheBanScreenInsteadOfReady()
+    public void TheRecordIsLoadedAgainInTheNextStartAndABannedOneShowsTheBanScreen()
     {
-        Seed(SignedInUid(), new Dictionary<string, object> { { "displayName", "Cheater" }, { "isBanned", true } });
         Load(Scenes.Menu);
-        Frames(30);
+        Assert.True(RunUntil(() => FirebasePlayerService.Instance.IsReady));
+        string uid = FirebaseAuth.DefaultInstance.CurrentUser.UserId;
+        FirebasePlayerService.Instance.IncrementKill();
+        Assert.True(RunUntil(() => Record(uid).GetValue<long>("totalKills") == 1));
 
+        Restart();
+        Assert.True(RunUntil(() => FirebasePlayerService.Instance.IsReady));
+        Assert.Equal(uid, FirebaseAuth.DefaultInstance.CurrentUser.UserId);
+        Assert.Equal(1, FirebasePlayerService.Instance.LocalRecord.totalKills);
+
+        string file = Path.Combine(DataPath, "firestore.json");
+        File.WriteAllText(file, File.ReadAllText(file).Replace("\"isBanned\": false", "\"isBanned\": true"));
+        Restart();
+        Frames(30);
         Assert.False(FirebasePlayerService.Instance.IsReady);
         var banScreen = (GameObject)Build.Get(BanManager.Instance, "banScreenRoot");
         Assert.True(banScreen.activeInHierarchy);
+    }
+
+    [Fact]
+    public void ATypedNameReachesTheRecord()
+    {
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => FirebasePlayerService.Instance.IsReady));
+        string uid = FirebaseAuth.DefaultInstance.CurrentUser.UserId;
+        Assert.Equal("Player", Record(uid).GetValue<string>("displayName"));
+        var field = Commands.Find("NameField").GetComponent<TMPro.TMP_InputField>();
+        field.text = "Nova";
+        field.EndEdit();
+        Assert.True(RunUntil(() => Record(uid).GetValue<string>("displayName") == "Nova"));
     }
 
     [Fact]
@@ -54,46 +72,11 @@ public class StartupTests : World
 
         Assert.True(RunUntil(() => Record(uid).GetValue<long>("totalKills") == 2 && Record(uid).GetValue<long>("totalTimePlayed") == 30));
     }
-
-    [Fact]
-    public void AdminBansAndUnbansByDisplayName()
-    {
-        Seed(SignedInUid(), new Dictionary<string, object> { { "displayName", "Mod" }, { "isAdmin", true } });
-        Seed("rival-uid", new Dictionary<string, object> { { "displayName", "Rival" }, { "isBanned", false } });
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => FirebasePlayerService.Instance.IsReady));
-        var service = FirebasePlayerService.Instance;
-
-        service.LookupUidByDisplayName("Rival", uid => service.BanPlayer(uid));
-        Assert.True(RunUntil(() => Record("rival-uid").GetValue<bool>("isBanned")));
-        service.LookupUidByDisplayName("Rival", uid => service.UnbanPlayer(uid));
-        Assert.True(RunUntil(() => !Record("rival-uid").GetValue<bool>("isBanned")));
-    }
-
-    [Fact]
-    public void NonAdminCannotBan()
-    {
-        Seed("rival-uid", new Dictionary<string, object> { { "displayName", "Rival" }, { "isBanned", false } });
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => FirebasePlayerService.Instance.IsReady));
-
-        bool? result = null;
-        FirebasePlayerService.Instance.BanPlayer("rival-uid", ok => result = ok);
-        Assert.False(result);
-        Assert.False(Record("rival-uid").GetValue<bool>("isBanned"));
-    }
 }
 
 /// <summary>Jobs 7 and 8: what the menu's settings and emote loadout keep.</summary>
 public class MenuSettingsTests : World
 {
-    void Restart()
-    {
-        Engine.Reset();
-        Application.persistentDataPath = DataPath;
-        Load(Scenes.Menu);
-    }
-
     [Fact]
     public void MuteFlagsSurviveAFreshStart()
     {

@@ -28,6 +28,22 @@ public abstract class World : IDisposable
         try { Directory.Delete(DataPath, true); } catch (IOException) { }
     }
 
+    /// <summary>The operator's edit of the save folder between runs: the device's signed-in uid and the
+    /// players' records (JSON members, ' for "), as the Firebase stand-in keeps them.</summary>
+    protected void SavedRecords(string uid, string players)
+    {
+        File.WriteAllText(Path.Combine(DataPath, "firebase_user.txt"), uid);
+        File.WriteAllText(Path.Combine(DataPath, "firestore.json"), ("{'players': {" + players + "}}").Replace('\'', '"'));
+    }
+
+    /// <summary>The program ends and starts again on the same save folder, at the menu.</summary>
+    protected void Restart()
+    {
+        Engine.Reset();
+        Application.persistentDataPath = DataPath;
+        Load(Scenes.Menu);
+    }
+
     protected static void Frames(int n)
     {
         for (int i = 0; i < n; i++) Engine.Frame();
