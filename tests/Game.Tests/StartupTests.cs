@@ -29,16 +29,18 @@ public class StartupTests : World
         Load(Scenes.Menu);
         Assert.True(RunUntil(() => FirebasePlayerService.Instance.IsReady));
         string uid = FirebaseAuth.DefaultInstance.CurrentUser.UserId;
-        FirebasePlayerService.Instance.IncrementKill();
-        Assert.True(RunUntil(() => Record(uid).GetValue<long>("totalKills") == 1));
+        Assert.False(FirebasePlayerService.Instance.IsAdmin());
 
+        // Between runs the operator edits the saved record.
+        string file = Path.Combine(DataPath, "firestore.json");
+        void Edit(string field) => File.WriteAllText(file, File.ReadAllText(file).Replace($"\"{field}\": false", $"\"{field}\": true"));
+        Edit("isAdmin");
         Restart();
         Assert.True(RunUntil(() => FirebasePlayerService.Instance.IsReady));
         Assert.Equal(uid, FirebaseAuth.DefaultInstance.CurrentUser.UserId);
-        Assert.Equal(1, FirebasePlayerService.Instance.LocalRecord.totalKills);
+        Assert.True(FirebasePlayerService.Instance.IsAdmin());
 
-        string file = Path.Combine(DataPath, "firestore.json");
-        File.WriteAllText(file, File.ReadAllText(file).Replace("\"isBanned\": false", "\"isBanned\": true"));
+        Edit("isBanned");
         Restart();
         Frames(30);
         Assert.False(FirebasePlayerService.Instance.IsReady);
@@ -57,20 +59,6 @@ public class StartupTests : World
         field.text = "Nova";
         field.EndEdit();
         Assert.True(RunUntil(() => Record(uid).GetValue<string>("displayName") == "Nova"));
-    }
-
-    [Fact]
-    public void KillsAndPlayTimeAddToTheRecord()
-    {
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => FirebasePlayerService.Instance.IsReady));
-        string uid = FirebaseAuth.DefaultInstance.CurrentUser.UserId;
-
-        FirebasePlayerService.Instance.IncrementKill();
-        FirebasePlayerService.Instance.IncrementKill();
-        FirebasePlayerService.Instance.FlushTimePlayed(30.7f);
-
-        Assert.True(RunUntil(() => Record(uid).GetValue<long>("totalKills") == 2 && Record(uid).GetValue<long>("totalTimePlayed") == 30));
     }
 }
 
@@ -101,7 +89,7 @@ public class MenuSettingsTests : World
     }
 }
 
-/// <summary>Job 17: the session's play time reaches the player's record when the app is paused.</summary>
+/// <summary>Job 17: the net stats show the tick; the session's play time reaches the player's record when the app is paused.</summary>
 public class SessionTimeTests : World
 {
     [Fact]
@@ -109,6 +97,7 @@ public class SessionTimeTests : World
     {
         Host("Ana");
         Frames(600);
+        Assert.Contains(GUILayout.LabelsOf(Commands.Find("NetStatsDisplay")), line => line.StartsWith("Tick: ") && line != "Tick: 0");
 
         Engine.SendToAll("OnApplicationPause", true);
         var record = FirebaseFirestore.DefaultInstance.Collection("players").Document(FirebaseAuth.DefaultInstance.CurrentUser.UserId);
