@@ -3,7 +3,7 @@
 // network singletons (action log relay, admin actions) and the touch joystick; then per map one
 // piece of the world: map 1 a planet (GravitySphere), map 2 a gravity zone, a jump-boost zone and
 // a moving platform with its gate, map 3 a gravity loop and a gravity spline, map 4 the world
-// effects and a health pickup. The player prefab holds the networked player, its arcade
+// effects, a health pickup and a pistol pickup. The player prefab holds the networked player, its arcade
 // controller, the detached visual with its hurt box, the follow camera, the overhead UI and the
 // local HUD (HUD, chat, action log, context menu, emotes, scoreboard with the player list).
 // No art: materials, sprites and clips are blank placeholders.
@@ -127,7 +127,7 @@ public static partial class Scenes
         spline.Add<GravitySpline>(new { controlPoints = splinePoints });
     }
 
-    /// <summary>Map 4: portal ring, tunnel lights, ambient pulse, arrow guide, a billboard sign, ambient audio and a health pickup.</summary>
+    /// <summary>Map 4: portal ring, tunnel lights, ambient pulse, arrow guide, a billboard sign, ambient audio, a health pickup and a pistol pickup.</summary>
     static void BuildWorldEffects()
     {
         var portal = Obj("PortalRing").At(0f, 3f, 20f);
@@ -153,10 +153,15 @@ public static partial class Scenes
 
         Obj("AmbientAudio").At(20f, 1f, 0f).Add<AmbientAudioZone>(new { ambientClip = AudioClip.Create("ambient", 44100, 1, 44100, false) });
 
-        var pickup = Obj("HealthPickup", null, typeof(MeshRenderer)).At(4f, 1f, 4f);
+        var pickup = Obj("HealthPickup", null, typeof(MeshRenderer)).At(0f, 1f, -10f);
         pickup.Add<SphereCollider>(new { isTrigger = true, radius = 1f });
         pickup.Add<NetworkObject>();
         pickup.Add<HealthPickup>();
+
+        var pistol = Obj("PistolPickup", null, typeof(MeshRenderer)).At(0f, 1f, 10f);
+        pistol.Add<SphereCollider>(new { isTrigger = true, radius = 1f });
+        pistol.Add<NetworkObject>();
+        pistol.Add<WeaponPickup>(new { weaponIndex = 1 });
     }
 
     /// <summary>A box collider with a renderer; a trigger when asked, and on a layer when one is given.</summary>
@@ -210,9 +215,9 @@ public static partial class Scenes
         model.Add<AnimationEventBridge>();
         var mesh = Obj("Mesh", model.transform, typeof(MeshRenderer)).At(0f, 1f, 0f);
         mesh.Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.CharacterModel });
-        var weaponSocket = Obj("weaponsocket", model.transform).At(0.3f, 1.2f, 0.3f);
+        var weaponSocket = Obj("weaponsocket", Obj("RightHand", model.transform).At(0.3f, 1.2f, 0.3f).transform);
         weaponSocket.Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.WeaponSocket });
-        var leftHand = Obj("LeftHandGrip", model.transform).At(-0.3f, 1.2f, 0.3f);
+        var leftHand = Obj("LeftHandGrip", Obj("LeftHand", model.transform).At(-0.3f, 1.2f, 0.3f).transform);
         leftHand.Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.LeftHandGrip });
         var aimTarget = Obj("AimTarget", model.transform).At(0f, 1.4f, 10f);
         aimTarget.Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.AimTarget });
@@ -343,7 +348,7 @@ public static partial class Scenes
             debugText = Text("DebugText", t),
             ammoText = Text("AmmoText", t),
             RoomName = Text("RoomNameText", t),
-            aimTargetOverlay = (RectTransform)Ui("AimTarget", t, typeof(Image)).transform,
+            aimTargetOverlay = (RectTransform)Ui("AimTarget", t, typeof(Image)).At(960f, 540f, 0f).transform, // the screen centre
             hpBar = Slide("HpBar", t, 0f, 1f, 1f),
             WepSwitchButton = Btn("WeaponSwitchButton", t),
             HealButton = Btn("HealButton", t),

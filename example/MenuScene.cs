@@ -220,7 +220,7 @@ public static partial class Scenes
 
     // ── the editor's pieces ─────────────────────────────────────────────────────────────────
 
-    /// <summary>A character: its config asset and a small model prefab (animator, visual, bone markers).</summary>
+    /// <summary>A character: its config asset and a small model prefab (animator, visual, hand bones, bone markers).</summary>
     static CharacterConfig Character(int index, string name)
     {
         var config = Art(ScriptableObject.CreateInstance<CharacterConfig>());
@@ -233,8 +233,9 @@ public static partial class Scenes
             r.Add<Animator>();
             r.Add<AnimationEventBridge>();
             Obj("Visual", r.transform, typeof(MeshRenderer)).At(0f, 1f, 0f).Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.CharacterModel });
-            Obj("weaponsocket", r.transform).At(0.3f, 1.2f, 0.3f).Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.WeaponSocket });
-            Obj("LeftHandGrip", r.transform).At(-0.3f, 1.2f, 0.3f).Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.LeftHandGrip });
+            // The socket and grip sit at the hand bones, where the weapon code resets them to.
+            Obj("weaponsocket", Obj("RightHand", r.transform).At(0.3f, 1.2f, 0.3f).transform).Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.WeaponSocket });
+            Obj("LeftHandGrip", Obj("LeftHand", r.transform).At(-0.3f, 1.2f, 0.3f).transform).Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.LeftHandGrip });
             Obj("AttackOrigin", r.transform).At(0f, 1.4f, 0.6f).Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.AttackOrigin });
             Obj("AimTarget", r.transform).At(0f, 1.4f, 10f).Add<CharacterBoneMarker>(new { role = CharacterBoneMarker.BoneRole.AimTarget });
         });

@@ -98,13 +98,12 @@ public class ChatManager : MonoBehaviour
         {
             case "/announce":
                 if (string.IsNullOrEmpty(args)) { ChatUI.Instance?.AddMessage("System", "Usage: /announce <message>"); return; }
-                // The result callback touches ChatUI directly, unlike the unban callbacks, which
-                // go through MainThreadDispatcher.
-                FirebasePlayerService.Instance.PostAnnouncement(args, (ok) =>
+                // The result arrives off the main thread, so it reaches ChatUI through MainThreadDispatcher.
+                FirebasePlayerService.Instance.PostAnnouncement(args, (ok) => MainThreadDispatcher.Enqueue(() =>
                 {
                     if (ok) ChatUI.Instance?.AddMessage("System", "Announcement sent: " + args);
                     else ChatUI.Instance?.AddMessage("System", "Announcement failed.");
-                });
+                }));
                 break;
 
             case "/kick":

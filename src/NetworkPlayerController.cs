@@ -284,7 +284,10 @@ public partial class NetworkPlayerController : NetworkBehaviour
             var spawnPos = SpawnPointManager.Instance.GetSpawnPosition();
 
             if (arcade != null)
+            {
                 arcade.TeleportTo(spawnPos);
+                arcade.npc?.AbsorbSnapIntoRenderPositions();
+            }
             else
                 playerObj.transform.position = spawnPos;
         }
@@ -584,6 +587,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
         {
             Vector3 spawnPos = SpawnPointManager.Instance.GetSpawnPosition();
             arcade.TeleportTo(spawnPos);
+            AbsorbSnapIntoRenderPositions();
         }
     }
 
@@ -754,6 +758,8 @@ public partial class NetworkPlayerController : NetworkBehaviour
         arcade.ApplyInputSnapshot(input);
         arcade.Simulate(input, tickRate, skipRotationCalculation: true, applyRotationToTransform: false);
         PrototypeArcadeController.PlayerStateSnapshot simulated = arcade.GetStateSnapshot();
+        renderPrevPosition = renderCurrPosition;
+        renderCurrPosition = arcade.transform.position;
 
         serverState.Value = new NetworkPlayerState
         {

@@ -479,7 +479,9 @@ public class PlayerCombat : NetworkBehaviour
 
         foreach (var col in colliders)
         {
-            NetworkPlayerController target = col.GetComponentInParent<NetworkPlayerController>();
+            // The hurt box sits under the detached visual root, so its owner is resolved as melee does.
+            CombatColliderOwner cco = col.GetComponent<CombatColliderOwner>();
+            NetworkPlayerController target = cco != null ? cco.GetOwner() : null;
             
             if (target != null && target != npc && !playersHitThisDash.Contains(target.NetworkObjectId))
             {
@@ -609,7 +611,8 @@ public class PlayerCombat : NetworkBehaviour
         // Simple raycast for healing
         if (Physics.Raycast(origin, direction, out RaycastHit hit, range, playerLayer))
         {
-            var targetController = hit.collider.GetComponentInParent<NetworkPlayerController>();
+            CombatColliderOwner cco = hit.collider.GetComponent<CombatColliderOwner>();
+            var targetController = cco != null ? cco.GetOwner() : null;
             if (targetController != null && targetController != npc)
             {
                 var targetState = targetController.GetComponent<PlayerState>();

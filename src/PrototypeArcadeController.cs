@@ -2162,7 +2162,7 @@ public class PrototypeArcadeController : MonoBehaviour
                 _ammoByWeapon.GetValueOrDefault(currentWeaponIndex, 0) - 1);
         }
         int cur = _ammoByWeapon.GetValueOrDefault(currentWeaponIndex, 0);
-        if (hudController != null) hudController.UpdateAmmoUI(cur, wc.maxAmmo, true);
+        if (hudController != null) hudController.UpdateAmmoUI(cur, wc.maxAmmo, wc.hasAmmo);
         EnsureAttackOrigin();
 
         var combat = npc.GetComponent<PlayerCombat>();

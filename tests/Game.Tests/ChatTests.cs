@@ -72,6 +72,7 @@ public class ChatTests : World
         StartWithBob(admin: true);
         Say("/announce Server restart soon");
         Assert.True(RunUntil(() => Commands.Find("AnnouncerText").GetComponent<TMP_Text>().text == "Server restart soon", 120));
+        Assert.True(RunUntil(() => Shown("Announcement sent: Server restart soon")));
         Say("/ban Rival");
         Assert.True(RunUntil(RivalBanned));
         Say("/unban Rival");

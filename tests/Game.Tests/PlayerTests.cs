@@ -85,37 +85,65 @@ public class ActionLogTests : World
     }
 }
 
-/// <summary>Job 11: a melee hit on another player, damage less defence, death, the kill on record, respawn.</summary>
+/// <summary>Job 11: in play, another player is hit by melee, the dash attack and the pistol (picked up by walking into it, then reloaded), and healed by the heal button.</summary>
 public class CombatTests : World
 {
-    [Fact]
-    public void MeleeHitsAnotherPlayerKillsAndRespawns()
+    NetworkPlayerController ana, bob;
+    PrototypeArcadeController anaBody, bobBody;
+    PlayerState bobState;
+
+    void StartWithBob(int startingHp = 100, int map = 0)
     {
         var settings = GameLaunchSettings.Default;
-        settings.StartingHP = 20;
+        settings.StartingHP = startingHp;
+        settings.MapIndex = map;
         Host("Ana", settings, lan: true);
         ulong bobId = NetworkManager.Singleton.ConnectExtraClient(System.Text.Encoding.UTF8.GetBytes("{\"playerName\":\"Bob\",\"characterId\":\"character_2\"}"));
         Frames(90);
-
         var players = Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None);
-        var ana = players.Single(p => p.IsOwner);
-        var bob = players.Single(p => p.OwnerClientId == bobId);
-        var anaBody = ana.GetComponentInChildren<PrototypeArcadeController>();
-        var bobBody = bob.GetComponentInChildren<PrototypeArcadeController>();
-        var bobState = bob.GetComponent<PlayerState>();
-        Assert.Equal(20, bobState.HP.Value);
-        bobBody.TeleportTo(anaBody.transform.position + anaBody.meshFwd.normalized * 2f);
-        bob.AbsorbSnapIntoRenderPositions();
-        Frames(2);
+        ana = players.Single(p => p.IsOwner);
+        bob = players.Single(p => p.OwnerClientId == bobId);
+        anaBody = ana.GetComponentInChildren<PrototypeArcadeController>();
+        bobBody = bob.GetComponentInChildren<PrototypeArcadeController>();
+        bobState = bob.GetComponent<PlayerState>();
+    }
 
-        // Each swing's hit frame, as the clip's animation event calls it: the attacker's damage less the defence.
+    static void Press(UnityEngine.InputSystem.Key key)
+    {
+        UnityEngine.InputSystem.Keyboard.current.SetKey(key, true);
+        Frames(2);
+        UnityEngine.InputSystem.Keyboard.current.SetKey(key, false);
+        Frames(5);
+    }
+
+    static void Fire()
+    {
+        UnityEngine.InputSystem.Mouse.current.SetButton(UnityEngine.InputSystem.LowLevel.MouseButton.Left, true);
+        Frames(2);
+        UnityEngine.InputSystem.Mouse.current.SetButton(UnityEngine.InputSystem.LowLevel.MouseButton.Left, false);
+        Frames(2);
+    }
+
+    static string Ammo() => Commands.Find("AmmoText").GetComponent<TMP_Text>().text;
+
+    [Fact]
+    public void MeleeHitsAnotherPlayerKillsAndRespawns()
+    {
+        StartWithBob(startingHp: 20);
+        Assert.Equal(20, bobState.HP.Value);
+        Assert.True(WalkTo(anaBody, bobBody.transform.position));
+
+        // Each swing, then its hit frame as the clip's animation event calls it: the attacker's damage less the defence.
         int hit = ana.DamageProxy.Value - bob.DefenseProxy.Value;
+        Fire();
         anaBody.OnMeleeHitFrame();
         Assert.True(RunUntil(() => bobState.HP.Value == 20 - hit, 30));
+        Assert.Equal("", Ammo());
         Assert.Equal(0, bobState.Deaths.Value);
         for (int swing = 0; swing < 10 && bobState.HP.Value > 0; swing++)
         {
             Frames(60);
+            Fire();
             anaBody.OnMeleeHitFrame();
             Frames(2);
         }
@@ -125,6 +153,43 @@ public class CombatTests : World
         Assert.True(RunUntil(() => record.GetSnapshotAsync().Result.GetValue<long>("totalKills") == 1));
 
         Assert.True(RunUntil(() => bobState.HP.Value == 20, 60 * 7));
+    }
+
+    [Fact]
+    public void TheDashAttackHurtsAndTheHealButtonHealsAnotherPlayer()
+    {
+        StartWithBob();
+        Vector3 start = anaBody.transform.position;
+        Assert.True(WalkTo(anaBody, bobBody.transform.position, 3f));
+        Press(UnityEngine.InputSystem.Key.E);
+        int hurt = bobState.HP.Value;
+        Assert.Equal(100 - (ana.DamageProxy.Value - bob.DefenseProxy.Value), hurt);
+
+        // A few steps back, then the camera on Bob, looking down: the heal goes where the camera looks.
+        Vector3 bobAt = bobBody.transform.position;
+        Assert.True(WalkTo(anaBody, bobAt + Vector3.ProjectOnPlane(start - bobAt, Vector3.up).normalized * 7f, 1f));
+        Assert.True(WalkTo(anaBody, bobAt, 10f));
+        for (int i = 0; i < 20; i++) { UnityEngine.InputSystem.Mouse.current.SetDelta(new Vector2(0f, -5f)); Frames(1); }
+        Click("HealButton", 2);
+        Assert.True(bobState.HP.Value > hurt);
+    }
+
+    [Fact]
+    public void ThePistolPickedUpInPlayShootsAnotherPlayerAndReloads()
+    {
+        StartWithBob(map: 3);
+        Assert.True(WalkTo(anaBody, Commands.Find("PistolPickup").transform.position, 0.5f));
+        Assert.Contains(1, ana.OwnedWeaponIndices);
+        Click("WeaponSwitchButton", 2);
+        Assert.Equal("Pistol", anaBody.currentWeapon.weaponName);
+        string full = Ammo();
+
+        Assert.True(WalkTo(anaBody, bobBody.transform.position, 5f));
+        Fire();
+        Assert.Equal(100 - (8 - bob.DefenseProxy.Value), bobState.HP.Value);
+        Assert.NotEqual(full, Ammo());
+        Click("ReloadButton", 0);
+        Assert.True(RunUntil(() => Ammo() == full, 180));
     }
 }
 
@@ -251,36 +316,5 @@ public class PlayerListTests : World
         NetworkManager.Singleton.DisconnectClient(second);
         Frames(10);
         Assert.Equal(new[] { "Ana" }, Rows());
-    }
-}
-
-/// <summary>Job 11: a picked-up weapon becomes equippable; the pistol fires its ammo and reloads.</summary>
-public class WeaponTests : World
-{
-    static string Ammo() => Commands.Find("AmmoText").GetComponent<TMP_Text>().text;
-
-    [Fact]
-    public void PickedUpPistolSwitchesInFiresAndReloads()
-    {
-        Host("Ana");
-        Frames(90);
-        var ana = Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None).Single();
-        var body = ana.GetComponentInChildren<PrototypeArcadeController>();
-
-        ana.PickupWeaponServerRpc(1);
-        Frames(2);
-        Click("WeaponSwitchButton", 0);
-        Frames(2);
-        Assert.Equal("Pistol", body.currentWeapon.weaponName);
-        string full = Ammo();
-
-        UnityEngine.InputSystem.Mouse.current.SetButton(UnityEngine.InputSystem.LowLevel.MouseButton.Left, true);
-        Frames(3);
-        UnityEngine.InputSystem.Mouse.current.SetButton(UnityEngine.InputSystem.LowLevel.MouseButton.Left, false);
-        Frames(5);
-        Assert.NotEqual(full, Ammo());
-
-        Click("ReloadButton", 0);
-        Assert.True(RunUntil(() => Ammo() == full, 180));
     }
 }

@@ -78,6 +78,32 @@ public abstract class World : IDisposable
         Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
     }
 
+    /// <summary>
+    /// The player steers with the mouse, right button held, so that the camera and the body turn
+    /// toward target, and holds W while facing it; done once within reach and facing it for half a second.
+    /// </summary>
+    protected static bool WalkTo(PrototypeArcadeController body, Vector3 target, float reach = 1.5f, int maxFrames = 900)
+    {
+        var camera = body.GetComponentInParent<NetworkPlayerController>().GetComponentInChildren<ThirdPersonFollowCamera>();
+        var mouse = UnityEngine.InputSystem.Mouse.current;
+        var keyboard = UnityEngine.InputSystem.Keyboard.current;
+        mouse.SetButton(UnityEngine.InputSystem.LowLevel.MouseButton.Right, true);
+        int still = 0;
+        for (int i = 0; i < maxFrames && still < 30; i++)
+        {
+            Vector3 to = Vector3.ProjectOnPlane(target - body.transform.position, body.upAxis);
+            float angle = Vector3.SignedAngle(camera.CameraForwardFlat, to, body.upAxis);
+            bool near = to.magnitude < reach;
+            still = near && Mathf.Abs(angle) < 2f ? still + 1 : 0;
+            mouse.SetDelta(new Vector2(Mathf.Clamp(angle * 0.1f, -5f, 5f), 0f));
+            keyboard.SetKey(UnityEngine.InputSystem.Key.W, !near && Mathf.Abs(angle) < 20f);
+            Frames(1);
+        }
+        mouse.SetButton(UnityEngine.InputSystem.LowLevel.MouseButton.Right, false);
+        Frames(1);
+        return still == 30;
+    }
+
     /// <summary>Loads the scene (at the end of a frame) and runs the frame in which its Start calls come.</summary>
     protected static void Load(string scene)
     {
