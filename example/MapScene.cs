@@ -2,10 +2,11 @@
 // Every map: a walled floor, spawn points, the effect pool, the audio pool, chat, the scene's
 // network singletons (action log relay, admin actions) and the touch joystick; then per map one
 // piece of the world: map 1 a planet (GravitySphere), map 2 a gravity zone, a jump-boost zone and
-// a moving platform with its gate, map 3 a gravity loop and a gravity spline, map 4 the world
-// effects, a health pickup and a pistol pickup. The player prefab holds the networked player, its arcade
-// controller, the detached visual with its hurt box, the follow camera, the overhead UI and the
-// local HUD (HUD, chat, action log, context menu, emotes, scoreboard with the player list).
+// a moving platform with its gate, map 3 a gravity loop, a gravity spline and a ramp with a gravity
+// plane, map 4 the world effects, a health pickup and a pistol pickup. The player prefab holds the
+// networked player, its arcade controller, the detached visual with its hurt box, the follow
+// camera, the overhead UI and the local HUD (HUD, chat, action log, context menu, emotes,
+// scoreboard with the player list).
 // No art: materials, sprites and clips are blank placeholders.
 using System;
 using System.Collections.Generic;
@@ -104,10 +105,11 @@ public static partial class Scenes
         liftAudio.clip = AudioClip.Create("elevator", 44100, 1, 44100, false);
         Box("LiftDeck", "Ground", Vector3.zero, new Vector3(4f, 0.5f, 4f), false, lift.transform);
         var gate = Box("Gate", "Wall", new Vector3(0f, 10f, -19f), new Vector3(6f, 4f, 1f));
-        lift.Add<PlatformAndGateController>(new { pointA, pointB, gate = gate.transform, elevatorAudio = liftAudio });
+        // The gate opens as the lift comes within 4 of its stop (its travel is 7.75), and closes as it leaves.
+        lift.Add<PlatformAndGateController>(new { pointA, pointB, gate = gate.transform, elevatorAudio = liftAudio, gateTriggerDistance = 4f });
     }
 
-    /// <summary>Map 3: a vertical gravity loop and a closed gravity spline at head height.</summary>
+    /// <summary>Map 3: a vertical gravity loop, a closed gravity spline at head height and a steep ramp with a gravity plane.</summary>
     static void BuildLoopAndSpline()
     {
         var loop = Obj("GravityLoop").At(0f, 0f, 15f);
@@ -125,6 +127,13 @@ public static partial class Scenes
         for (int i = 0; i < corners.Length; i++)
             splinePoints.Add(Obj("SplinePoint" + i, spline.transform).At(corners[i].x, corners[i].y, corners[i].z).transform);
         spline.Add<GravitySpline>(new { controlPoints = splinePoints });
+
+        // A ramp at 60 degrees with a gravity plane on its top face (the plane's scale is its footprint).
+        var ramp = Box("GravityRamp", "Ground", new Vector3(20f, 5.07f, 0f), new Vector3(6f, 0.5f, 12f));
+        ramp.transform.rotation = Quaternion.Euler(-60f, 0f, 0f);
+        var plane = Obj("GravityPlane", ramp.transform).At(0f, 0.25f, 0f);
+        plane.transform.localScale = new Vector3(6f, 1f, 12f);
+        plane.Add<GravityPlane>(new { range = 3f });
     }
 
     /// <summary>Map 4: portal ring, tunnel lights, ambient pulse, arrow guide, a billboard sign, ambient audio, a health pickup and a pistol pickup.</summary>

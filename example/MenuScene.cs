@@ -5,6 +5,7 @@
 // code does not wire get the persistent call the inspector's OnClick would hold. No art and no layout:
 // sprites, clips and textures are blank placeholders, and only the few positions a drag needs are set.
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using TMPro;
 using TMPro.Examples;
@@ -77,10 +78,13 @@ public static partial class Scenes
         // Backdrop: parallax layers, asteroids, energy flux.
         var backdrop = Ui("Backdrop", canvas).transform;
         var parallax = backdrop.gameObject.Add<MainMenuParallaxController>();
+        var layers = new Dictionary<string, RectTransform>();
         foreach (var layer in new[] { "Galaxy", "FarStructures", "ParticlesBehind", "Sphere", "ParticlesFront", "Structures", "Logo", "Sparkle" })
-            Set(parallax, "layer" + layer, new MainMenuParallaxController.ParallaxLayer { rectTransform = (RectTransform)Ui(layer, backdrop, typeof(Image)).transform });
+            Set(parallax, "layer" + layer, new MainMenuParallaxController.ParallaxLayer { rectTransform = layers[layer] = (RectTransform)Ui(layer, backdrop, typeof(Image)).transform });
         Art(Ui("Asteroids", backdrop).Add<AsteroidSpawner>(new { canvasRect = canvas, asteroidSprites = new Sprite[3] }));
-        Art(Ui("EnergyFlux", backdrop).Add<EnergyFluxParticleSystem>());
+        // The energy belt's two halves, behind and in front of the sphere, each on its parallax layer.
+        Art(Ui("EnergyFlux_Back", layers["ParticlesBehind"]).Add<EnergyFluxParticleSystem>(new { renderHalf = EnergyFluxParticleSystem.OrbitalHalf.Back, spawnParent = layers["ParticlesBehind"] }));
+        Art(Ui("EnergyFlux_Front", layers["ParticlesFront"]).Add<EnergyFluxParticleSystem>(new { renderHalf = EnergyFluxParticleSystem.OrbitalHalf.Front, spawnParent = layers["ParticlesFront"] }));
 
         // Character select with its 3D preview.
         var characterRoot = Obj("CharacterRoot").At(0f, 0f, 5f).transform;

@@ -91,6 +91,7 @@ public class PrototypeArcadeController : MonoBehaviour
 
     Vector3 _lastValidUpAxis = Vector3.up; // remembered last reliable gravity-up
     float _gravityLostTimer = 0f;          // how long we've had no gravity source
+    Vector3 _customUpAxis = Vector3.up;    // up set by SetCustomGravity (a gravity zone), eased to without a source
     const float GravityLostGrace = 0.15f;  // seconds before mesh and movement start blending
 
     public float lerpSpeed = 6f;
@@ -707,14 +708,15 @@ public class PrototypeArcadeController : MonoBehaviour
         else
         {
             // No gravity source found (e.g. mid-air between platform transitions):
-            // hold the last valid axis briefly, then ease back to world up.
+            // hold the last valid axis briefly, then ease back to the custom up (world up
+            // unless a gravity zone set another).
             _gravityLostTimer += dt;
 
             float rotSpeed = gravityAlignSpeed * dt;
 
             Vector3 target = _gravityLostTimer < GravityLostGrace
                 ? _lastValidUpAxis   // brief hold: keep last axis so mesh stays stable
-                : Vector3.up;
+                : _customUpAxis;
 
             upAxis = Vector3.RotateTowards(upAxis, target,
                 rotSpeed * Mathf.Deg2Rad, 0f).normalized;
@@ -3403,6 +3405,7 @@ public class PrototypeArcadeController : MonoBehaviour
 
         gravityDirection = gravityVector.normalized;
         upAxis = -gravityDirection;
+        _lastValidUpAxis = _customUpAxis = upAxis;
     }
 
     /// Teleport the player to a new position (for sphere gravity position updates)

@@ -237,12 +237,14 @@ public class EmoteAndScoreboardTests : World
     }
 }
 
-/// <summary>Job 10: keyboard and touch joystick walk and jump the player through the fixed-step prediction; a planet bends gravity.</summary>
+/// <summary>Job 10: keyboard and touch joystick walk and jump the player through the fixed-step prediction; a planet, a gravity zone and a gravity plane bend gravity; the lift's gate.</summary>
 public class MovementTests : World
 {
-    static PrototypeArcadeController StartSolo()
+    static PrototypeArcadeController StartSolo(int map = 0)
     {
-        Host("Ana");
+        var settings = GameLaunchSettings.Default;
+        settings.MapIndex = map;
+        Host("Ana", settings);
         Frames(90);
         return Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None).Single().GetComponentInChildren<PrototypeArcadeController>();
     }
@@ -295,6 +297,50 @@ public class MovementTests : World
         body.TeleportTo(planet + new Vector3(0f, 0f, -6.5f));
         Frames(30);
         Assert.True(Vector3.Angle(body.upAxis, new Vector3(0f, 0f, -1f)) < 30f);
+    }
+
+    [Fact]
+    public void TheGravityZoneHoldsThePlayerOnTheWallUntilHeLeaves()
+    {
+        var body = StartSolo(map: 1);
+        Assert.True(WalkTo(body, new Vector3(-19f, 1f, 0f), 1f));
+        UnityEngine.InputSystem.Keyboard.current.SetKey(UnityEngine.InputSystem.Key.W, true);
+        Assert.True(RunUntil(() => body.upAxis.y < 0.5f, 60));
+        UnityEngine.InputSystem.Keyboard.current.SetKey(UnityEngine.InputSystem.Key.W, false);
+        Frames(60);
+        Assert.True(Vector3.Angle(body.upAxis, Vector3.right) < 5f);
+        Assert.True(body.transform.position.x < -28f);
+
+        Assert.True(WalkTo(body, new Vector3(-29f, 1f, 9f), 1f));
+        Frames(30);
+        Assert.True(Vector3.Angle(body.upAxis, Vector3.up) < 5f);
+    }
+
+    [Fact]
+    public void TheGravityPlaneTakesThePlayerUpTheSteepRamp()
+    {
+        var body = StartSolo(map: 2);
+        Assert.True(WalkTo(body, new Vector3(20f, 1f, -8f), 1f));
+        Assert.True(WalkTo(body, new Vector3(20f, 1f, 0f), 20f));
+        UnityEngine.InputSystem.Keyboard.current.SetKey(UnityEngine.InputSystem.Key.W, true);
+        Assert.True(RunUntil(() => body.transform.position.y > 6f, 120));
+        Assert.True(Vector3.Angle(body.upAxis, Commands.Find("GravityPlane").transform.up) < 5f);
+    }
+
+    [Fact]
+    public void TheGateClosesAsTheLiftLeavesAndOpensAsItArrives()
+    {
+        StartSolo(map: 1);
+        var gate = Commands.Find("Gate").transform;
+        float closed = 10f, lowest = float.MaxValue, highest = float.MinValue; // the scene's closed gate
+        for (int i = 0; i < 60 * 8; i++)
+        {
+            Frames(1);
+            lowest = Mathf.Min(lowest, gate.localPosition.y);
+            highest = Mathf.Max(highest, gate.localPosition.y);
+        }
+        Assert.Equal(closed, lowest, 2);
+        Assert.True(highest > closed + 5f);
     }
 }
 
