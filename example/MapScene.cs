@@ -79,10 +79,10 @@ public static partial class Scenes
         else BuildWorldEffects();
     }
 
-    /// <summary>Map 1: a small planet above the arena, walkable all round.</summary>
+    /// <summary>Map 1: a small planet above the arena, walkable all round; a jump beneath it comes within its pull.</summary>
     static void BuildPlanet()
     {
-        var planet = Obj("Planet", null, typeof(MeshRenderer)).Layer("Ground").At(0f, 14f, 18f);
+        var planet = Obj("Planet", null, typeof(MeshRenderer)).Layer("Ground").At(0f, 10f, -18f);
         planet.Add<SphereCollider>(new { radius = 6f });
         planet.Add<GravitySphere>(new { outerRadius = 6f, innerRadius = 4f, outerInfluenceRange = 6f, innerInfluenceRange = 3f, falloffDistance = 3f });
     }

@@ -6,7 +6,7 @@ using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 12 and 13: chat, whispers, ignore through the name menu, and an admin's commands (records as the operator saved them).</summary>
+/// <summary>Jobs 12 and 13: chat, whispers, ignore through the name menu, and an admin's commands and the name menu's Kick (records as the operator saved them).</summary>
 public class ChatTests : World
 {
     ulong bob;
@@ -37,6 +37,14 @@ public class ChatTests : World
         Frames(2);
     }
 
+    /// <summary>The player clicks the name shown beside a chat line, which opens the name menu.</summary>
+    static void ClickName(string name)
+    {
+        var shown = Object.FindObjectsByType<PlayerNameClickable>(FindObjectsSortMode.None).First(n => n.GetComponentInChildren<TMP_Text>().text == name);
+        Assert.True(UnityEngine.EventSystems.EventSystem.Click(shown.gameObject));
+        Frames(1);
+    }
+
     static bool RivalBanned() => FirebaseFirestore.DefaultInstance.Collection("players").Document("rival-uid").GetSnapshotAsync().Result.GetValue<bool>("isBanned");
 
     static bool Shown(string text) => Object.FindObjectsByType<ChatMessageItem>(FindObjectsSortMode.None).Any(m => m.messageText.text.EndsWith(text));
@@ -52,7 +60,7 @@ public class ChatTests : World
         BobSays("hi Ana");
         Assert.True(Shown(": hi Ana"));
 
-        ChatContextMenu.Instance.Show("Bob", Vector2.zero);
+        ClickName("Bob");
         Click("ContextIgnoreButton", 0);
         BobSays("can you hear me");
         Assert.False(Shown(": can you hear me"));
@@ -78,6 +86,18 @@ public class ChatTests : World
         Say("/unban Rival");
         Assert.True(RunUntil(() => !RivalBanned()));
         Say("/kick Bob");
+        Assert.True(RunUntil(() => !NetworkManager.Singleton.ConnectedClients.ContainsKey(bob), 120));
+    }
+
+    [Fact]
+    public void AdminKicksFromTheNameMenuAfterClosingItOnce()
+    {
+        StartWithBob(admin: true);
+        BobSays("hi");
+        ClickName("Bob");
+        Click("ContextCloseButton", 0);
+        ClickName("Bob");
+        Click("ContextKickButton", 0);
         Assert.True(RunUntil(() => !NetworkManager.Singleton.ConnectedClients.ContainsKey(bob), 120));
     }
 }

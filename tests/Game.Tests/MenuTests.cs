@@ -3,7 +3,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 3, 7 and 8: the menu's panels, the emote loadout by drag and drop, the settings.</summary>
+/// <summary>Jobs 3, 7 and 8: the menu's panels, the emote loadout by drag and drop, the settings; what they save is read back at the next start.</summary>
 public class MenuTests : World
 {
     static float Alpha(string panel) => Commands.Find(panel).GetComponent<CanvasGroup>().alpha;
@@ -31,8 +31,11 @@ public class MenuTests : World
         var slot = Commands.Find("EmoteSlot2");
         Assert.True(EventSystem.Drag(item, item.transform.position, slot.transform.position, slot, 4));
         Frames(2);
-        Assert.Contains(item.GetComponent<EmoteUIItem>().emoteId, SaveManager.Instance.Data.equippedEmotes);
+        string id = item.GetComponent<EmoteUIItem>().emoteId;
+        Assert.Contains(id, SaveManager.Instance.Data.equippedEmotes);
         Assert.Equal(string.Join(",", SaveManager.Instance.Data.equippedEmotes), PlayerPrefs.GetString("EquippedEmotes"));
+        Restart();
+        Assert.Contains(id, EmoteManager.Instance.GetEquippedEmotes());
     }
 
     [Fact]
@@ -41,8 +44,14 @@ public class MenuTests : World
         Load(Scenes.Menu);
         Click("SettingsButton", 30);
         Commands.Find("SensitivitySlider").GetComponent<Slider>().value = 2.5f;
+        Commands.Find("MuteUIToggle").GetComponent<Toggle>().isOn = true;
         Commands.Find("MuteAllToggle").GetComponent<Toggle>().isOn = true;
         Assert.Equal(2.5f, MobileInputManager.Instance.cameraSensitivity);
         Assert.True(UISoundManager.Instance.MuteAll);
+
+        // The mute flags survive a fresh start.
+        Restart();
+        Assert.True(UISoundManager.Instance.MuteAll);
+        Assert.True(UISoundManager.Instance.MuteUIIngame);
     }
 }

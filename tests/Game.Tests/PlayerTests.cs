@@ -94,10 +94,7 @@ public class CombatTests : World
 
     void StartWithBob(int startingHp = 100, int map = 0)
     {
-        var settings = GameLaunchSettings.Default;
-        settings.StartingHP = startingHp;
-        settings.MapIndex = map;
-        Host("Ana", settings, lan: true);
+        Host("Ana", startingHp, map, lan: true);
         ulong bobId = NetworkManager.Singleton.ConnectExtraClient(System.Text.Encoding.UTF8.GetBytes("{\"playerName\":\"Bob\",\"characterId\":\"character_2\"}"));
         Frames(90);
         var players = Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None);
@@ -193,34 +190,14 @@ public class CombatTests : World
     }
 }
 
-/// <summary>Job 13: an admin kicks a player from the name menu, which keeps working after it was closed once.</summary>
-public class AdminTests : World
-{
-    [Fact]
-    public void AdminKicksFromTheNameMenuAfterClosingItOnce()
-    {
-        SavedRecords("mod-uid", "'mod-uid': {'displayName': 'Mod', 'isAdmin': true}");
-        Host("Mod", lan: true);
-        Assert.True(RunUntil(() => ChatContextMenu.Instance != null));
-        ulong bob = NetworkManager.Singleton.ConnectExtraClient(System.Text.Encoding.UTF8.GetBytes("{\"playerName\":\"Bob\"}"));
-        Frames(10);
-
-        ChatContextMenu.Instance.Show("Bob", Vector2.zero);
-        Click("ContextCloseButton", 0);
-        ChatContextMenu.Instance.Show("Bob", Vector2.zero);
-        Click("ContextKickButton", 0);
-        Assert.True(RunUntil(() => !NetworkManager.Singleton.ConnectedClients.ContainsKey(bob), 120));
-    }
-}
-
 /// <summary>Jobs 15 and 16: an equipped emote played from the HUD, and the scoreboard's live row.</summary>
 public class EmoteAndScoreboardTests : World
 {
     [Fact]
     public void HudEmoteShowsTheBubbleAndChatLineAndTheScoreboardListsThePlayer()
     {
-        Load(Scenes.Menu);
-        EmoteManager.Instance.SaveEquippedEmotes(new System.Collections.Generic.List<string> { "Wave" });
+        // The player's save holds the emote equipped in the menu.
+        System.IO.File.WriteAllText(System.IO.Path.Combine(DataPath, "player_save.json"), "{\"equippedEmotes\": [\"Wave\"]}");
         Host("Ana");
         Assert.True(RunUntil(() => Object.FindFirstObjectByType<EmoteHUD>() != null));
         Frames(5);
@@ -242,9 +219,7 @@ public class MovementTests : World
 {
     static PrototypeArcadeController StartSolo(int map = 0)
     {
-        var settings = GameLaunchSettings.Default;
-        settings.MapIndex = map;
-        Host("Ana", settings);
+        Host("Ana", map: map);
         Frames(90);
         return Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None).Single().GetComponentInChildren<PrototypeArcadeController>();
     }
@@ -294,9 +269,12 @@ public class MovementTests : World
     {
         var body = StartSolo();
         var planet = Commands.Find("Planet").transform.position;
-        body.TeleportTo(planet + new Vector3(0f, 0f, -6.5f));
-        Frames(30);
-        Assert.True(Vector3.Angle(body.upAxis, new Vector3(0f, 0f, -1f)) < 30f);
+        Assert.True(WalkTo(body, new Vector3(planet.x, 1f, planet.z), 1f));
+        // Under the planet, a jump comes within its pull.
+        Hold(UnityEngine.InputSystem.Key.Space, 2);
+        Frames(60);
+        Assert.True(Vector3.Angle(body.upAxis, body.transform.position - planet) < 30f);
+        Assert.True(body.upAxis.y < 0f);
     }
 
     [Fact]

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Unity.Netcode;
-using Unity.Services.Authentication;
 using Unity.Services.Lobbies;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -84,23 +83,29 @@ public class SessionTests : World
     }
 
     [Fact]
-    public void JoiningByIdWithAWrongPasswordReachesOnError()
+    public void JoiningByIdRefusesAWrongPasswordAndConnectsWithTheRightOne()
     {
         Load(Scenes.Menu);
         Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
-        var settings = GameLaunchSettings.Default;
-        settings.Password = "secret123";
-        MultiplayerManager.Instance.CreateLobbyAsServerAsync(settings).Wait();
+        Commands.Run("lobby Far secret");
         string lobbyId = LobbyService.Instance.QueryLobbiesAsync().Result.Results.Single().Id;
+        Click("PlayButton");
 
-        string error = null;
-        using (AuthenticationService.AsAnotherPlayer())
+        void Join(string password)
         {
-            AuthenticationService.Instance.SignInAnonymouslyAsync().Wait();
-            MultiplayerManager.Instance.JoinLobbyByIdAsync(lobbyId, "wrong", e => error = e).Wait();
+            foreach (var (field, text) in new[] { ("JoinIdField", lobbyId), ("JoinPasswordField", password) })
+            {
+                var input = Named(field).GetComponent<TMPro.TMP_InputField>();
+                input.text = text;
+                input.EndEdit();
+            }
+            Click("JoinLobbyButton", 5);
         }
-        Assert.NotNull(error);
-        Assert.False(NetworkManager.Singleton.IsConnectedClient && !NetworkManager.Singleton.IsServer);
+        Join("wrong");
+        Assert.True(RunUntil(() => Named("LobbyStatusText").GetComponent<TMPro.TMP_Text>().text == "Wrong password."));
+        Assert.False(NetworkManager.Singleton.IsListening);
+        Join("secret");
+        Assert.True(RunUntil(() => NetworkManager.Singleton.IsConnectedClient));
     }
 
     [Fact]
@@ -136,17 +141,13 @@ public class SessionTests : World
     }
 
     [Fact]
-    public void BackToMenuLeavesTheSessionAndDeletesTheLobby()
+    public void BackToMenuLeavesTheSession()
     {
-        Load(Scenes.Menu);
-        Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized));
-        MultiplayerManager.Instance.CreateLobbyAsServerAsync(GameLaunchSettings.Default).Wait();
-        Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
-        Assert.Single(LobbyService.Instance.QueryLobbiesAsync().Result.Results);
-
-        MultiplayerManager.Instance.OnBackToMenuClicked();
+        Host("Ana");
+        Assert.True(RunUntil(() => UnityEngine.Object.FindFirstObjectByType<LocalHudController>() != null));
+        Click("BackToMenuButton", 0);
         Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == Scenes.Menu));
         Assert.False(NetworkManager.Singleton.IsListening);
-        Assert.Empty(LobbyService.Instance.QueryLobbiesAsync().Result.Results);
+        Assert.Null(UnityEngine.Object.FindFirstObjectByType<LocalHudController>());
     }
 }

@@ -62,33 +62,6 @@ public class StartupTests : World
     }
 }
 
-/// <summary>Jobs 7 and 8: what the menu's settings and emote loadout keep.</summary>
-public class MenuSettingsTests : World
-{
-    [Fact]
-    public void MuteFlagsSurviveAFreshStart()
-    {
-        Load(Scenes.Menu);
-        UISoundManager.Instance.SetMuteAll(true);
-        UISoundManager.Instance.SetMuteUIIngame(true);
-        Restart();
-        Assert.True(UISoundManager.Instance.MuteAll);
-        Assert.True(UISoundManager.Instance.MuteUIIngame);
-    }
-
-    [Fact]
-    public void EquippedEmotesAreSavedAndReadBack()
-    {
-        Load(Scenes.Menu);
-        var ids = EmoteManager.Instance.GetAllIDs().GetRange(0, 2);
-        EmoteManager.Instance.SaveEquippedEmotes(ids);
-        Assert.Equal(ids, SaveManager.Instance.Data.equippedEmotes);
-        Assert.Equal(string.Join(",", ids), PlayerPrefs.GetString("EquippedEmotes"));
-        Restart();
-        Assert.Equal(ids, EmoteManager.Instance.GetEquippedEmotes());
-    }
-}
-
 /// <summary>Job 17: the net stats show the tick; the session's play time reaches the player's record when the app is paused.</summary>
 public class SessionTimeTests : World
 {

@@ -68,13 +68,19 @@ public abstract class World : IDisposable
         Frames(frames);
     }
 
-    /// <summary>From the menu, the player hosts a solo (or LAN) session, run until the map's rules are spawned.</summary>
-    protected static void Host(string name, GameLaunchSettings settings = null, bool lan = false)
+    /// <summary>From the menu, the player names himself and hosts a solo session (a LAN host with lan) with
+    /// the starting HP and map set on the solo panel; runs until the map's rules are spawned.</summary>
+    protected static void Host(string name, int hp = 100, int map = 0, bool lan = false)
     {
         Load(Scenes.Menu);
         Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized && FirebasePlayerService.Instance.IsReady));
-        if (lan) MultiplayerManager.Instance.StartLanHostSession(name, "character_0", settings ?? GameLaunchSettings.Default);
-        else MultiplayerManager.Instance.StartSoloSession(name, "character_0", settings ?? GameLaunchSettings.Default);
+        var field = Commands.Find("NameField").GetComponent<TMPro.TMP_InputField>();
+        field.text = name;
+        field.EndEdit();
+        Click("SoloPlayButton");
+        foreach (var (slider, value) in new[] { ("HPSlider", hp), ("MapSlider", map), ("PlayerSlider", lan ? 4 : 1) })
+            Commands.Find(slider).GetComponent<UnityEngine.UI.Slider>().value = value;
+        Click("SoloStartButton");
         Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
     }
 
