@@ -40,6 +40,10 @@ public class ActionLogNetworkRelay : NetworkBehaviour
         {
             return;
         }
+        // A category the operator switched off in the inspector is not sent.
+        if ((type == LogType.Connection && !logConnections) || (type == LogType.Combat && !logCombat) ||
+            (type == LogType.Pickup && !logPickups) || (type == LogType.Buff && !logBuffs))
+            return;
 
         LogToAllClientRpc(message);
     }

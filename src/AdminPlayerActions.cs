@@ -107,8 +107,9 @@ public class AdminPlayerActions : NetworkBehaviour
 
     private bool IsAdmin(ulong clientId)
     {
-        // Client id 0 is the server or host's own client and is always treated as admin.
-        if (clientId == 0) return true;
+        // Client id 0 on a dedicated server is the server itself and is treated as admin; a host's
+        // own client is id 0 too and must pass the Firebase check below.
+        if (clientId == 0 && !IsHost) return true;
 
         // Otherwise a sender passes only as the host's local client with a Firebase admin flag.
         if (IsServer && IsHost && clientId == NetworkManager.Singleton.LocalClientId)

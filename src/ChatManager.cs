@@ -31,8 +31,7 @@ public class ChatManager : MonoBehaviour
     {
         if (string.IsNullOrWhiteSpace(message)) return;
 
-        // Whisper syntax is "/msg name: text"; without a colon the line falls through and is
-        // treated like any other slash command.
+        // Whisper syntax is "/msg name: text"; without a colon the usage is shown and nothing is sent.
         if (message.StartsWith("/msg "))
         {
             string content = message.Substring(5);
@@ -44,6 +43,8 @@ public class ChatManager : MonoBehaviour
                 ChatNetworkRelay.Instance.SendPrivateMessageServerRpc(target, text);
                 return;
             }
+            ChatUI.Instance?.AddMessage("System", "Usage: /msg <name>: <message>");
+            return;
         }
 
         // For non-admins a slash command is not handled here and is sent as normal chat.

@@ -32,7 +32,7 @@ public class ChatMessageItem : MonoBehaviour
             float nameWidth = (nameContainer as RectTransform).rect.width;
 
             // 4. Inject that pixel width plus padding directly into the <space> tag
-            messageText.text = $"<space={nameWidth + textPadding}>: {EscapeRichText(message)}";
+            messageText.text = $"<space={(nameWidth + textPadding).ToString(System.Globalization.CultureInfo.InvariantCulture)}>: {EscapeRichText(message)}";
         }
         else
         {

@@ -51,7 +51,7 @@ public class ChatNetworkRelay : NetworkBehaviour
         var clients = NetworkManager.Singleton.ConnectedClientsList;
         foreach (var client in clients)
         {
-            var ps = client.PlayerObject.GetComponent<PlayerState>();
+            var ps = client.PlayerObject?.GetComponent<PlayerState>();
             if (ps == null) continue;
 
             if (ps.PlayerName.Value.ToString() == targetName || client.ClientId == senderClientId)

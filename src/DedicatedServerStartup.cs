@@ -40,13 +40,13 @@ public class DedicatedServerStartup : MonoBehaviour
     private async Task StartServerAsync()
     {
         GameLaunchSettings settings = BuildSettingsFromArgs();
-        // Any exception from lobby creation is swallowed and nothing is logged.
+        // An exception from lobby creation is logged, which is all a dedicated server shows.
         try {
             // CreateLobbyAsServerAsync handles scene loading then lobby creation —
             // works correctly for server-only builds without a host client
             await MultiplayerManager.Instance.CreateLobbyAsServerAsync(settings);
         }
-        catch (System.Exception) { }
+        catch (System.Exception e) { Debug.LogException(e); }
     }
 
     /// <summary>
@@ -95,17 +95,16 @@ public class DedicatedServerStartup : MonoBehaviour
                         s.StartingHP = Mathf.Clamp(shp, 1, 99999);
                     break;
                 case "-gravity":
-                    // Float parsing uses the current culture, so a decimal comma or point depends
-                    // on the machine locale.
-                    if (i + 1 < args.Length && float.TryParse(args[++i], out float grav))
+                    // Floats are parsed with a decimal point, whatever the machine locale.
+                    if (i + 1 < args.Length && float.TryParse(args[++i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float grav))
                         s.Gravity = grav;
                     break;
                 case "-speedmulti":
-                    if (i + 1 < args.Length && float.TryParse(args[++i], out float sm))
+                    if (i + 1 < args.Length && float.TryParse(args[++i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float sm))
                         s.SpeedMulti = sm;
                     break;
                 case "-jumpmulti":
-                    if (i + 1 < args.Length && float.TryParse(args[++i], out float jm))
+                    if (i + 1 < args.Length && float.TryParse(args[++i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float jm))
                         s.JumpMulti = jm;
                     break;
                 case "-password":

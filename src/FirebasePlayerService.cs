@@ -82,6 +82,7 @@ public class FirebasePlayerService : MonoBehaviour
 
         if (authTask.IsFaulted)
         {
+            Debug.LogException(authTask.Exception);
             yield break;
         }
 
@@ -130,6 +131,7 @@ public class FirebasePlayerService : MonoBehaviour
 
             if (setTask.IsFaulted)
             {
+                Debug.LogException(setTask.Exception);
             }
         }
 
@@ -195,6 +197,7 @@ public class FirebasePlayerService : MonoBehaviour
         {
             if (t.IsFaulted)
             {
+                Debug.LogException(t.Exception);
             }
         });
     }
@@ -220,11 +223,13 @@ public class FirebasePlayerService : MonoBehaviour
         {
             if (t.IsFaulted)
             {
+                Debug.LogException(t.Exception);
             }
         });
     }
 
-    /// <summary>Merge the full local record into Firestore.</summary>
+    /// <summary>Merge the full local record into Firestore, except the ban and admin flags, which
+    /// admins and the operator set and of which the local copy may be stale.</summary>
     public void SaveFullRecord()
     {
         if (!IsReady || currentUser == null || LocalRecord == null) return;
@@ -233,11 +238,12 @@ public class FirebasePlayerService : MonoBehaviour
 
         db.Collection(PLAYERS_COLLECTION)
           .Document(currentUser.UserId)
-          .SetAsync(LocalRecord, SetOptions.MergeAll)
+          .SetAsync(LocalRecord, SetOptions.MergeFields("googlePlayId", "unityPlayerId", "displayName", "totalKills", "totalTimePlayed", "lastSeen"))
           .ContinueWith(t =>
           {
               if (t.IsFaulted)
               {
+                  Debug.LogException(t.Exception);
               }
           });
     }

@@ -37,7 +37,7 @@ public class MainThreadDispatcher : MonoBehaviour
             while (_queue.Count > 0)
             {
                 try { _queue.Dequeue()?.Invoke(); }
-                catch (Exception) { }
+                catch (Exception e) { Debug.LogException(e); }
             }
         }
     }

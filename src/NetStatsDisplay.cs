@@ -34,7 +34,7 @@ public class NetStatsDisplay : MonoBehaviour
         GUILayout.Label($"Frame Delta: {Time.deltaTime * 1000f:F1}ms");
         GUILayout.Label($"Is Host: {NetworkManager.Singleton.IsHost}");
         GUILayout.Label($"Is Server: {NetworkManager.Singleton.IsServer}");
-        GUILayout.Label($"Tick: {NetworkManager.Singleton.NetworkTickSystem.LocalTime.Tick}");
+        GUILayout.Label($"Tick: {NetworkManager.Singleton.NetworkTickSystem?.LocalTime.Tick}");
 
         GUILayout.EndArea();
     }

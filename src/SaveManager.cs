@@ -11,6 +11,7 @@ public class PlayerSaveData
     public int experience = 0;
     public int totalKills = 0;
     public int totalMatches = 0;
+    public int totalWins = 0;
     public List<string> equippedEmotes = new();
 }
 
@@ -63,5 +64,5 @@ public class SaveManager : MonoBehaviour
     /// threshold.
     /// </summary>
     public void AddExperience(int xp) { Data.experience += xp; int xpForNext = Data.level * 100; if (Data.experience >= xpForNext) { Data.level++; Data.experience -= xpForNext; } Save(); }
-    public void RecordMatch(bool won) { Data.totalMatches++; if (won) Data.totalKills++; Save(); }
+    public void RecordMatch(bool won) { Data.totalMatches++; if (won) Data.totalWins++; Save(); }
 }

@@ -23,6 +23,7 @@ public class SessionTimer : MonoBehaviour
     private float sessionStartTime;
     private bool running;
     private bool hasFlushed;
+    private bool inSession;
 
     private void Awake()
     {
@@ -57,11 +58,13 @@ public class SessionTimer : MonoBehaviour
         sessionStartTime = Time.realtimeSinceStartup;
         hasFlushed = false;
         running = true;
+        inSession = true;
     }
 
     /// <summary>Call this when the player returns to menu or disconnects cleanly.</summary>
     public void EndSession()
     {
+        inSession = false;
         FlushNow();
     }
 
@@ -85,9 +88,9 @@ public class SessionTimer : MonoBehaviour
         {
             FlushNow();
         }
-        else
+        else if (inSession)
         {
-            // App resumed – restart session timer
+            // App resumed in a session – restart session timer
             hasFlushed = false;
             sessionStartTime = Time.realtimeSinceStartup;
             running = true;

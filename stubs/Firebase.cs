@@ -138,6 +138,11 @@ namespace Firebase.Firestore
         }
 
         public static SetOptions MergeAll { get; } = new SetOptions();
+
+        /// <summary>Only the named top-level fields of the data are written; the others are left as stored.</summary>
+        public static SetOptions MergeFields(params string[] fields) => new SetOptions { Fields = fields };
+
+        internal string[] Fields { get; private set; }
     }
 
     public sealed class FieldValue
@@ -286,9 +291,11 @@ namespace Firebase.Firestore
         {
             if (!(FirestoreValues.Normalize(documentData) is Dictionary<string, object> fields))
                 throw new ArgumentException("SetAsync needs a map or a [FirestoreData] object", nameof(documentData));
+            if (options?.Fields != null)
+                fields = fields.Where(pair => options.Fields.Contains(pair.Key)).ToDictionary(pair => pair.Key, pair => pair.Value);
             Write(old =>
             {
-                if (options == SetOptions.MergeAll && old != null)
+                if ((options == SetOptions.MergeAll || options?.Fields != null) && old != null)
                     return FirestoreValues.Merge(old, fields);
                 return FirestoreValues.Merge(new Dictionary<string, object>(), fields);
             });

@@ -24,6 +24,17 @@ public class SaveManagerTests : World
     }
 
     [Fact]
+    public void AWonMatchCountsAsAWinNotAKill()
+    {
+        var save = NewSaveManager();
+        save.RecordMatch(true);
+        save.RecordMatch(false);
+        Assert.Equal(2, save.Data.totalMatches);
+        Assert.Equal(0, save.Data.totalKills);
+        Assert.Equal(1, save.Data.totalWins);
+    }
+
+    [Fact]
     public void BlankNameIsSavedAsPlayer()
     {
         var save = NewSaveManager();

@@ -60,9 +60,25 @@ public class StartupTests : World
         field.EndEdit();
         Assert.True(RunUntil(() => Record(uid).GetValue<string>("displayName") == "Nova"));
     }
+
+    [Fact]
+    public void ABanMadeWhileThePlayerIsOnlineSurvivesTheRecordsNextSave()
+    {
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => FirebasePlayerService.Instance.IsReady));
+        var record = FirebaseFirestore.DefaultInstance.Collection("players").Document(FirebaseAuth.DefaultInstance.CurrentUser.UserId);
+        // An admin elsewhere bans this player, as BanPlayer writes it.
+        record.UpdateAsync(new System.Collections.Generic.Dictionary<string, object> { { "isBanned", true } }).Wait();
+
+        var field = Commands.Find("NameField").GetComponent<TMPro.TMP_InputField>();
+        field.text = "Nova";
+        field.EndEdit();
+        Assert.True(RunUntil(() => record.GetSnapshotAsync().Result.GetValue<string>("displayName") == "Nova"));
+        Assert.True(record.GetSnapshotAsync().Result.GetValue<bool>("isBanned"));
+    }
 }
 
-/// <summary>Job 17: the net stats show the tick; the session's play time reaches the player's record when the app is paused.</summary>
+/// <summary>Job 17: the net stats show the tick; the session's play time, and only it, reaches the player's record when the app is paused.</summary>
 public class SessionTimeTests : World
 {
     [Fact]
@@ -76,5 +92,35 @@ public class SessionTimeTests : World
         var record = FirebaseFirestore.DefaultInstance.Collection("players").Document(FirebaseAuth.DefaultInstance.CurrentUser.UserId);
         Assert.True(RunUntil(() => record.GetSnapshotAsync().Result.GetValue<long>("totalTimePlayed") >= 10));
         Assert.True(record.GetSnapshotAsync().Result.GetValue<long>("totalTimePlayed") <= 11);
+    }
+
+    [Fact]
+    public void MenuTimeIsNotPlayTimeAndTheStatsDrawAsTheSessionStops()
+    {
+        Load(Scenes.Menu);
+        Assert.True(RunUntil(() => FirebasePlayerService.Instance.IsReady));
+        var record = FirebaseFirestore.DefaultInstance.Collection("players").Document(FirebaseAuth.DefaultInstance.CurrentUser.UserId);
+        long Played() => record.GetSnapshotAsync().Result.GetValue<long>("totalTimePlayed");
+        void ResumeWaitAndPause()
+        {
+            Engine.SendToAll("OnApplicationPause", false);
+            Frames(600);
+            Engine.SendToAll("OnApplicationPause", true);
+            Frames(10);
+        }
+
+        ResumeWaitAndPause();
+        Assert.Equal(0, Played());
+
+        Host("Ana");
+        Frames(300);
+        var stats = Commands.Find("NetStatsDisplay");
+        Click("BackToMenuButton", 10);
+        // The session stopped a frame before the menu loaded: the stats were still drawn in full.
+        Assert.Contains(GUILayout.LabelsOf(stats), line => line.StartsWith("Tick: "));
+        long played = Played();
+        Assert.True(played >= 5);
+        ResumeWaitAndPause();
+        Assert.Equal(played, Played());
     }
 }
