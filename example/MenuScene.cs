@@ -33,7 +33,7 @@ public static partial class Scenes
         Obj("UnityServicesBootstrap").Add<UnityServicesBootstrap>();
         Obj("FirebasePlayerService").Add<FirebasePlayerService>();
         Obj("AdminAnnouncementListener").Add<AdminAnnouncementListener>();
-        Art(Obj("EmoteManager").Add<EmoteManager>());
+        Art(Obj("EmoteManager").Add<EmoteManager>()).flexSound = null; // Flex has no sound clip
         Art(Obj("UISoundManager").Add<UISoundManager>());
         Obj("AudioPool").Add<AudioPool>();
         var characters = new[] { Character(0, "Striker"), Character(1, "Ranger"), Character(2, "Brawler") };

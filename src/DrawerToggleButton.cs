@@ -37,11 +37,11 @@ public class DrawerToggleButton : MonoBehaviour
 
     private void OnClicked()
     {
-		// Taps within 0.35 s of the last accepted one are ignored, in game time.
-		if (Time.time - lastClickTime < CLICK_COOLDOWN)
+		// Taps within 0.35 s of the last accepted one are ignored, in real time, so a pause does not stop them.
+		if (Time.unscaledTime - lastClickTime < CLICK_COOLDOWN)
 			return;
 
-		lastClickTime = Time.time;
+		lastClickTime = Time.unscaledTime;
         SetState(!isOpen);
     }
 

@@ -51,7 +51,9 @@ public class EmoteHUD : MonoBehaviour
             if (i < equipped.Count && !string.IsNullOrEmpty(equipped[i]))
             {
                 string id = equipped[i];
-                EmoteManager.EmoteData d = EmoteManager.Instance.GetData(id);
+                EmoteManager.EmoteData d = EmoteManager.Instance != null
+                    ? EmoteManager.Instance.GetData(id)
+                    : new EmoteManager.EmoteData { id = id, displayColor = Color.white };
 
                 hudButtons[i].gameObject.SetActive(true);
 

@@ -39,6 +39,8 @@ public class EmotePreviewController : MonoBehaviour
             previewAudioSource.loop = data.isLooping;
             previewAudioSource.Play();
         }
+        else if (previewAudioSource != null)
+            previewAudioSource.Stop();
 
         Animator anim = GetPreviewAnimator();
         if (anim != null && !string.IsNullOrEmpty(data.animationTrigger))

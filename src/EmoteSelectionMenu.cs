@@ -195,6 +195,7 @@ public class EmoteSelectionMenu : MonoBehaviour
         // save as [A, B], and after a refresh B shows in slot 2.
         foreach (Transform slot in equippedSlots)
         {
+            if (slot == null) continue;
             EmoteSlotData data = slot.GetComponent<EmoteSlotData>();
             if (data != null && !string.IsNullOrEmpty(data.storedEmoteId))
                 ids.Add(data.storedEmoteId);

@@ -13,7 +13,7 @@ public class EmoteUIItem : MonoBehaviour,
     public TMP_Text nameLabel;
 
     /// <summary>
-    /// Captured when a drag begins. OnEndDrag restores only the alpha to 1, not this color.
+    /// Captured when a drag begins. OnEndDrag restores its alpha, the only channel the drag dims.
     /// </summary>
     private Color originalColor;
 
@@ -25,16 +25,14 @@ public class EmoteUIItem : MonoBehaviour,
     }
 
     /// <summary>
-    /// Without an icon the drag never starts the ghost, yet OnEndDrag still runs a drop using the
-    /// last dragged id.
+    /// The ghost starts with this row's id even without an icon, so the drop equips this row.
     /// </summary>
     public void OnBeginDrag(PointerEventData eventData)
     {
+        EmoteManager.EmoteData data = EmoteManager.Instance.GetData(emoteId);
+        EmoteSelectionMenu.Instance.StartGhostDrag(emoteId, data.icon, data.displayColor, eventData.position);
         if (myIcon != null)
         {
-            EmoteManager.EmoteData data = EmoteManager.Instance.GetData(emoteId);
-            EmoteSelectionMenu.Instance.StartGhostDrag(emoteId, data.icon, data.displayColor, eventData.position);
-
             originalColor = myIcon.color;
             Color dim = originalColor;
             dim.a = 0.5f;
@@ -47,7 +45,7 @@ public class EmoteUIItem : MonoBehaviour,
         if (myIcon != null)
         {
             Color c = myIcon.color;
-            c.a = 1f;
+            c.a = originalColor.a;
             myIcon.color = c;
         }
         // Restore the row's look before the drop is resolved, so the row is undimmed even when the

@@ -59,8 +59,7 @@ public class MenuHintButton : MonoBehaviour
         _phaseOffset = randomPhaseOffset ? Random.Range(0f, Mathf.PI * 2f) : 0f;
 
         _mainButton = GetComponent<Button>();
-        // OnMainButtonClicked plays a click and ClosePanel plays another, so closing through the
-        // main button plays the click twice.
+        // Closing through the main button plays the click once, in ClosePanel.
         if (_mainButton != null)
             _mainButton.onClick.AddListener(OnMainButtonClicked);
 
@@ -97,14 +96,13 @@ public class MenuHintButton : MonoBehaviour
     /// <summary>Wired to the main button OnClick.</summary>
     private void OnMainButtonClicked()
     {
-        MainMenuPanelManager.Instance?.PlayButtonClick();
-
         if (_panelOpen)
         {
             ClosePanel();
             return;
         }
 
+        MainMenuPanelManager.Instance?.PlayButtonClick();
         OpenPanel();
     }
 
@@ -146,7 +144,7 @@ public class MenuHintButton : MonoBehaviour
     private IEnumerator FadeRoutine()
     {
         // Fade in
-        yield return StartCoroutine(FadeTo(1f, fadeInDuration));
+        yield return FadeTo(1f, fadeInDuration);
 
         // Panel is now visible — allow interaction
         panelCanvasGroup.interactable = true;
@@ -165,7 +163,7 @@ public class MenuHintButton : MonoBehaviour
         panelCanvasGroup.interactable = false;
         panelCanvasGroup.blocksRaycasts = false;
 
-        yield return StartCoroutine(FadeTo(0f, fadeOutDuration));
+        yield return FadeTo(0f, fadeOutDuration);
 
         _panelOpen = false;
         if (hintPanel != null) hintPanel.SetActive(false);

@@ -211,6 +211,9 @@ public class PlayerEmoteController : NetworkBehaviour
         {
             if (_currentEmoteAudio?.clip != null)
                 maxDuration = _currentEmoteAudio.clip.length + 0.2f;
+            // A sound that ended while the animation waited for idle does not end the emote early.
+            if (_currentEmoteAudio != null && !_currentEmoteAudio.isPlaying)
+                StopEmoteAudio();
         }
         _emoteWatchdog = StartCoroutine(EmoteWatchdog(maxDuration));
     }

@@ -33,7 +33,8 @@ public class PlayerNameClickable : MonoBehaviour
     {
         if (ChatContextMenu.Instance != null)
         {
-            Vector2 mousePos = Mouse.current.position.ReadValue();
+            // With no mouse (a touch-only device) the menu opens at the tapped name.
+            Vector2 mousePos = Mouse.current != null ? Mouse.current.position.ReadValue() : (Vector2)transform.position;
             // Pass the real name, not the displayed (potentially truncated) text
             ChatContextMenu.Instance.Show(realPlayerName, mousePos);
         }

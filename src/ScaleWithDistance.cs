@@ -16,8 +16,8 @@ public class ScaleWithDistance : MonoBehaviour
     }
     private void LateUpdate()
     {
-        // Only Camera.main is used; targetCamera is stored but never read here.
-        Camera cam = Camera.main;
+        // The assigned camera, else Camera.main.
+        Camera cam = targetCamera != null ? targetCamera : Camera.main;
         if (cam == null) return;
 
         float dist = Vector3.Distance(transform.position, cam.transform.position);

@@ -1,7 +1,7 @@
 // Stand-in for Unity's Input System package (UnityEngine.InputSystem with its Controls, LowLevel and
 // EnhancedTouch namespaces): plain working replacement so the game's scripts build and run outside
-// Unity. Keyboard, mouse and touchscreen are devices whose state the host sets; InputAction reads
-// them through keyboard and mouse bindings.
+// Unity. Keyboard, mouse and touchscreen are devices whose state the host sets (or which it removes,
+// as a device without them); InputAction reads them through keyboard and mouse bindings.
 //
 // Per frame: a host change waits on its device and lands in the first frame (Time.frameCount) that
 // reads the device, stamped with that frame, as Unity's input update applies queued events before
@@ -24,6 +24,17 @@ namespace UnityEngine.InputSystem
             Mouse.current = new Mouse();
             Touchscreen.current = new Touchscreen();
             EnhancedTouchSupport.Disable();
+        }
+    }
+
+    public static class InputSystem
+    {
+        // As unplugging it: the device is no longer current (Mouse.current is null with no mouse).
+        public static void RemoveDevice(InputDevice device)
+        {
+            if (Keyboard.current == device) Keyboard.current = null;
+            if (Mouse.current == device) Mouse.current = null;
+            if (Touchscreen.current == device) Touchscreen.current = null;
         }
     }
 

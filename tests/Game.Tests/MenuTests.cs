@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -36,6 +37,29 @@ public class MenuTests : World
         Assert.Equal(string.Join(",", SaveManager.Instance.Data.equippedEmotes), PlayerPrefs.GetString("EquippedEmotes"));
         Restart();
         Assert.Contains(id, EmoteManager.Instance.GetEquippedEmotes());
+
+        // With an entry of the menu's slot array left unassigned, a drop is saved all the same.
+        Object.FindFirstObjectByType<EmoteSelectionMenu>().equippedSlots[4] = null;
+        Click("EmotesButton", 30);
+        var other = Commands.Find("EmoteItem(Clone)#3");
+        slot = Commands.Find("EmoteSlot1");
+        Assert.True(EventSystem.Drag(other, other.transform.position, slot.transform.position, slot, 4));
+        Assert.Contains(other.GetComponent<EmoteUIItem>().emoteId, SaveManager.Instance.Data.equippedEmotes);
+    }
+
+    [Fact]
+    public void ThePreviewPlaysTheEmoteAndCutsOffTheEarlierSound()
+    {
+        Load(Scenes.Menu);
+        Click("EmotesButton", 30);
+        var sound = Commands.Find("EmotePreview").GetComponent<AudioSource>();
+        void Preview(string id) => Assert.True(EventSystem.Click(Object.FindObjectsByType<EmoteUIItem>(FindObjectsSortMode.None).Single(i => i.emoteId == id).gameObject));
+        Preview("Dance"); // looping, with its sound
+        Frames(120);
+        Assert.True(sound.isPlaying);
+        Preview("Flex"); // no sound clip
+        Assert.Equal("Flexing", Commands.Find("EmotePreviewLabel").GetComponent<TMPro.TMP_Text>().text);
+        Assert.False(sound.isPlaying);
     }
 
     [Fact]

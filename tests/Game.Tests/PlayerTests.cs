@@ -83,6 +83,23 @@ public class ActionLogTests : World
         Assert.True(Commands.Find("ContextPanel").activeInHierarchy);
         Assert.Equal("Ana", Commands.Find("ContextTitle").GetComponent<TMP_Text>().text);
     }
+
+    [Fact]
+    public void OnATouchOnlyDeviceATappedNameOpensTheContextMenu()
+    {
+        UnityEngine.InputSystem.InputSystem.RemoveDevice(UnityEngine.InputSystem.Mouse.current);
+        Host("Ana");
+        Assert.True(RunUntil(() => ChatUI.Instance != null));
+        Click("ChatOpenButton");
+        var field = Commands.Find("ChatInput").GetComponent<TMP_InputField>();
+        field.text = "hi";
+        field.Submit();
+        Frames(2);
+        var name = Object.FindObjectsByType<PlayerNameClickable>(FindObjectsSortMode.None).First(n => n.GetComponentInChildren<TMP_Text>().text == "Ana");
+        Assert.True(EventSystem.Click(name.gameObject));
+        Assert.True(Commands.Find("ContextPanel").activeInHierarchy);
+        Assert.Equal("Ana", Commands.Find("ContextTitle").GetComponent<TMP_Text>().text);
+    }
 }
 
 /// <summary>Job 11: in play, another player is hit by melee, the dash attack and the pistol (picked up by walking into it, then reloaded), and healed by the heal button.</summary>
@@ -211,6 +228,29 @@ public class EmoteAndScoreboardTests : World
         Click("ScoreboardButton", 0);
         Frames(2);
         Assert.Equal("Ana", Commands.Find("RowNameText").GetComponent<TMP_Text>().text);
+    }
+
+    [Fact]
+    public void AnEmoteSentWhileWalkingPlaysWithTheWeaponHiddenOnceThePlayerStops()
+    {
+        System.IO.File.WriteAllText(System.IO.Path.Combine(DataPath, "player_save.json"), "{\"equippedEmotes\": [\"Wave\"]}");
+        Host("Ana");
+        Frames(90);
+        var body = Object.FindFirstObjectByType<PrototypeArcadeController>();
+        var weapon = body.GetCurrentHeldModel();
+
+        // The emote waits while the player walks, and its one-second sound ends meanwhile.
+        var keyboard = UnityEngine.InputSystem.Keyboard.current;
+        keyboard.SetKey(UnityEngine.InputSystem.Key.W, true);
+        Frames(5);
+        Click("EmoteButton", 0);
+        Click("EmoteSlotButton0", 70);
+        keyboard.SetKey(UnityEngine.InputSystem.Key.W, false);
+        Assert.False(body.animator.GetBool("Wave"));
+        Assert.True(RunUntil(() => body.animator.GetBool("Wave"), 120));
+        Frames(10);
+        Assert.False(weapon.activeSelf);
+        Assert.True(RunUntil(() => weapon.activeSelf, 90));
     }
 }
 
