@@ -8,7 +8,7 @@ public class HealthPickup : NetworkBehaviour
     private void OnTriggerEnter(Collider other)
     {
         NetworkPlayerController player = other.GetComponentInParent<NetworkPlayerController>();
-        if (player != null && player.IsOwner)
+        if (player != null && IsServer)
         {
             player.HealMeServerRpc(healAmount);
             Destroy(gameObject);

@@ -17,12 +17,12 @@ public class JumpBoostZone : NetworkBehaviour
     private void OnTriggerStay(Collider other)
     {
         NetworkPlayerController player = other.GetComponentInParent<NetworkPlayerController>();
-        if (player == null || !player.IsOwner) return;
+        if (player == null || !IsServer) return;
 
         if (!lastTriggerTime.ContainsKey(player.OwnerClientId) || Time.time > lastTriggerTime[player.OwnerClientId] + cooldown)
         {
             lastTriggerTime[player.OwnerClientId] = Time.time;
-            player.ApplyJumpBuffServerRpc(jumpMultiplier, durationSeconds, stackable, forceJumpOnEnter);
+            player.ApplyJumpBuff(jumpMultiplier, durationSeconds, stackable, forceJumpOnEnter);
         }
     }
 }

@@ -214,6 +214,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
     [Rpc(SendTo.Server)]
     private void SubmitNameServerRpc(string requestedName, RpcParams rpcParams = default)
     {
+        if (rpcParams.Receive.SenderClientId != OwnerClientId) return;
         string rawName = string.IsNullOrWhiteSpace(requestedName) ? "Player" : requestedName;
         string finalName = ResolveDuplicateName(rawName);
         state.PlayerName.Value = finalName;
@@ -1059,16 +1060,18 @@ public partial class NetworkPlayerController : NetworkBehaviour
     }
 
     [Rpc(SendTo.Server)]
-    public void ModifyDefenseServerRpc(int amount)
+    public void ModifyDefenseServerRpc(int amount, RpcParams rpcParams = default)
     {
+        if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
         ModifyDefense(amount);
     }
 
     [Rpc(SendTo.Server)]
-    public void ModifyDamageServerRpc(int amount)
+    public void ModifyDamageServerRpc(int amount, RpcParams rpcParams = default)
     {
         if (!IsServer) return;
-        DamageProxy.Value = DamageProxy.Value + amount;
+        if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
+        DamageProxy.Value = Mathf.Clamp(DamageProxy.Value + amount, 0, 99999);
     }
 
     public int HPValue
@@ -1269,7 +1272,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
     public void AddHpServerRpc(int amount, ServerRpcParams rpcParams = default)
     {
         if (!IsServer) return;
-        if (rpcParams.Receive.SenderClientId != OwnerClientId) return;
+        if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
         amount = Mathf.Clamp(amount, -999, 999);
         ModifyHp(amount);
     }
@@ -1329,8 +1332,9 @@ public partial class NetworkPlayerController : NetworkBehaviour
     }
 
     [Rpc(SendTo.Server)]
-    public void PickupWeaponServerRpc(int weaponIndex)
+    public void PickupWeaponServerRpc(int weaponIndex, RpcParams rpcParams = default)
     {
+        if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
         if (weaponIndex <= 0) return;
 
         if (OwnedWeaponIndices.Contains(weaponIndex))
@@ -1418,7 +1422,6 @@ public partial class NetworkPlayerController : NetworkBehaviour
             if (latestInput.jump && !jumpConsumed)
             {
                 jumpConsumed = true;
-                AddHpServerRpc(5);
                 return;
             }
 
@@ -1586,26 +1589,34 @@ public partial class NetworkPlayerController : NetworkBehaviour
     }
 
     [ServerRpc]
-    public void ApplyJumpBuffServerRpc(float multiplier, float duration, bool stackable, bool forceJump)
-        => ApplyJumpBuff(multiplier, duration, stackable, forceJump);
+    public void ApplyJumpBuffServerRpc(float multiplier, float duration, bool stackable, bool forceJump, ServerRpcParams rpcParams = default)
+    {
+        if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
+        ApplyJumpBuff(multiplier, duration, stackable, forceJump);
+    }
 
     [ServerRpc]
-    public void ApplySpeedBuffServerRpc(float multiplier, float duration, bool stackable)
-        => ApplySpeedBuff(multiplier, duration, stackable);
-
-    [Rpc(SendTo.Server)]
-    public void MultiplyHpServerRpc(float multiplier)
+    public void ApplySpeedBuffServerRpc(float multiplier, float duration, bool stackable, ServerRpcParams rpcParams = default)
     {
-        if (!IsServer) return;
-
-        int newHp = Mathf.RoundToInt(HPProxy.Value * multiplier);
-        HPProxy.Value = Mathf.Clamp(newHp, 0, 999);
+        if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
+        ApplySpeedBuff(multiplier, duration, stackable);
     }
 
     [Rpc(SendTo.Server)]
-    public void MultiplyDamageServerRpc(float multiplier)
+    public void MultiplyHpServerRpc(float multiplier, RpcParams rpcParams = default)
     {
         if (!IsServer) return;
+        if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
+
+        int newHp = Mathf.RoundToInt(HPProxy.Value * multiplier);
+        HPProxy.Value = Mathf.Clamp(newHp, 0, state.MaxHP.Value);
+    }
+
+    [Rpc(SendTo.Server)]
+    public void MultiplyDamageServerRpc(float multiplier, RpcParams rpcParams = default)
+    {
+        if (!IsServer) return;
+        if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
 
         int baseDmg = GetComponentInChildren<PrototypeArcadeController>()?.currentWeapon?.damage ?? 1;
         int total = baseDmg + bonusDamage;
@@ -2124,12 +2135,13 @@ public partial class NetworkPlayerController : NetworkBehaviour
     }
 
     [Rpc(SendTo.Server)]
-    public void HealMeServerRpc(int amount)
+    public void HealMeServerRpc(int amount, RpcParams rpcParams = default)
     {
+        if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
         var ps = GetComponent<PlayerState>();
         if (ps != null)
         {
-            ps.HP.Value = Mathf.Clamp(ps.HP.Value + amount, 0, 999);
+            ps.HP.Value = Mathf.Clamp(ps.HP.Value + amount, 0, ps.MaxHP.Value);
         }
     }
 

@@ -9,7 +9,11 @@ public class PlayerCombat : NetworkBehaviour
 
     [Header("Settings")]
     public LayerMask playerLayer;
+    public float bombBlastRadius = 5f;
+    public float healRange = 20f;
+    public int healAmount = 10;
     private float nextAttackTime;
+    private float nextServerAttackTime;
     
     private List<ulong> playersHitThisDash = new List<ulong>();
 
@@ -86,15 +90,20 @@ public class PlayerCombat : NetworkBehaviour
     }
 
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
-    private void AttackServerRpc(Vector3 origin, Vector3 direction, int weaponIndex, bool isMelee, int dmg, float meleeRadius, float range, float delay)
+    private void AttackServerRpc(Vector3 origin, Vector3 direction, int weaponIndex, bool isMelee, int dmg, float meleeRadius, float range, float delay, RpcParams rpcParams = default)
     {
-        // Weapon stats and damage are resolved on the server from the weapon list and the attacker's state
+        // Only the owner attacks; origin, cooldown, weapon stats and damage are resolved on the server from the weapon list and the attacker's state
+        if (rpcParams.Receive.SenderClientId != OwnerClientId) return;
         var controller = npc.GetComponentInChildren<PrototypeArcadeController>();
         if (controller == null || controller.allWeapons == null) return;
         if (weaponIndex < 0 || weaponIndex >= controller.allWeapons.Count) return;
         WeaponConfig wc = controller.allWeapons[weaponIndex];
         if (wc == null) return;
+        if (Time.time < nextServerAttackTime) return;
+        nextServerAttackTime = Time.time + wc.fireRate;
 
+        origin = controller.attackOrigin ? controller.attackOrigin.position : controller.transform.position + controller.upAxis * 1.5f;
+        direction = direction.normalized;
         isMelee = wc.isMelee;
         dmg = npc.DamageProxy.Value;
         meleeRadius = wc.meleeRadius;
@@ -471,8 +480,12 @@ public class PlayerCombat : NetworkBehaviour
     }
 
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
-    public void RequestDashDamageServerRpc(Vector3 center, float radius, int damage)
+    public void RequestDashDamageServerRpc(Vector3 center, float radius, int damage, RpcParams rpcParams = default)
     {
+        // Only the owner's dash, around its position on the server, with the configured radius
+        if (rpcParams.Receive.SenderClientId != OwnerClientId) return;
+        center = npc.GetComponentInChildren<PrototypeArcadeController>().transform.position;
+        radius = bombBlastRadius;
         StartNewDash(); // Initialize for this dash
 
         Collider[] colliders = Physics.OverlapSphere(center, radius, playerLayer);
@@ -520,15 +533,17 @@ public class PlayerCombat : NetworkBehaviour
     {
         var controller = npc.GetComponentInChildren<PrototypeArcadeController>();
         int dmg = controller.currentWeapon != null ? controller.currentWeapon.damage : 2;
-        float blastRadius = 5f;
+        float blastRadius = bombBlastRadius;
         Vector3 attackCenter = controller.transform.position;
         
         RequestDashDamageServerRpc(attackCenter, blastRadius, dmg);
     }
 
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
-    public void HealPlayerServerRpc(ulong targetId, int amount)
+    public void HealPlayerServerRpc(ulong targetId, int amount, RpcParams rpcParams = default)
     {
+        // No client heals by id: only the server's own code may call this
+        if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
         var targetClient = NetworkManager.Singleton.ConnectedClients.TryGetValue(targetId, out var client) ? client.PlayerObject.GetComponent<PlayerState>() : null;
         if (targetClient != null)
         {
@@ -606,8 +621,15 @@ public class PlayerCombat : NetworkBehaviour
     }
 
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
-    public void HealTargetServerRpc(Vector3 origin, Vector3 direction, float range, int amount)
+    public void HealTargetServerRpc(Vector3 origin, Vector3 direction, float range, int amount, RpcParams rpcParams = default)
     {
+        // Only the owner heals, from its position on the server, with the configured range and amount
+        if (rpcParams.Receive.SenderClientId != OwnerClientId) return;
+        var controller = npc.GetComponentInChildren<PrototypeArcadeController>();
+        origin = controller.attackOrigin ? controller.attackOrigin.position : controller.transform.position + controller.upAxis * 1.5f;
+        range = healRange;
+        amount = healAmount;
+
         // Simple raycast for healing
         if (Physics.Raycast(origin, direction, out RaycastHit hit, range, playerLayer))
         {

@@ -2,7 +2,7 @@ using UnityEngine;
 using Unity.Netcode;
 
 /// <summary>
-/// A weapon lying in the map: the local player who walks into it picks up the weapon at
+/// A weapon lying in the map: the player who walks into it (seen on the server) picks up the weapon at
 /// weaponIndex (an index into the player's allWeapons), and the pickup goes away.
 /// </summary>
 public class WeaponPickup : NetworkBehaviour
@@ -12,7 +12,7 @@ public class WeaponPickup : NetworkBehaviour
     private void OnTriggerEnter(Collider other)
     {
         NetworkPlayerController player = other.GetComponentInParent<NetworkPlayerController>();
-        if (player != null && player.IsOwner)
+        if (player != null && IsServer)
         {
             player.PickupWeaponServerRpc(weaponIndex);
             Destroy(gameObject);

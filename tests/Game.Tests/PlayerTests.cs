@@ -85,7 +85,7 @@ public class ActionLogTests : World
     }
 }
 
-/// <summary>Job 11: in play, another player is hit by melee, the dash attack and the pistol (picked up by walking into it, then reloaded), and healed by the heal button.</summary>
+/// <summary>Job 11: in play, another player is hit by melee, the dash attack and the pistol (picked up by walking into it, then reloaded), and healed by the heal button; the health pickup heals up to full HP and a jump heals nothing.</summary>
 public class CombatTests : World
 {
     NetworkPlayerController ana, bob;
@@ -187,6 +187,22 @@ public class CombatTests : World
         Assert.NotEqual(full, Ammo());
         Click("ReloadButton", 0);
         Assert.True(RunUntil(() => Ammo() == full, 180));
+    }
+
+    [Fact]
+    public void TheHealthPickupHealsNoFurtherThanFullAndJumpingHealsNothing()
+    {
+        StartWithBob(map: 3);
+        var anaState = ana.GetComponent<PlayerState>();
+        Assert.True(WalkTo(anaBody, Commands.Find("HealthPickup").transform.position, 0.5f));
+        Assert.Empty(Object.FindObjectsByType<HealthPickup>(FindObjectsSortMode.None));
+        Assert.Equal(100, anaState.HP.Value);
+
+        // Down after Unstuck, until the respawn: a jump on either frame of the input tick leaves HP at zero.
+        Click("UnstuckButton", 2);
+        Press(UnityEngine.InputSystem.Key.Space);
+        Press(UnityEngine.InputSystem.Key.Space);
+        Assert.Equal(0, anaState.HP.Value);
     }
 }
 
