@@ -400,18 +400,7 @@ public class MobileInputManager : MonoBehaviour
         if (EventSystem.current == null)
             return false;
 
-        // Unity stores mobile touches
-        // using negative IDs internally
-        int unityTouchId = -(touchId + 1);
-
-        // Primary touch UI detection
-        if (EventSystem.current
-                .IsPointerOverGameObject(unityTouchId))
-        {
-            return true;
-        }
-
-        // Fallback raw touch detection
+        // The touch's own id; a negative id would ask about the mouse or the current pointer
         if (EventSystem.current
                 .IsPointerOverGameObject(touchId))
         {

@@ -1700,11 +1700,11 @@ public class PrototypeArcadeController : MonoBehaviour
         Quaternion isClimbingRotLeft = Quaternion.AngleAxis(-35f, upAxis);
 
         // Compute surface normal ahead
-        if (!Physics.Raycast(bodyCenter, forwardAxis, out lastWallHit, 1.5f, wallMask))
+        if (!Physics.Raycast(bodyCenter, forwardAxis, out lastWallHit, detectDist, wallMask))
         {
-            if (Physics.Raycast(bodyCenter, isClimbingRotRight * forwardAxis, out RaycastHit hitRight, 1.5f, wallMask))
+            if (Physics.Raycast(bodyCenter, isClimbingRotRight * forwardAxis, out RaycastHit hitRight, detectDist, wallMask))
                 lastWallHit = hitRight;
-            else if (Physics.Raycast(bodyCenter, isClimbingRotLeft * forwardAxis, out RaycastHit hitLeft, 1.5f, wallMask))
+            else if (Physics.Raycast(bodyCenter, isClimbingRotLeft * forwardAxis, out RaycastHit hitLeft, detectDist, wallMask))
                 lastWallHit = hitLeft;
         }
 
@@ -1824,7 +1824,7 @@ public class PrototypeArcadeController : MonoBehaviour
             {
                 // Jump AWAY from wall - clear old momentum
                 Vector3 kickDir = (lastWallHit.normal + upAxis).normalized; // Away from wall + slightly up
-                float wallJumpUp = Mathf.Max(8f, jumpForce * continueDist);
+                float wallJumpUp = Mathf.Max(8f, jumpForce);
                 float wallJumpAway = Mathf.Max(6f, jumpForce * 0.9f);
 
                 _currentJumpCount = 1;

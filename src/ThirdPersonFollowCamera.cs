@@ -257,8 +257,7 @@ public class ThirdPersonFollowCamera : MonoBehaviour
 
                 // Ignore ANY UI touch (Buttons, UI Screen, Canvas)
                 if (UnityEngine.EventSystems.EventSystem.current != null &&
-                    (UnityEngine.EventSystems.EventSystem.current.IsPointerOverGameObject(-(id + 1)) ||
-                     UnityEngine.EventSystems.EventSystem.current.IsPointerOverGameObject(id)))
+                    UnityEngine.EventSystems.EventSystem.current.IsPointerOverGameObject(id))
                     continue;
 
                 // COLLECT ACTIVE TOUCHES (For Pinch Zoom)
@@ -352,9 +351,10 @@ public class ThirdPersonFollowCamera : MonoBehaviour
         if (look.sqrMagnitude < 0.01f)
             look = Vector2.zero;
 
-        // Scale look input relative to a 60 fps frame.
+        // Scale touch look input relative to a 60 fps frame; a mouse delta already covers the whole frame.
         float deltaTimeMultiplier = Mathf.Max(Time.deltaTime, 0.0001f) / 0.016666668f;
-        look *= deltaTimeMultiplier;
+        if (lookFingerId != -1)
+            look *= deltaTimeMultiplier;
 
         // ─────────────────────────────────────────────────────────
 
@@ -362,7 +362,7 @@ public class ThirdPersonFollowCamera : MonoBehaviour
         // Hard safety cap applied to the raw input BEFORE smoothing and Fortnite snap detection.
         // ─────────────────────────────────────────────────────────
         float maxPayload = 120f;
-        // Applied after the frame-rate scaling, so a 70 px delta at 30 fps becomes 140 and is
+        // Applied after the frame-rate scaling, so a 70 px touch delta at 30 fps becomes 140 and is
         // capped at 120.
         look.x = Mathf.Clamp(look.x, -maxPayload, maxPayload);
         look.y = Mathf.Clamp(look.y, -maxPayload, maxPayload);
@@ -568,9 +568,10 @@ public class ThirdPersonFollowCamera : MonoBehaviour
         transform.rotation = Quaternion.LookRotation(-lookDirection, upAxisCam);
 
         // 4. DYNAMIC SHAKE & COLLISION LOGIC
+        Vector3 shakeOffset = Vector3.zero;
         if (shakeIntensity > 0)
         {
-            baseTargetPos += Random.insideUnitSphere * shakeIntensity;
+            shakeOffset = Random.insideUnitSphere * shakeIntensity;
             shakeIntensity = Mathf.MoveTowards(shakeIntensity, 0f, Time.deltaTime * shakeDecay);
         }
 
@@ -585,7 +586,7 @@ public class ThirdPersonFollowCamera : MonoBehaviour
 
         float desiredDistanceMax = finalDesiredDistance;
 
-        // Cast from the pivot, after shake, toward the camera, and no farther than the wanted
+        // Cast from the pivot, before shake, toward the camera, and no farther than the wanted
         // distance.
         if (Physics.SphereCast(
             baseTargetPos,
@@ -619,7 +620,7 @@ public class ThirdPersonFollowCamera : MonoBehaviour
         // Apply shake to final position
         if (shakeIntensity > 0)
         {
-            baseTargetPos += Random.insideUnitSphere * shakeIntensity;
+            baseTargetPos += shakeOffset;
         }
 
         transform.position = baseTargetPos + lookDirection * currentDistance;
@@ -659,7 +660,7 @@ public class ThirdPersonFollowCamera : MonoBehaviour
     public void SetZoomFraction(float t)
     {
         // t = 0 gives maxDistance and t = 1 gives minDistance.
-        distance = Mathf.Lerp(minDistance, maxDistance, 1f - t);
+        desiredDistance = Mathf.Lerp(minDistance, maxDistance, 1f - t);
     }
 
     /// <summary>

@@ -251,6 +251,46 @@ public class MovementTests : World
     }
 
     [Fact]
+    public void AJumpOffAClimbedWallRisesAsHighAsAJumpOffTheFloor()
+    {
+        var body = StartSolo();
+        float ground = body.transform.position.y, floorTop = ground;
+        Hold(UnityEngine.InputSystem.Key.Space, 2);
+        for (int i = 0; i < 60; i++) { Frames(1); floorTop = Mathf.Max(floorTop, body.transform.position.y); }
+
+        // Sprinting into the wall ahead climbs it; a jump leaves it.
+        var keyboard = UnityEngine.InputSystem.Keyboard.current;
+        keyboard.SetKey(UnityEngine.InputSystem.Key.W, true);
+        keyboard.SetKey(UnityEngine.InputSystem.Key.LeftShift, true);
+        Assert.True(RunUntil(() => body.isWallClimbing, 600));
+        keyboard.SetKey(UnityEngine.InputSystem.Key.W, false);
+        keyboard.SetKey(UnityEngine.InputSystem.Key.LeftShift, false);
+        float from = body.transform.position.y, wallTop = from;
+        Hold(UnityEngine.InputSystem.Key.Space, 2);
+        for (int i = 0; i < 60; i++) { Frames(1); wallTop = Mathf.Max(wallTop, body.transform.position.y); }
+        Assert.False(body.isWallClimbing);
+        Assert.InRange(wallTop - from, (floorTop - ground) * 0.8f, (floorTop - ground) * 1.5f);
+    }
+
+    [Fact]
+    public void MouseLookTurnsAsFarAtThirtyFramesASecondAsAtSixty()
+    {
+        var body = StartSolo();
+        var camera = body.GetComponentInParent<NetworkPlayerController>().GetComponentInChildren<ThirdPersonFollowCamera>();
+        var mouse = UnityEngine.InputSystem.Mouse.current;
+        // Half a second of the same hand movement: 1 px a frame at 60 fps, 2 px a frame at 30 fps.
+        float start = camera.publishedYaw;
+        for (int i = 0; i < 30; i++) { mouse.SetDelta(new Vector2(1f, 0f)); Frames(1); }
+        Frames(30);
+        float at60 = camera.publishedYaw - start;
+        start = camera.publishedYaw;
+        for (int i = 0; i < 15; i++) { mouse.SetDelta(new Vector2(2f, 0f)); Engine.Frame(1f / 30f); }
+        Frames(30);
+        Assert.True(at60 > 20f);
+        Assert.InRange(camera.publishedYaw - start, at60 * 0.8f, at60 * 1.25f);
+    }
+
+    [Fact]
     public void TheTouchJoystickWalks()
     {
         var body = StartSolo();
