@@ -244,9 +244,9 @@ public class PlatformAndGateController : NetworkBehaviour
         PrototypeArcadeController arcade = other.GetComponentInParent<PrototypeArcadeController>();
         if (arcade == null) return;
 
-        // Ignores trigger re-entry for a rider already attached; any pending grace timer keeps
-        // running in that case.
-        if (_ridingPlayers.Contains(arcade)) return;
+        // A rider already attached who re-enters within the grace window stays attached: its
+        // pending grace timer is cancelled.
+        if (_ridingPlayers.Contains(arcade)) { RemoveGraceTimer(arcade); return; }
 
         // --- Direction check ---
         // Uses the player's up axis and velocity (velocity + verticalVelocity)

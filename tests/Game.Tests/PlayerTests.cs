@@ -217,9 +217,9 @@ public class EmoteAndScoreboardTests : World
 /// <summary>Job 10: keyboard and touch joystick walk and jump the player through the fixed-step prediction; a planet, a gravity zone and a gravity plane bend gravity; the lift's gate.</summary>
 public class MovementTests : World
 {
-    static PrototypeArcadeController StartSolo(int map = 0)
+    static PrototypeArcadeController StartSolo(int map = 0, int gravity = -30)
     {
-        Host("Ana", map: map);
+        Host("Ana", map: map, gravity: gravity);
         Frames(90);
         return Object.FindObjectsByType<NetworkPlayerController>(FindObjectsSortMode.None).Single().GetComponentInChildren<PrototypeArcadeController>();
     }
@@ -319,6 +319,31 @@ public class MovementTests : World
         }
         Assert.Equal(closed, lowest, 2);
         Assert.True(highest > closed + 5f);
+    }
+
+    [Fact]
+    public void TheLiftKeepsCarryingARiderWhoHopsOnIt()
+    {
+        // Under strong gravity a hop leaves the lift's trigger for less than its exit grace.
+        var body = StartSolo(map: 1, gravity: -60);
+        var lift = Commands.Find("Lift").transform;
+        var keyboard = UnityEngine.InputSystem.Keyboard.current;
+        Assert.True(WalkTo(body, new Vector3(0f, 1f, -9f), 1f));
+        Assert.True(RunUntil(() => lift.position.y > 1f));
+        Assert.True(RunUntil(() => lift.position.y < 0.3f));
+        // While the lift waits below, the player jumps onto it from its edge.
+        Assert.True(WalkTo(body, lift.position, 4.5f));
+        keyboard.SetKey(UnityEngine.InputSystem.Key.W, true);
+        Hold(UnityEngine.InputSystem.Key.Space, 2);
+        Assert.True(RunUntil(() => body.transform.position.z < -14.5f, 60));
+        keyboard.SetKey(UnityEngine.InputSystem.Key.W, false);
+        Frames(20);
+        Assert.True(body.isRidingPlatform);
+
+        Hold(UnityEngine.InputSystem.Key.Space, 2);
+        Assert.True(RunUntil(() => lift.position.y > 7.9f));
+        Assert.True(body.isRidingPlatform);
+        Assert.True(body.transform.position.y > lift.position.y + 1f);
     }
 }
 

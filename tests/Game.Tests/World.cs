@@ -69,8 +69,8 @@ public abstract class World : IDisposable
     }
 
     /// <summary>From the menu, the player names himself and hosts a solo session (a LAN host with lan) with
-    /// the starting HP and map set on the solo panel; runs until the map's rules are spawned.</summary>
-    protected static void Host(string name, int hp = 100, int map = 0, bool lan = false)
+    /// the starting HP, map and gravity set on the solo panel; runs until the map's rules are spawned.</summary>
+    protected static void Host(string name, int hp = 100, int map = 0, bool lan = false, int gravity = -30)
     {
         Load(Scenes.Menu);
         Assert.True(RunUntil(() => MultiplayerManager.Instance.ServicesInitialized && FirebasePlayerService.Instance.IsReady));
@@ -78,7 +78,7 @@ public abstract class World : IDisposable
         field.text = name;
         field.EndEdit();
         Click("SoloPlayButton");
-        foreach (var (slider, value) in new[] { ("HPSlider", hp), ("MapSlider", map), ("PlayerSlider", lan ? 4 : 1) })
+        foreach (var (slider, value) in new[] { ("HPSlider", hp), ("MapSlider", map), ("PlayerSlider", lan ? 4 : 1), ("GravitySlider", gravity) })
             Commands.Find(slider).GetComponent<UnityEngine.UI.Slider>().value = value;
         Click("SoloStartButton");
         Assert.True(RunUntil(() => NetworkGameRules.Instance != null));
