@@ -99,10 +99,9 @@ public class PortalRingSpinner : MonoBehaviour
             if (overwriteList) ringObjects.Clear();
             foreach (Transform t in GetComponentsInChildren<Transform>(includeInactive))
             {
-                // GetComponentsInChildren includes the root itself, which must not orbit itself.
-                if (t == this.transform) continue;
-                // Every descendant is collected, grandchildren included, so nested meshes also
-                // become ring entries.
+                // Only direct children orbit: GetComponentsInChildren includes the root itself, which
+                // must not orbit itself, and nested meshes stay with their ring object.
+                if (t.parent != this.transform) continue;
                 if (overwriteList || !ringObjects.Contains(t)) ringObjects.Add(t);
             }
         }
@@ -121,9 +120,9 @@ public class PortalRingSpinner : MonoBehaviour
         {
             if (ringObjects[i] == null) continue;
 
-            // Snap to ring position before capturing base scale
+            // Snap to ring position, in the plane across spinAxis, before capturing base scale
             float a = i * angleStep * Mathf.Deg2Rad;
-            Vector3 ringPos = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * radius;
+            Vector3 ringPos = Quaternion.FromToRotation(Vector3.up, spinAxis) * new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * radius;
             ringObjects[i].localPosition = ringPos;
 
             // Captured before any pulse or punch touches the scale, so later scaling never
@@ -165,13 +164,13 @@ public class PortalRingSpinner : MonoBehaviour
             float phase = _phaseOffsets[i];
 
             // 1. Keep object on ring radius and apply vertical bob
-            // X/Z follow the rotation on the parent transform
+            // Both turned from up onto spinAxis; the spin follows the rotation on the parent transform
             float y = Mathf.Sin(Time.time * bobFrequency * Mathf.PI * 2f + phase) * bobAmplitude;
             // Recomputed each frame from the index so the bob cannot push an object off its ring
             // slot.
             float angle = (float)i / ringObjects.Count * Mathf.PI * 2f;
             Vector3 ringPos = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius;
-            ringObjects[i].localPosition = ringPos + Vector3.up * y;
+            ringObjects[i].localPosition = Quaternion.FromToRotation(Vector3.up, spinAxis) * (ringPos + Vector3.up * y);
 
             // 2. Scale pulse
             float scaleT = (Mathf.Sin(Time.time * scalePulseFrequency * Mathf.PI * 2f + phase) + 1f) / 2f;

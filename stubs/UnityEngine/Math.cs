@@ -418,6 +418,9 @@ namespace UnityEngine
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
+        // The shortest turn that takes fromDirection onto toDirection.
+        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection) => FromTo(fromDirection.normalized, toDirection.normalized);
+
         static Quaternion FromTo(Vector3 from, Vector3 to)
         {
             float dot = Mathf.Clamp(Vector3.Dot(from, to), -1f, 1f);

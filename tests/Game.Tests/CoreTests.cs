@@ -125,6 +125,26 @@ public class WorldEffectTests : World
         var light = ring.transform.GetChild(1);
         Assert.NotEqual(0f, light.localPosition.y);
     }
+
+    [Fact]
+    public void AVerticalPortalRingTurnsAcrossItsAxisAndItsLightsKeepTheirMeshes()
+    {
+        var ring = new GameObject("Ring");
+        var spinner = (PortalRingSpinner)null;
+        Engine.Build(() =>
+        {
+            for (int i = 0; i < 4; i++)
+                Build.Obj("Mesh", Build.Obj("RingLight" + i, ring.transform).transform, typeof(MeshRenderer)).At(0f, 0.5f, 0f);
+            spinner = ring.Add<PortalRingSpinner>(new { spinAxis = Vector3.forward, autoActivateOnStart = true });
+        });
+        Frames(30);
+        Assert.Equal(4, spinner.ringObjects.Count);
+        foreach (Transform light in ring.transform)
+        {
+            Assert.Equal(new Vector3(0f, 0.5f, 0f), light.GetChild(0).localPosition);
+            Assert.True(Mathf.Abs(light.position.z - ring.transform.position.z) <= spinner.bobAmplitude + 0.01f);
+        }
+    }
 }
 
 public class ProjectSettingsTests : World
