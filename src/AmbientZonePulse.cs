@@ -95,6 +95,7 @@ public class AmbientZonePulse : MonoBehaviour
     private float _masterIntensity;
     private float[] _baseLightIntensities;
     private Coroutine _fadeRoutine;
+    private Coroutine _flashRoutine;
 
     // ─────────────────────────────────────────────
     // Lifecycle
@@ -187,8 +188,8 @@ public class AmbientZonePulse : MonoBehaviour
             if (sceneLights[i] == null) continue;
 
             // With more lights than pulse objects, the extra lights reuse the last object's
-            // offset. This line throws when there are no pulse objects and groupSync is off.
-            float phase = groupSync ? 0f : _phaseOffsets[Mathf.Min(i, _phaseOffsets.Length - 1)];
+            // offset; with no pulse objects there is no offset to reuse.
+            float phase = groupSync || _phaseOffsets.Length == 0 ? 0f : _phaseOffsets[Mathf.Min(i, _phaseOffsets.Length - 1)];
             float pulse = (Mathf.Sin((Time.time + phase) * breathFrequency * Mathf.PI * 2f) + 1f) / 2f;
             float target = Mathf.Lerp(lightIntensityMin, lightIntensityMax, pulse) * _masterIntensity;
 
@@ -248,8 +249,8 @@ public class AmbientZonePulse : MonoBehaviour
     public void Flash(float intensity = 3f, float duration = 0.15f)
     {
         // Not tracked in _fadeRoutine, so it can overlap a fade; when it ends it restores the
-        // intensity it saw at its start.
-        StartCoroutine(FlashRoutine(intensity, duration));
+        // intensity it saw at its start, unless a fade-out completes first and stops it.
+        _flashRoutine = StartCoroutine(FlashRoutine(intensity, duration));
     }
 
     // ─────────────────────────────────────────────
@@ -273,8 +274,11 @@ public class AmbientZonePulse : MonoBehaviour
 
     private System.Collections.IEnumerator FadeOutAndReset()
     {
-        // Materials and lights are reset only once the fade has fully reached zero.
-        yield return StartCoroutine(FadeMaster(0f, fadeOutDuration));
+        // Materials and lights are reset only once the fade has fully reached zero. The fade runs
+        // inside this routine, so stopping it (Activate) also stops the fade.
+        yield return FadeMaster(0f, fadeOutDuration);
+        // A flash still running would restore its starting intensity after the reset.
+        if (_flashRoutine != null) StopCoroutine(_flashRoutine);
 
         foreach (Renderer r in pulseObjects)
         {

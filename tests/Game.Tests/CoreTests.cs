@@ -145,6 +145,20 @@ public class WorldEffectTests : World
             Assert.True(Mathf.Abs(light.position.z - ring.transform.position.z) <= spinner.bobAmplitude + 0.01f);
         }
     }
+
+    [Fact]
+    public void AnAmbientZoneWithOnlyALightPulsesIt()
+    {
+        var zone = new GameObject("AmbientPulse");
+        var light = (Light)null;
+        Engine.Build(() =>
+        {
+            light = Build.Obj("PulseLight", zone.transform).Add<Light>();
+            zone.Add<AmbientZonePulse>(new { sceneLights = new[] { light }, autoActivateOnStart = true });
+        });
+        Frames(60);
+        Assert.True(light.intensity > 0f);
+    }
 }
 
 public class ProjectSettingsTests : World
