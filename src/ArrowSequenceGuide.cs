@@ -161,8 +161,8 @@ public class ArrowSequenceGuide : MonoBehaviour
             _sequenceRoutine = null;
         }
 
-        // Also undoes any scale punch still running, but those coroutines keep running and can
-        // write a scale after this reset.
+        // Also undoes any scale punch still running; those coroutines stop once their arrow is
+        // no longer active.
         for (int i = 0; i < arrows.Count; i++)
         {
             if (arrows[i] == null) continue;
@@ -218,8 +218,8 @@ public class ArrowSequenceGuide : MonoBehaviour
         _active[index] = true;
         arrows[index].sharedMaterial = materialOn;
 
-        // Scale punch on activation
-        if (_sequenceRoutine != null)
+        // Scale punch on activation (also on the first arrow, lit before _sequenceRoutine is set)
+        if (_isRunning)
             StartCoroutine(ScalePunch(index));
     }
 
@@ -234,7 +234,7 @@ public class ArrowSequenceGuide : MonoBehaviour
 
         while (elapsed < half)
         {
-            if (arrows[index] == null) yield break;
+            if (arrows[index] == null || !_active[index]) yield break;
             elapsed += Time.deltaTime;
             arrows[index].transform.localScale = Vector3.Lerp(base3, peak, elapsed / half);
             yield return null;
@@ -243,7 +243,7 @@ public class ArrowSequenceGuide : MonoBehaviour
         elapsed = 0f;
         while (elapsed < half)
         {
-            if (arrows[index] == null) yield break;
+            if (arrows[index] == null || !_active[index]) yield break;
             elapsed += Time.deltaTime;
             arrows[index].transform.localScale = Vector3.Lerp(peak, base3, elapsed / half);
             yield return null;

@@ -53,6 +53,8 @@ public class GravityLoop : GravitySource
     private Vector3[] _cachedSplinePoints;
     private int[] _cachedSplineSegments;
     private float[] _cachedSplineTs;
+    // Farthest cached sample from the loop centre, so GetGravity's bound covers points placed freely.
+    private float _splineReach;
 
     private void Start()
     {
@@ -90,6 +92,7 @@ public class GravityLoop : GravitySource
             _cachedSplinePoints[i] = CatmullRom(seg, t);
             _cachedSplineSegments[i] = seg;
             _cachedSplineTs[i] = t;
+            _splineReach = Mathf.Max(_splineReach, Vector3.Distance(_cachedSplinePoints[i], transform.position + transform.rotation * loopOffset));
         }
 
         _splineDirty = false;
@@ -101,9 +104,11 @@ public class GravityLoop : GravitySource
 
         Vector3 loopCenter = transform.position + transform.rotation * loopOffset;
         float dist = Vector3.Distance(position, loopCenter);
-        // This bound treats the loop as an oval of loopRadiusX by loopRadiusY around loopCenter,
-        // so control points placed far outside that oval can be culled here.
-        float maxRadius = loopRadiusX + loopRadiusY + Mathf.Max(falloffRadiusX, falloffRadiusY);
+        // This bound covers an oval of loopRadiusX by loopRadiusY around loopCenter and the spline
+        // itself, so control points placed far outside that oval are not culled here.
+        EnsureSplineCache();
+        float maxRadius = Mathf.Max(loopRadiusX + loopRadiusY + Mathf.Max(falloffRadiusX, falloffRadiusY),
+            _splineReach + Mathf.Max(falloffRadiusX, falloffRadiusY) * 1.5f);
 
         // Early exit if far from the loop's bounding sphere, no need to compute closest point yet.
         if (dist > maxRadius) return Vector3.zero;
@@ -238,12 +243,12 @@ public class GravityLoop : GravitySource
     private Vector3 CatmullRom(int segmentIndex, float t)
     {
         int total = controlPoints.Count;
-        // Indices wrap on every call, so on an open curve the end segments take their outer
-        // tangents from the opposite end.
-        int p0i = (segmentIndex - 1 + total) % total;
+        // Indices wrap on a closed loop; on an open curve the end segments repeat their own end
+        // point as the outer tangent instead of taking one from the opposite end.
+        int p0i = closedLoop ? (segmentIndex - 1 + total) % total : Mathf.Max(segmentIndex - 1, 0);
         int p1i = segmentIndex % total;
         int p2i = (segmentIndex + 1) % total;
-        int p3i = (segmentIndex + 2) % total;
+        int p3i = closedLoop ? (segmentIndex + 2) % total : Mathf.Min(segmentIndex + 2, total - 1);
 
         // A missing Transform collapses that segment to the world origin rather than throwing.
         if (controlPoints[p0i] == null || controlPoints[p1i] == null ||

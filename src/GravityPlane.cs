@@ -77,9 +77,9 @@ public class GravityPlane : GravitySource
         Vector3 center = transform.position;
         Quaternion rot = transform.rotation;
 
-        // Use raw scale for the plane quad (never range)
-        float w = transform.localScale.x;
-        float z = transform.localScale.z;
+        // Use the world scale, as GetGravity does, for the plane quad (never range)
+        float w = transform.lossyScale.x;
+        float z = transform.lossyScale.z;
 
         Gizmos.matrix = Matrix4x4.TRS(center, rot, Vector3.one);
 
@@ -98,8 +98,8 @@ public class GravityPlane : GravitySource
         // Edge falloff boundary
         if (edgeFalloffFraction > 0f)
         {
-            float offsetW = w * edgeFalloffFraction;
-            float offsetZ = z * edgeFalloffFraction;
+            float offsetW = w * 0.5f * edgeFalloffFraction;
+            float offsetZ = z * 0.5f * edgeFalloffFraction;
             Gizmos.color = new Color(0f, 1f, 0.5f, 0.4f);
             // Marks where full strength begins, one fade band in from each edge.
             Gizmos.DrawWireCube(Vector3.up * range * 0.5f,

@@ -73,28 +73,27 @@ public class GravitySpline : GravitySource
     }
 
     /// <summary>
-    /// Neighbours wrap with modulo, so on an open spline the first and last segments borrow the
-    /// opposite end as their outer control point.
+    /// Neighbours wrap with modulo on a closed loop; on an open spline, and where a neighbour is
+    /// unassigned, the segment's own end point stands in as its outer control point.
     /// </summary>
     private Vector3 CatmullRom(int segmentIndex, float t)
     {
         int count = controlPoints.Count;
         
         // Adding count before the modulo keeps index 0 from giving -1; with 5 points, segment 0
-        // uses point 4 as p0.
-        int i0 = (segmentIndex - 1 + count) % count;
+        // of a closed loop uses point 4 as p0.
+        int i0 = closedLoop ? (segmentIndex - 1 + count) % count : Mathf.Max(segmentIndex - 1, 0);
         int i1 = segmentIndex % count;
         int i2 = (segmentIndex + 1) % count;
-        int i3 = (segmentIndex + 2) % count;
+        int i3 = closedLoop ? (segmentIndex + 2) % count : Mathf.Min(segmentIndex + 2, count - 1);
 
-        if (controlPoints[i0] == null || controlPoints[i1] == null || 
-            controlPoints[i2] == null || controlPoints[i3] == null)
+        if (controlPoints[i1] == null || controlPoints[i2] == null)
             return Vector3.zero;
 
-        Vector3 p0 = controlPoints[i0].position;
+        Vector3 p0 = controlPoints[i0] != null ? controlPoints[i0].position : controlPoints[i1].position;
         Vector3 p1 = controlPoints[i1].position;
         Vector3 p2 = controlPoints[i2].position;
-        Vector3 p3 = controlPoints[i3].position;
+        Vector3 p3 = controlPoints[i3] != null ? controlPoints[i3].position : controlPoints[i2].position;
 
         float t2 = t * t;
         float t3 = t2 * t;

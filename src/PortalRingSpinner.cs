@@ -248,9 +248,9 @@ public class PortalRingSpinner : MonoBehaviour
         // Each half lasts punchDuration/2; at 0.2 that is 0.1 seconds up and 0.1 down.
         float half = punchDuration / 2f, e = 0f;
 
-        while (e < half) { if (ringObjects[index] == null) yield break; e += Time.deltaTime; ringObjects[index].localScale = Vector3.Lerp(baseS, peak, e / half); yield return null; }
+        while (e < half) { if (ringObjects[index] == null || !_active[index]) yield break; e += Time.deltaTime; ringObjects[index].localScale = Vector3.Lerp(baseS, peak, e / half); yield return null; }
         e = 0f;
-        while (e < half) { if (ringObjects[index] == null) yield break; e += Time.deltaTime; ringObjects[index].localScale = Vector3.Lerp(peak, baseS, e / half); yield return null; }
+        while (e < half) { if (ringObjects[index] == null || !_active[index]) yield break; e += Time.deltaTime; ringObjects[index].localScale = Vector3.Lerp(peak, baseS, e / half); yield return null; }
         // Snaps exactly to base, since the last step can overshoot past half.
         if (ringObjects[index] != null) ringObjects[index].localScale = baseS;
     }

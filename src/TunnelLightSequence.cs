@@ -220,7 +220,7 @@ public class TunnelLightSequence : MonoBehaviour
         // Punch UP
         while (elapsed < half)
         {
-            if (lights[index] == null) yield break;
+            if (lights[index] == null || !_active[index]) yield break;
             elapsed += Time.deltaTime;
             lights[index].transform.localScale = Vector3.Lerp(baseS, peak, elapsed / half);
             yield return null;
@@ -229,7 +229,7 @@ public class TunnelLightSequence : MonoBehaviour
         elapsed = 0f;
         while (elapsed < half)
         {
-            if (lights[index] == null) yield break;
+            if (lights[index] == null || !_active[index]) yield break;
             elapsed += Time.deltaTime;
             lights[index].transform.localScale = Vector3.Lerp(peak, baseS, elapsed / half);
             yield return null;

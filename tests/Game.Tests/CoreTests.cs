@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using Xunit;
@@ -85,6 +86,23 @@ public class GravityTests : World
         Object.DestroyImmediate(high.gameObject);
         Assert.Equal(1, CustomGravity.SourceCount);
         CustomGravity.playerIsSprinting = false;
+    }
+
+    [Fact]
+    public void ALoopPullsBesideControlPointsPlacedBeyondItsOval()
+    {
+        // Control points on a circle of radius 30 about the loop's object; its oval radii keep their defaults.
+        Engine.Build(() =>
+        {
+            var loop = Build.Obj("GravityLoop");
+            var points = new List<Transform>();
+            for (int i = 0; i < 8; i++)
+                points.Add(Build.Obj("LoopPoint" + i, loop.transform).At(30f * Mathf.Cos(i * Mathf.PI / 4f), 30f * Mathf.Sin(i * Mathf.PI / 4f), 0f).transform);
+            loop.Add<GravityLoop>(new { controlPoints = points });
+        });
+        Frames(1);
+        // A unit inside the tube at the top of the loop: pulled onto it.
+        Assert.True(CustomGravity.GetGravity(new Vector3(0f, 29f, 0f)).y > 9f);
     }
 }
 
