@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using Xunit;
@@ -97,6 +98,23 @@ public class GravityTests : World
         Assert.Equal(1, CustomGravity.SourceCount);
         CustomGravity.playerIsSprinting = false;
     }
+
+    [Fact]
+    public void ALoopPullsBesideControlPointsPlacedBeyondItsOval()
+    {
+        // Control points on a circle of radius 30 about the loop's object; its oval radii keep their defaults.
+        Engine.Build(() =>
+        {
+            var loop = Build.Obj("GravityLoop");
+            var points = new List<Transform>();
+            for (int i = 0; i < 8; i++)
+                points.Add(Build.Obj("LoopPoint" + i, loop.transform).At(30f * Mathf.Cos(i * Mathf.PI / 4f), 30f * Mathf.Sin(i * Mathf.PI / 4f), 0f).transform);
+            loop.Add<GravityLoop>(new { controlPoints = points });
+        });
+        Frames(1);
+        // A unit inside the tube at the top of the loop: pulled onto it.
+        Assert.True(CustomGravity.GetGravity(new Vector3(0f, 29f, 0f)).y > 9f);
+    }
 }
 
 public class SpawnPointTests : World
@@ -135,6 +153,40 @@ public class WorldEffectTests : World
         Assert.NotEqual(Quaternion.identity, ring.transform.rotation);
         var light = ring.transform.GetChild(1);
         Assert.NotEqual(0f, light.localPosition.y);
+    }
+
+    [Fact]
+    public void AVerticalPortalRingTurnsAcrossItsAxisAndItsLightsKeepTheirMeshes()
+    {
+        var ring = new GameObject("Ring");
+        var spinner = (PortalRingSpinner)null;
+        Engine.Build(() =>
+        {
+            for (int i = 0; i < 4; i++)
+                Build.Obj("Mesh", Build.Obj("RingLight" + i, ring.transform).transform, typeof(MeshRenderer)).At(0f, 0.5f, 0f);
+            spinner = ring.Add<PortalRingSpinner>(new { spinAxis = Vector3.forward, autoActivateOnStart = true });
+        });
+        Frames(30);
+        Assert.Equal(4, spinner.ringObjects.Count);
+        foreach (Transform light in ring.transform)
+        {
+            Assert.Equal(new Vector3(0f, 0.5f, 0f), light.GetChild(0).localPosition);
+            Assert.True(Mathf.Abs(light.position.z - ring.transform.position.z) <= spinner.bobAmplitude + 0.01f);
+        }
+    }
+
+    [Fact]
+    public void AnAmbientZoneWithOnlyALightPulsesIt()
+    {
+        var zone = new GameObject("AmbientPulse");
+        var light = (Light)null;
+        Engine.Build(() =>
+        {
+            light = Build.Obj("PulseLight", zone.transform).Add<Light>();
+            zone.Add<AmbientZonePulse>(new { sceneLights = new[] { light }, autoActivateOnStart = true });
+        });
+        Frames(60);
+        Assert.True(light.intensity > 0f);
     }
 }
 
