@@ -100,7 +100,8 @@ public class PlayerCombat : NetworkBehaviour
         WeaponConfig wc = controller.allWeapons[weaponIndex];
         if (wc == null) return;
         if (Time.time < nextServerAttackTime) return;
-        nextServerAttackTime = Time.time + wc.fireRate;
+        // A quarter of the weapon's cooldown is left as slack, so shots that arrive closer together than sent still count
+        nextServerAttackTime = Time.time + wc.fireRate * 0.75f;
 
         origin = controller.attackOrigin ? controller.attackOrigin.position : controller.transform.position + controller.upAxis * 1.5f;
         direction = direction.normalized;
