@@ -903,9 +903,9 @@ public class PrototypeArcadeController : MonoBehaviour
         // Skipped during wall climb, which manages these values itself.
         if (!isWallClimbing)
         {
-            bool hasGravitySource = Vector3.Angle(upAxis, Vector3.up) > 45f;
-            cc.slopeLimit = hasGravitySource ? 90f : 75f;
-            cc.stepOffset = hasGravitySource ? 0f : 0.3f;
+            bool gravityTilted = Vector3.Angle(upAxis, Vector3.up) > 45f;
+            cc.slopeLimit = gravityTilted ? 90f : 75f;
+            cc.stepOffset = gravityTilted ? 0f : 0.3f;
         }
 
         Vector3 inputDir = new Vector3(moveInput.x, 0, moveInput.y);
@@ -1319,11 +1319,11 @@ public class PrototypeArcadeController : MonoBehaviour
 
             Vector3 finalDir = totalApplied.normalized;
             float finalDist = totalApplied.magnitude;
-            Vector3 capTop = transform.position + upAxis * cc.radius;
-            Vector3 capBottom = transform.position + upAxis * (cc.height - cc.radius);
+            Vector3 capLower = transform.position + upAxis * cc.radius;
+            Vector3 capUpper = transform.position + upAxis * (cc.height - cc.radius);
 
             // Final surface check to prevent overshoot under oblique motion
-            if (Physics.CapsuleCast(capTop, capBottom, cc.radius * 0.9f, finalDir,
+            if (Physics.CapsuleCast(capLower, capUpper, cc.radius * 0.9f, finalDir,
                 out RaycastHit finalHit, finalDist + 0.02f, moveMask, QueryTriggerInteraction.Ignore))
             {
                 float applyDist = Mathf.Max(0f, finalHit.distance - 0.01f);
@@ -1598,15 +1598,15 @@ public class PrototypeArcadeController : MonoBehaviour
             return;
         }
 
-        Vector3 worldFwd = Vector3.Cross(upAxis, meshFwd.sqrMagnitude > 0.01f ? meshFwd : transform.forward).normalized;
+        Vector3 sideAxis = Vector3.Cross(upAxis, meshFwd.sqrMagnitude > 0.01f ? meshFwd : transform.forward).normalized;
         RaycastHit hit;
 
-        if (Physics.Raycast(transform.position, worldFwd, out hit, wallCheckDistance, wallMask))
+        if (Physics.Raycast(transform.position, sideAxis, out hit, wallCheckDistance, wallMask))
         {
             wallNormal = hit.normal;
             StartWallRun();
         }
-        else if (Physics.Raycast(transform.position, -worldFwd, out hit, wallCheckDistance, wallMask))
+        else if (Physics.Raycast(transform.position, -sideAxis, out hit, wallCheckDistance, wallMask))
         {
             wallNormal = hit.normal;
             StartWallRun();
@@ -1696,27 +1696,27 @@ public class PrototypeArcadeController : MonoBehaviour
 
         // --- Angled probes for slanted surfaces ---
 
-        Quaternion isClimbingRotRight = Quaternion.AngleAxis(35f, upAxis);
-        Quaternion isClimbingRotLeft = Quaternion.AngleAxis(-35f, upAxis);
+        Quaternion probeRotRight = Quaternion.AngleAxis(35f, upAxis);
+        Quaternion probeRotLeft = Quaternion.AngleAxis(-35f, upAxis);
 
         // Compute surface normal ahead
         if (!Physics.Raycast(bodyCenter, forwardAxis, out lastWallHit, detectDist, wallMask))
         {
-            if (Physics.Raycast(bodyCenter, isClimbingRotRight * forwardAxis, out RaycastHit hitRight, detectDist, wallMask))
+            if (Physics.Raycast(bodyCenter, probeRotRight * forwardAxis, out RaycastHit hitRight, detectDist, wallMask))
                 lastWallHit = hitRight;
-            else if (Physics.Raycast(bodyCenter, isClimbingRotLeft * forwardAxis, out RaycastHit hitLeft, detectDist, wallMask))
+            else if (Physics.Raycast(bodyCenter, probeRotLeft * forwardAxis, out RaycastHit hitLeft, detectDist, wallMask))
                 lastWallHit = hitLeft;
         }
 
         // Forward probing to keep climbing or exit when terrain ends
         float continueDist = isWallClimbing ? 2.5f : 1.5f; // Easier to continue than to start
         bool wallAhead = Physics.Raycast(bodyCenter, forwardAxis, continueDist, wallMask) ||
-                         Physics.Raycast(bodyCenter, isClimbingRotRight * forwardAxis, continueDist, wallMask) ||
-                         Physics.Raycast(bodyCenter, isClimbingRotLeft * forwardAxis, continueDist, wallMask);
+                         Physics.Raycast(bodyCenter, probeRotRight * forwardAxis, continueDist, wallMask) ||
+                         Physics.Raycast(bodyCenter, probeRotLeft * forwardAxis, continueDist, wallMask);
 
         bool wallContinuesHigh = Physics.Raycast(climbDetectHigh, forwardAxis, continueDist, wallMask) ||
-                                Physics.Raycast(climbDetectHigh, isClimbingRotRight * forwardAxis, continueDist, wallMask) ||
-                                Physics.Raycast(climbDetectHigh, isClimbingRotLeft * forwardAxis, continueDist, wallMask);
+                                Physics.Raycast(climbDetectHigh, probeRotRight * forwardAxis, continueDist, wallMask) ||
+                                Physics.Raycast(climbDetectHigh, probeRotLeft * forwardAxis, continueDist, wallMask);
 
         // Wall lost while climbing: give a small buffer before exiting to prevent instant detachment
         if (isWallClimbing && !wallAhead)
@@ -1801,15 +1801,15 @@ public class PrototypeArcadeController : MonoBehaviour
 
 
             // --- Face the wall ---
-            Vector3 movementInputFwd = Vector3.ProjectOnPlane(-lastWallHit.normal, upAxis);
+            Vector3 wallFacingFwd = Vector3.ProjectOnPlane(-lastWallHit.normal, upAxis);
 
-            if (movementInputFwd.sqrMagnitude > 0.01f)
+            if (wallFacingFwd.sqrMagnitude > 0.01f)
             {
-                movementInputFwd.Normalize(); // Safely normalize before applying to meshFwd
-                meshFwd = movementInputFwd;
+                wallFacingFwd.Normalize(); // Safely normalize before applying to meshFwd
+                meshFwd = wallFacingFwd;
                 // Sync body yaw with the climb facing so the camera anchor doesn't
                 // snap to a stale yaw when the climb ends.
-                Vector3 climbYawDir = new Vector3(movementInputFwd.x, 0f, movementInputFwd.z);
+                Vector3 climbYawDir = new Vector3(wallFacingFwd.x, 0f, wallFacingFwd.z);
                 if (climbYawDir.sqrMagnitude > 0.1f)
                 {
                     float climbYaw = Mathf.Atan2(climbYawDir.x, climbYawDir.z) * Mathf.Rad2Deg;
@@ -1922,9 +1922,8 @@ public class PrototypeArcadeController : MonoBehaviour
             float climbAngleCorrection = Mathf.Abs(Vector3.Dot(surfaceUp, upAxis)); // 0.707 at 45 deg, ~0.0 at wall
             float climbAngleBoost = climbAngleCorrection > 0.001f ? (1f / climbAngleCorrection) : 1f;
             climbAngleBoost = Mathf.Clamp(climbAngleBoost, 1.0f, 2.0f);
-            float totalClimbBoost = climbAngleBoost;
 
-            velocity = climbInput * wallClimbSpeed * totalClimbBoost;
+            velocity = climbInput * wallClimbSpeed * climbAngleBoost;
             verticalVelocity = 0f;
 
 
@@ -2113,7 +2112,7 @@ public class PrototypeArcadeController : MonoBehaviour
                 // Camera-locked: match the overlay aim exactly.
                 shootDir = Camera.main.ScreenPointToRay(
                     aimTargetOverlay != null
-                        ? (Vector3)aimTargetOverlay.position
+                        ? aimTargetOverlay.position
                         : new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f)).direction;
             }
             else
@@ -2178,12 +2177,12 @@ public class PrototypeArcadeController : MonoBehaviour
         if (IsInFortniteMode() && Camera.main != null)
         {
             Ray screenRay = Camera.main.ScreenPointToRay(aimTargetOverlay != null
-                    ? (Vector3)aimTargetOverlay.position
+                    ? aimTargetOverlay.position
                     : new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f));
 
             Vector3 targetPointInSpace;
-            if (Physics.Raycast(screenRay, out RaycastHit sph, wc.range, aimRaycastMask))
-                targetPointInSpace = sph.point;
+            if (Physics.Raycast(screenRay, out RaycastHit aimHit, wc.range, aimRaycastMask))
+                targetPointInSpace = aimHit.point;
             else
                 targetPointInSpace = screenRay.GetPoint(wc.range);
 
@@ -3128,19 +3127,19 @@ public class PrototypeArcadeController : MonoBehaviour
         if (animator == null) return;
 
         bool isMelee = (type == 0 || type == 1);
-        bool is2H = (type >= 2);
+        bool isRanged = (type >= 2);
 
         // Left hand IK only for two-handed ranged weapons
-        bool isTwoHanded = is2H && currentWeapon != null && currentWeapon.is2H;
+        bool isTwoHanded = isRanged && currentWeapon != null && currentWeapon.is2H;
 
         // LAYER RULES:
         // Melee types (0/1) = melee layer only
         // Ranged types (2+) = ranged layer + right hand IK/aim
         animator.SetLayerWeight(meleeLayerIndex, isMelee ? 1f : 0f);
-        animator.SetLayerWeight(rangedLayerIndex, is2H ? 1f : 0f);
-        if (_rightHandIK != null) _rightHandIK.weight = is2H ? 1f : 0f;
+        animator.SetLayerWeight(rangedLayerIndex, isRanged ? 1f : 0f);
+        if (_rightHandIK != null) _rightHandIK.weight = isRanged ? 1f : 0f;
         if (_leftHandIK != null) _leftHandIK.weight = isTwoHanded ? 1f : 0f;
-        if (_rightHandAim != null) _rightHandAim.weight = is2H ? 1f : 0f;
+        if (_rightHandAim != null) _rightHandAim.weight = isRanged ? 1f : 0f;
 
         if (isMelee)
         {
@@ -3288,8 +3287,8 @@ public class PrototypeArcadeController : MonoBehaviour
             if (aimTargetOverlay != null)
             {
                 Ray screenRay = Camera.main.ScreenPointToRay(aimTargetOverlay.position);
-                if (Physics.Raycast(screenRay, out RaycastHit ray, 500f, aimRaycastMask))
-                    targetWorldPos = ray.point;
+                if (Physics.Raycast(screenRay, out RaycastHit screenHit, 500f, aimRaycastMask))
+                    targetWorldPos = screenHit.point;
                 else
                     targetWorldPos = screenRay.GetPoint(20f);
             }
@@ -3336,9 +3335,8 @@ public class PrototypeArcadeController : MonoBehaviour
             // --- Non-owner aim: rebuild from synced camera yaw/pitch ---
             float syncYawDelta = Mathf.Clamp(Mathf.DeltaAngle(yaw, lookInputCameraYaw), -yawLimit, yawLimit);
             float syncPitchRad = Mathf.Clamp(lookInputCameraPitch, -pitchDownLimit, pitchUpLimit) * Mathf.Deg2Rad;
-            Vector3 syncAimDir = (Quaternion.AngleAxis(syncYawDelta, upAxis) * baseFwd * Mathf.Cos(syncPitchRad) +
+            finalAimDir = (Quaternion.AngleAxis(syncYawDelta, upAxis) * baseFwd * Mathf.Cos(syncPitchRad) +
                                   upAxis * Mathf.Sin(syncPitchRad)).normalized;
-            finalAimDir = syncAimDir;
             aimTarget = aimOrigin + finalAimDir * 20f;
         }
 
