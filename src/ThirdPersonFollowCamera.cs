@@ -607,14 +607,14 @@ public class ThirdPersonFollowCamera : MonoBehaviour
         }
 
         // Fast zoom-in when obstacle detected, slow zoom-out when clear
-        float zoomSpeed = desiredDistanceMax < currentDistance
+        float collisionZoomSpeed = desiredDistanceMax < currentDistance
             ? maxDistanceChangePerSecond * 5f
             : maxDistanceChangePerSecond;
 
         currentDistance = Mathf.Lerp(
             currentDistance,
             desiredDistanceMax,
-            Time.deltaTime * zoomSpeed
+            Time.deltaTime * collisionZoomSpeed
         );
 
         // Apply shake to final position
