@@ -307,14 +307,12 @@ public class MobileInputManager : MonoBehaviour
         if (_camRef != null &&
             (_camRef.fortniteCamera || _camRef.publishedSteerMode))
         {
-            float x     = MoveInput.x;
-            float z     = MoveInput.y;
             float mag   = MoveInput.magnitude;
 
             if (mag > 0.01f)
             {
                 // Angle from straight up, 0 to 180 degrees, ignoring left or right.
-                float angleDeg = Mathf.Abs(Mathf.Atan2(x, z) * Mathf.Rad2Deg);
+                float angleDeg = Mathf.Abs(Mathf.Atan2(MoveInput.x, MoveInput.y) * Mathf.Rad2Deg);
 
                 // Crossed commit threshold — player pushed toward new direction
                 if (!_joystickTurnCommitted && angleDeg > joystickTurnThreshold)
