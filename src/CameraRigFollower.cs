@@ -14,8 +14,8 @@ public class CameraRigFollower : MonoBehaviour
 
     private bool IsLocalOwnerTarget()
     {
-        var nob = target ? target.GetComponentInParent<NetworkPlayerController>() : null;
-        return nob && nob.IsOwner;
+        var npc = target ? target.GetComponentInParent<NetworkPlayerController>() : null;
+        return npc && npc.IsOwner;
     }
 
     private void LateUpdate()
