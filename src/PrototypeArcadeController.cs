@@ -1101,11 +1101,11 @@ public class PrototypeArcadeController : MonoBehaviour
             {
                 if (meshFwd.sqrMagnitude < 0.01f)
                 {
-                    Vector3 camForward = Quaternion.Euler(0, yaw, 0) * Vector3.forward;
-                    Vector3 camRight = Quaternion.Euler(0, yaw, 0) * Vector3.right;
-                    meshFwd = Vector3.ProjectOnPlane(camForward, upAxis);
+                    Vector3 bodyForward = Quaternion.Euler(0, yaw, 0) * Vector3.forward;
+                    Vector3 bodyRight = Quaternion.Euler(0, yaw, 0) * Vector3.right;
+                    meshFwd = Vector3.ProjectOnPlane(bodyForward, upAxis);
                     if (meshFwd.sqrMagnitude < 0.001f)
-                        meshFwd = Vector3.Cross(camRight, upAxis);
+                        meshFwd = Vector3.Cross(bodyRight, upAxis);
                 }
                 meshFwd = meshFwd.sqrMagnitude > 0.001f ? meshFwd.normalized : Vector3.forward;
             }
@@ -2648,9 +2648,9 @@ public class PrototypeArcadeController : MonoBehaviour
     public float GetVisualFootOffset()
     {
         float slopeRad = Vector3.Angle(upAxis, Vector3.up) * Mathf.Deg2Rad;
-        float combatCapH = cc.height * 0.5f;
-        float combatCapR = cc.radius;
-        return -Mathf.Lerp(combatCapH, combatCapR, Mathf.Abs(Mathf.Sin(slopeRad)));
+        float capHalfHeight = cc.height * 0.5f;
+        float capRadius = cc.radius;
+        return -Mathf.Lerp(capHalfHeight, capRadius, Mathf.Abs(Mathf.Sin(slopeRad)));
     }
 
     public void AutoSetupVisualMesh()
