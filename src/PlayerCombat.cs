@@ -339,7 +339,7 @@ public class PlayerCombat : NetworkBehaviour
         var weapon = pac.currentWeapon;
         AudioClip sfx = null;
         string fxName = "";
-        string mholeName = "";
+        string holeName = "";
         float holeDur = weapon.bulletHoleDuration;
 
         switch (surfaceTag)
@@ -354,17 +354,17 @@ public class PlayerCombat : NetworkBehaviour
             case "Metal":
                 sfx = weapon.GetHitMetalSfx();
                 fxName = weapon.hitMetalEffectName;
-                mholeName = weapon.isMelee ? weapon.meleeHitSurfaceEffectName : weapon.bulletHoleEffectName;
+                holeName = weapon.isMelee ? weapon.meleeHitSurfaceEffectName : weapon.bulletHoleEffectName;
                 break;
             case "Wood":
                 sfx = weapon.GetHitWoodSfx();
                 fxName = weapon.hitConcreteEffectName;
-                mholeName = weapon.isMelee ? weapon.meleeHitSurfaceEffectName : weapon.bulletHoleEffectName;
+                holeName = weapon.isMelee ? weapon.meleeHitSurfaceEffectName : weapon.bulletHoleEffectName;
                 break;
             case "Glass":
                 sfx = weapon.GetHitGlassSfx();
                 fxName = weapon.hitConcreteEffectName;
-                mholeName = weapon.isMelee ? weapon.meleeHitSurfaceEffectName : weapon.bulletHoleEffectName;
+                holeName = weapon.isMelee ? weapon.meleeHitSurfaceEffectName : weapon.bulletHoleEffectName;
                 holeDur = 5.0f;
                 break;
             case "Explosion":
@@ -376,7 +376,7 @@ public class PlayerCombat : NetworkBehaviour
             default:
                 sfx = weapon.GetHitConcreteSfx();
                 fxName = weapon.hitConcreteEffectName;
-                mholeName = weapon.isMelee ? weapon.meleeHitSurfaceEffectName : weapon.bulletHoleEffectName;
+                holeName = weapon.isMelee ? weapon.meleeHitSurfaceEffectName : weapon.bulletHoleEffectName;
                 break;
         }
 
@@ -393,15 +393,15 @@ public class PlayerCombat : NetworkBehaviour
 
         if (surfaceTag == "Flesh" || surfaceTag == "Player")
         {
-            mholeName = "";
+            holeName = "";
         }
 
-        if (!string.IsNullOrEmpty(mholeName) && VFXManager.Instance != null)
+        if (!string.IsNullOrEmpty(holeName) && VFXManager.Instance != null)
         {
             Vector3 pos = position + normal * 0.01f;
             float randomRotation = Random.Range(0f, 360f);
             Quaternion rot = Quaternion.LookRotation(-normal) * Quaternion.Euler(0, 0, randomRotation);
-            VFXManager.Instance.SpawnEffect(mholeName, pos, rot, holeDur);
+            VFXManager.Instance.SpawnEffect(holeName, pos, rot, holeDur);
         }
     }
 
@@ -534,10 +534,9 @@ public class PlayerCombat : NetworkBehaviour
     {
         var controller = npc.GetComponentInChildren<PrototypeArcadeController>();
         int dmg = controller.currentWeapon != null ? controller.currentWeapon.damage : 2;
-        float blastRadius = bombBlastRadius;
         Vector3 attackCenter = controller.transform.position;
         
-        RequestDashDamageServerRpc(attackCenter, blastRadius, dmg);
+        RequestDashDamageServerRpc(attackCenter, bombBlastRadius, dmg);
     }
 
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
@@ -545,10 +544,10 @@ public class PlayerCombat : NetworkBehaviour
     {
         // No client heals by id: only the server's own code may call this
         if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
-        var targetClient = NetworkManager.Singleton.ConnectedClients.TryGetValue(targetId, out var client) ? client.PlayerObject.GetComponent<PlayerState>() : null;
-        if (targetClient != null)
+        var targetState = NetworkManager.Singleton.ConnectedClients.TryGetValue(targetId, out var client) ? client.PlayerObject.GetComponent<PlayerState>() : null;
+        if (targetState != null)
         {
-            targetClient.HP.Value = Mathf.Clamp(targetClient.HP.Value + amount, 0, targetClient.MaxHP.Value);
+            targetState.HP.Value = Mathf.Clamp(targetState.HP.Value + amount, 0, targetState.MaxHP.Value);
         }
     }
 
