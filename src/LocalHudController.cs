@@ -177,7 +177,7 @@ public class LocalHudController : MonoBehaviour
         WepSwitchButton.onClick.AddListener(() => { UISoundManager.Instance?.PlayWeaponSwap(); arcade.NextWeapon(); });
     }
 
-    public void Healing(PrototypeArcadeController arcade)
+    public void SetupHealButton(PrototypeArcadeController arcade)
     {
         if (HealButton == null || arcade == null) return;
         HealButton.onClick.RemoveAllListeners();

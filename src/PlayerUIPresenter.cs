@@ -252,7 +252,7 @@ public class PlayerUIPresenter : MonoBehaviour
             localHud.SetWeaponSwitcher(arcade);
 			
 			// Enable healing object mode
-			localHud.Healing(arcade);
+			localHud.SetupHealButton(arcade);
 		}
 
         // Apply any deferred room name, or use the one from MultiplayerManager
