@@ -40,10 +40,10 @@ public class PooledProjectile : MonoBehaviour
             VFXManager.Instance.SpawnEffect(effectOnHit, transform.position, Quaternion.identity, 2f, null);
         }
 
-        var health = other.GetComponentInParent<NetworkPlayerController>();
-        if (health != null)
+        var player = other.GetComponentInParent<NetworkPlayerController>();
+        if (player != null)
         {
-            health.ModifyHp(-damage);
+            player.ModifyHp(-damage);
         }
 
         gameObject.SetActive(false);
