@@ -609,15 +609,10 @@ public partial class NetworkPlayerController : NetworkBehaviour
             mobileAttackPressed = MobileInputManager.Instance.IsAttacking;
         }
 
-        p = inputActions.Player;
         bool jumpPressed = p.Jump.WasPressedThisFrame() || mobileJumpPressed;
-        p = inputActions.Player;
         bool jumpHeld = p.Jump.IsPressed() || mobileJumpHeld;
-        p = inputActions.Player;
         bool sprint = p.Sprint.IsPressed() || mobileSprintPressed;
-        p = inputActions.Player;
         bool dash = p.Dash.IsPressed() || mobileDashPressed;
-        p = inputActions.Player;
         bool attack = p.Attack.IsPressed() || mobileAttackPressed;
         bool glide = jumpHeld;
         bool wallJump = jumpPressed;
@@ -638,10 +633,9 @@ public partial class NetworkPlayerController : NetworkBehaviour
             actualSentYaw = lastSentYaw;
         }
 
-        var cam2 = GetComponentInChildren<ThirdPersonFollowCamera>(true);
         Vector3 authCamFwd = Vector3.zero;
-        if (cam2 != null)
-            authCamFwd = cam2.CameraForwardFlat;
+        if (cam != null)
+            authCamFwd = cam.CameraForwardFlat;
         else
         {
             Vector3 camFwd = Quaternion.Euler(0f, cameraYawTarget, 0f) * Vector3.forward;
@@ -1636,9 +1630,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
         {
             bool changed = false;
 
-            var now = NetworkManager.Singleton.ServerTime;
-
-            double currentTime = now.Time;
+            double currentTime = NetworkManager.Singleton.ServerTime.Time;
 
             lock (jumpBuffLock)
             {
@@ -1733,9 +1725,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
         {
             bool changed = false;
 
-            var now = NetworkManager.Singleton.ServerTime;
-
-            double currentTime = now.Time;
+            double currentTime = NetworkManager.Singleton.ServerTime.Time;
 
             lock (speedBuffLock)
             {
@@ -1911,8 +1901,8 @@ public partial class NetworkPlayerController : NetworkBehaviour
         }
         else
         {
-            int maxHp2 = Mathf.Max(1, state.MaxHP.Value);
-            float pctLost = (float)(prevHp - HPValue) / maxHp2;
+            int hpDivisor = Mathf.Max(1, state.MaxHP.Value);
+            float pctLost = (float)(prevHp - HPValue) / hpDivisor;
             bool heavy = pctLost > 0.2f;
 
             TriggerHitReactionClientRpc(heavy);
