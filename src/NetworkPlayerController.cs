@@ -17,7 +17,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
     private PlayerInput inputActions;
 
     // Keep a non-readonly reference to the simulation period so it can adapt at runtime.
-    private float tickRate = 1f / 60f;
+    private float tickInterval = 1f / 60f;
 
     private PrototypeArcadeController.PlayerInputSnapshot[] inputBuffer = new PrototypeArcadeController.PlayerInputSnapshot[BufferSize];
     private PrototypeArcadeController.PlayerStateSnapshot[] stateBuffer = new PrototypeArcadeController.PlayerStateSnapshot[BufferSize];
@@ -391,7 +391,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
             return;
         }
 
-        tickRate = SimDeltaTime;
+        tickInterval = SimDeltaTime;
         if (IsClient && serverState != null)
             serverState.OnValueChanged += OnServerStateChanged;
         state = GetComponent<PlayerState>();
@@ -673,13 +673,13 @@ public partial class NetworkPlayerController : NetworkBehaviour
         var cam = GetComponentInChildren<ThirdPersonFollowCamera>(true);
 
         tickDeltaTime += Time.deltaTime;
-        while (tickDeltaTime >= tickRate)
+        while (tickDeltaTime >= tickInterval)
         {
-            tickDeltaTime -= tickRate;
+            tickDeltaTime -= tickInterval;
             int bufferIndex = tick % BufferSize;
 
             PrototypeArcadeController.PlayerInputSnapshot inputToApply = latestInput;
-            inputToApply.deltaTime = tickRate;
+            inputToApply.deltaTime = tickInterval;
 
             if (cam != null)
             {
@@ -695,7 +695,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
             inputToApply.steerPlayer = inputToApply.steerPlayer || cameraSteerMode;
 
             arcade.ApplyInputSnapshot(inputToApply);
-            arcade.Simulate(inputToApply, tickRate, skipRotationCalculation: true, applyRotationToTransform: false);
+            arcade.Simulate(inputToApply, tickInterval, skipRotationCalculation: true, applyRotationToTransform: false);
 
             inputBuffer[bufferIndex] = inputToApply;
             PrototypeArcadeController.PlayerStateSnapshot predicted = arcade.GetStateSnapshot();
@@ -744,14 +744,14 @@ public partial class NetworkPlayerController : NetworkBehaviour
             tick++;
         }
 
-        renderAlpha = tickDeltaTime / tickRate;
+        renderAlpha = tickDeltaTime / tickInterval;
     }
 
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
     private void SendInputServerRpc(int clientTick, PrototypeArcadeController.PlayerInputSnapshot input)
     {
         arcade.ApplyInputSnapshot(input);
-        arcade.Simulate(input, tickRate, skipRotationCalculation: true, applyRotationToTransform: false);
+        arcade.Simulate(input, tickInterval, skipRotationCalculation: true, applyRotationToTransform: false);
         PrototypeArcadeController.PlayerStateSnapshot simulated = arcade.GetStateSnapshot();
         renderPrevPosition = renderCurrPosition;
         renderCurrPosition = arcade.transform.position;
@@ -810,7 +810,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
                 PrototypeArcadeController.PlayerInputSnapshot replayInput = inputBuffer[i];
                 float replayDt = replayInput.deltaTime;
                 if (replayDt <= 0.001f || replayDt > 0.5f)
-                    replayDt = tickRate;
+                    replayDt = tickInterval;
 
                 arcade.Simulate(replayInput, replayDt, skipRotationCalculation: true, applyRotationToTransform: false);
                 stateBuffer[i] = arcade.GetStateSnapshot();
@@ -1025,7 +1025,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
             return;
         }
 
-        Vector3 predictedTarget = s.position + s.velocity * tickRate;
+        Vector3 predictedTarget = s.position + s.velocity * tickInterval;
         Vector3 smoothedPos = Vector3.SmoothDamp(arcade.transform.position, predictedTarget, ref remotePositionVel, remotePositionSmoothTime);
 
         float smoothedYaw = Mathf.SmoothDampAngle(arcade.transform.eulerAngles.y, s.yaw, ref remoteYawVel, remoteYawSmoothTime);
