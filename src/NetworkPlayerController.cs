@@ -939,10 +939,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
                     maxUpStep * Mathf.Deg2Rad,  // convert deg/s → rad/s
                     0f).normalized;
 
-                Vector3 fromFwd = from.meshFwd;
-                Vector3 toFwd = to.meshFwd;
-
-                Vector3 blendedFwd = Vector3.Slerp(fromFwd, toFwd, t);
+                Vector3 blendedFwd = Vector3.Slerp(from.meshFwd, to.meshFwd, t);
 
                 if (blendedFwd.sqrMagnitude > 0.001f)
                 {
