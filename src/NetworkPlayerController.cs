@@ -17,7 +17,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
     private PlayerInput inputActions;
 
     // Keep a non-readonly reference to the simulation period so it can adapt at runtime.
-    private float tickRate = 1f / 60f;
+    private float tickInterval = 1f / 60f;
 
     private PrototypeArcadeController.PlayerInputSnapshot[] inputBuffer = new PrototypeArcadeController.PlayerInputSnapshot[BufferSize];
     private PrototypeArcadeController.PlayerStateSnapshot[] stateBuffer = new PrototypeArcadeController.PlayerStateSnapshot[BufferSize];
@@ -391,7 +391,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
             return;
         }
 
-        tickRate = SimDeltaTime;
+        tickInterval = SimDeltaTime;
         if (IsClient && serverState != null)
             serverState.OnValueChanged += OnServerStateChanged;
         state = GetComponent<PlayerState>();
@@ -609,15 +609,10 @@ public partial class NetworkPlayerController : NetworkBehaviour
             mobileAttackPressed = MobileInputManager.Instance.IsAttacking;
         }
 
-        p = inputActions.Player;
         bool jumpPressed = p.Jump.WasPressedThisFrame() || mobileJumpPressed;
-        p = inputActions.Player;
         bool jumpHeld = p.Jump.IsPressed() || mobileJumpHeld;
-        p = inputActions.Player;
         bool sprint = p.Sprint.IsPressed() || mobileSprintPressed;
-        p = inputActions.Player;
         bool dash = p.Dash.IsPressed() || mobileDashPressed;
-        p = inputActions.Player;
         bool attack = p.Attack.IsPressed() || mobileAttackPressed;
         bool glide = jumpHeld;
         bool wallJump = jumpPressed;
@@ -638,10 +633,9 @@ public partial class NetworkPlayerController : NetworkBehaviour
             actualSentYaw = lastSentYaw;
         }
 
-        var cam2 = GetComponentInChildren<ThirdPersonFollowCamera>(true);
         Vector3 authCamFwd = Vector3.zero;
-        if (cam2 != null)
-            authCamFwd = cam2.CameraForwardFlat;
+        if (cam != null)
+            authCamFwd = cam.CameraForwardFlat;
         else
         {
             Vector3 camFwd = Quaternion.Euler(0f, cameraYawTarget, 0f) * Vector3.forward;
@@ -679,13 +673,13 @@ public partial class NetworkPlayerController : NetworkBehaviour
         var cam = GetComponentInChildren<ThirdPersonFollowCamera>(true);
 
         tickDeltaTime += Time.deltaTime;
-        while (tickDeltaTime >= tickRate)
+        while (tickDeltaTime >= tickInterval)
         {
-            tickDeltaTime -= tickRate;
+            tickDeltaTime -= tickInterval;
             int bufferIndex = tick % BufferSize;
 
             PrototypeArcadeController.PlayerInputSnapshot inputToApply = latestInput;
-            inputToApply.deltaTime = tickRate;
+            inputToApply.deltaTime = tickInterval;
 
             if (cam != null)
             {
@@ -701,7 +695,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
             inputToApply.steerPlayer = inputToApply.steerPlayer || cameraSteerMode;
 
             arcade.ApplyInputSnapshot(inputToApply);
-            arcade.Simulate(inputToApply, tickRate, skipRotationCalculation: true, applyRotationToTransform: false);
+            arcade.Simulate(inputToApply, tickInterval, skipRotationCalculation: true, applyRotationToTransform: false);
 
             inputBuffer[bufferIndex] = inputToApply;
             PrototypeArcadeController.PlayerStateSnapshot predicted = arcade.GetStateSnapshot();
@@ -750,14 +744,14 @@ public partial class NetworkPlayerController : NetworkBehaviour
             tick++;
         }
 
-        renderAlpha = tickDeltaTime / tickRate;
+        renderAlpha = tickDeltaTime / tickInterval;
     }
 
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
     private void SendInputServerRpc(int clientTick, PrototypeArcadeController.PlayerInputSnapshot input)
     {
         arcade.ApplyInputSnapshot(input);
-        arcade.Simulate(input, tickRate, skipRotationCalculation: true, applyRotationToTransform: false);
+        arcade.Simulate(input, tickInterval, skipRotationCalculation: true, applyRotationToTransform: false);
         PrototypeArcadeController.PlayerStateSnapshot simulated = arcade.GetStateSnapshot();
         renderPrevPosition = renderCurrPosition;
         renderCurrPosition = arcade.transform.position;
@@ -816,7 +810,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
                 PrototypeArcadeController.PlayerInputSnapshot replayInput = inputBuffer[i];
                 float replayDt = replayInput.deltaTime;
                 if (replayDt <= 0.001f || replayDt > 0.5f)
-                    replayDt = tickRate;
+                    replayDt = tickInterval;
 
                 arcade.Simulate(replayInput, replayDt, skipRotationCalculation: true, applyRotationToTransform: false);
                 stateBuffer[i] = arcade.GetStateSnapshot();
@@ -945,10 +939,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
                     maxUpStep * Mathf.Deg2Rad,  // convert deg/s → rad/s
                     0f).normalized;
 
-                Vector3 fromFwd = from.meshFwd;
-                Vector3 toFwd = to.meshFwd;
-
-                Vector3 blendedFwd = Vector3.Slerp(fromFwd, toFwd, t);
+                Vector3 blendedFwd = Vector3.Slerp(from.meshFwd, to.meshFwd, t);
 
                 if (blendedFwd.sqrMagnitude > 0.001f)
                 {
@@ -1031,7 +1022,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
             return;
         }
 
-        Vector3 predictedTarget = s.position + s.velocity * tickRate;
+        Vector3 predictedTarget = s.position + s.velocity * tickInterval;
         Vector3 smoothedPos = Vector3.SmoothDamp(arcade.transform.position, predictedTarget, ref remotePositionVel, remotePositionSmoothTime);
 
         float smoothedYaw = Mathf.SmoothDampAngle(arcade.transform.eulerAngles.y, s.yaw, ref remoteYawVel, remoteYawSmoothTime);
@@ -1636,9 +1627,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
         {
             bool changed = false;
 
-            var now = NetworkManager.Singleton.ServerTime;
-
-            double currentTime = now.Time;
+            double currentTime = NetworkManager.Singleton.ServerTime.Time;
 
             lock (jumpBuffLock)
             {
@@ -1733,9 +1722,7 @@ public partial class NetworkPlayerController : NetworkBehaviour
         {
             bool changed = false;
 
-            var now = NetworkManager.Singleton.ServerTime;
-
-            double currentTime = now.Time;
+            double currentTime = NetworkManager.Singleton.ServerTime.Time;
 
             lock (speedBuffLock)
             {
@@ -1911,8 +1898,8 @@ public partial class NetworkPlayerController : NetworkBehaviour
         }
         else
         {
-            int maxHp2 = Mathf.Max(1, state.MaxHP.Value);
-            float pctLost = (float)(prevHp - HPValue) / maxHp2;
+            int hpDivisor = Mathf.Max(1, state.MaxHP.Value);
+            float pctLost = (float)(prevHp - HPValue) / hpDivisor;
             bool heavy = pctLost > 0.2f;
 
             TriggerHitReactionClientRpc(heavy);
