@@ -128,7 +128,7 @@ public class LobbyUIManager : MonoBehaviour
         return itemObj;
     }
 
-    public string GetCharacterName()
+    public string GetPlayerName()
     {
         return SaveManager.Instance?.Data.playerName
                ?? MultiplayerManager.Instance?.LocalPlayerName
