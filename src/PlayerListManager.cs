@@ -128,12 +128,11 @@ public class PlayerListManager : MonoBehaviour
     public void RefreshAll()
     {
         // clear current bindings
-        foreach (var server in new List<PlayerState>(items.Keys))
-            Unregister(server);
+        foreach (var state in new List<PlayerState>(items.Keys))
+            Unregister(state);
 
         // add current players
-        var all = NetworkPlayerController.AllPlayers;
-        foreach (var p in all)
+        foreach (var p in NetworkPlayerController.AllPlayers)
         {
             if (!p) continue;
 
