@@ -48,8 +48,7 @@ public class ChatNetworkRelay : NetworkBehaviour
         string resolvedSender = ResolvePlayerName(senderClientId);
 
         // Find target by canonical name and send directly
-        var clients = NetworkManager.Singleton.ConnectedClientsList;
-        foreach (var client in clients)
+        foreach (var client in NetworkManager.Singleton.ConnectedClientsList)
         {
             var ps = client.PlayerObject?.GetComponent<PlayerState>();
             if (ps == null) continue;
