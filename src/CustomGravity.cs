@@ -27,7 +27,7 @@ public static class CustomGravity
         // them the highest priority wins, and on a tie the larger force wins.
         int bestPriority = int.MinValue;
         Vector3 bestForce = Vector3.zero;
-        float bestDistance = 0f;
+        float bestStrength = 0f;
         bool foundMax = false;
  
         Vector3 summedLow = Vector3.zero;
@@ -47,15 +47,15 @@ public static class CustomGravity
             int p = source.priority;
             if (p > 0)
             {
-                float dist = force.sqrMagnitude;
+                float strength = force.sqrMagnitude;
                 bool winsByPriority = p > bestPriority;
-                bool winsByDistance = p == bestPriority && dist > bestDistance;
+                bool winsByStrength = p == bestPriority && strength > bestStrength;
  
-                if (!foundMax || winsByPriority || winsByDistance)
+                if (!foundMax || winsByPriority || winsByStrength)
                 {
                     bestPriority = p;
                     bestForce    = force;
-                    bestDistance = dist;
+                    bestStrength = strength;
                     foundMax     = true;
                 }
             }
