@@ -251,12 +251,12 @@ public class PlatformAndGateController : NetworkBehaviour
         // --- Direction check ---
         // Uses the player's up axis and velocity (velocity + verticalVelocity)
         // to tell a player stepping onto the surface from one touching it from below.
-        Vector3 platformVelocity = arcade.velocity + arcade.upAxis * arcade.verticalVelocity;
+        Vector3 playerVelocity = arcade.velocity + arcade.upAxis * arcade.verticalVelocity;
 
         // dot: projection of the player's velocity along the direction from the player toward the platform.
         float dot = Vector3.Dot(
             (transform.position - arcade.transform.position).normalized,
-            platformVelocity);
+            playerVelocity);
 
         // Wrong-side reject: if the player is physically below the platform,
         // reject unless they are moving toward it
