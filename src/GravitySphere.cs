@@ -126,15 +126,15 @@ public class GravitySphere : GravitySource
         if (distToCenter <= innerRadius)
         {
             // Depth measured inward from the inner wall, zero at the wall itself.
-            float distOutsideInnerSurface = innerRadius - distToCenter;
+            float distInsideInnerSurface = innerRadius - distToCenter;
 
-            if (distOutsideInnerSurface > innerInfluenceRange)
+            if (distInsideInnerSurface > innerInfluenceRange)
                 return Vector3.zero;
 
             // Gravity is FULL at the inner wall surface, fades toward center.
             float fadeRange = Mathf.Min(falloffDistance, innerInfluenceRange);
             float strength = fadeRange > 0f
-                ? 1f - Mathf.Clamp01(distOutsideInnerSurface / fadeRange)
+                ? 1f - Mathf.Clamp01(distInsideInnerSurface / fadeRange)
                 : 1f;
 
             // The push points away from the centre, pressing the player onto the inner wall.
