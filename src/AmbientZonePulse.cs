@@ -300,12 +300,12 @@ public class AmbientZonePulse : MonoBehaviour
         // s down.
         float half = duration / 2f;
         float elapsed = 0f;
-        float baseInt = _masterIntensity;
+        float baseIntensity = _masterIntensity;
 
         while (elapsed < half)
         {
             elapsed += Time.deltaTime;
-            _masterIntensity = Mathf.Lerp(baseInt, peakIntensity, elapsed / half);
+            _masterIntensity = Mathf.Lerp(baseIntensity, peakIntensity, elapsed / half);
             yield return null;
         }
 
@@ -313,11 +313,11 @@ public class AmbientZonePulse : MonoBehaviour
         while (elapsed < half)
         {
             elapsed += Time.deltaTime;
-            _masterIntensity = Mathf.Lerp(peakIntensity, baseInt, elapsed / half);
+            _masterIntensity = Mathf.Lerp(peakIntensity, baseIntensity, elapsed / half);
             yield return null;
         }
 
         // Puts back the starting value even if the last lerp step did not land on it exactly.
-        _masterIntensity = baseInt;
+        _masterIntensity = baseIntensity;
     }
 }
