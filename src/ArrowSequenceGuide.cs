@@ -227,8 +227,8 @@ public class ArrowSequenceGuide : MonoBehaviour
     {
         if (arrows[index] == null) yield break;
         // Punches from the stored rest scale, so overlapping punches cannot make it grow.
-        Vector3 base3 = _baseScales[index];
-        Vector3 peak  = base3 * punchScale;
+        Vector3 baseScale = _baseScales[index];
+        Vector3 peak  = baseScale * punchScale;
         float half    = punchDuration / 2f;
         float elapsed = 0f;
 
@@ -236,7 +236,7 @@ public class ArrowSequenceGuide : MonoBehaviour
         {
             if (arrows[index] == null || !_active[index]) yield break;
             elapsed += Time.deltaTime;
-            arrows[index].transform.localScale = Vector3.Lerp(base3, peak, elapsed / half);
+            arrows[index].transform.localScale = Vector3.Lerp(baseScale, peak, elapsed / half);
             yield return null;
         }
 
@@ -245,11 +245,11 @@ public class ArrowSequenceGuide : MonoBehaviour
         {
             if (arrows[index] == null || !_active[index]) yield break;
             elapsed += Time.deltaTime;
-            arrows[index].transform.localScale = Vector3.Lerp(peak, base3, elapsed / half);
+            arrows[index].transform.localScale = Vector3.Lerp(peak, baseScale, elapsed / half);
             yield return null;
         }
 
         if (arrows[index] != null)
-            arrows[index].transform.localScale = base3;
+            arrows[index].transform.localScale = baseScale;
     }
 }
