@@ -222,10 +222,10 @@ public class GravityLoop : GravitySource
             // whose end is nearer.
             for (int it = 0; it < 8; it++)
             {
-                float m1 = (segLow + segHigh) * 0.5f;
+                float mid = (segLow + segHigh) * 0.5f;
                 float d1 = Vector3.Distance(position, CatmullRom(si, segLow));
                 float d2 = Vector3.Distance(position, CatmullRom(si, segHigh));
-                if (d1 < d2) segHigh = m1; else segLow = m1;
+                if (d1 < d2) segHigh = mid; else segLow = mid;
             }
             Vector3 candidate = CatmullRom(si, (segLow + segHigh) * 0.5f);
             float candidateDist = Vector3.Distance(position, candidate);
