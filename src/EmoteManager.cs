@@ -235,8 +235,7 @@ public class EmoteManager : MonoBehaviour
     {
         // An unknown id returns default(EmoteData): id null, sound and icon null, and a color with
         // every channel 0 (clear). Callers test data.id to tell a miss from a hit.
-        EmoteData data = allEmotes.Find(e => e.id == id);
-        return data;
+        return allEmotes.Find(e => e.id == id);
     }
 
     /// <summary>
