@@ -64,8 +64,7 @@ public class EmoteSelectionMenu : MonoBehaviour
         foreach (Transform child in availableContent)
             Destroy(child.gameObject);
 
-        List<string> ids = EmoteManager.Instance.GetAllIDs();
-        foreach (string id in ids)
+        foreach (string id in EmoteManager.Instance.GetAllIDs())
         {
             GameObject item   = Instantiate(emoteItemPrefab, availableContent);
             EmoteUIItem uiItem = item.GetComponent<EmoteUIItem>();
