@@ -102,8 +102,7 @@ public class CharacterSelectUI : MonoBehaviour
 
 
             // Trails start before the model is deactivated.
-            var trails = model.GetComponentsInChildren<SimpleTrail>();
-            foreach (var trail in trails)
+            foreach (var trail in model.GetComponentsInChildren<SimpleTrail>())
                 trail.Begin();
 
             model.SetActive(false);
