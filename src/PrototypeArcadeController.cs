@@ -3336,7 +3336,7 @@ public class PrototypeArcadeController : MonoBehaviour
             float syncYawDelta = Mathf.Clamp(Mathf.DeltaAngle(yaw, lookInputCameraYaw), -yawLimit, yawLimit);
             float syncPitchRad = Mathf.Clamp(lookInputCameraPitch, -pitchDownLimit, pitchUpLimit) * Mathf.Deg2Rad;
             finalAimDir = (Quaternion.AngleAxis(syncYawDelta, upAxis) * baseFwd * Mathf.Cos(syncPitchRad) +
-                                  upAxis * Mathf.Sin(syncPitchRad)).normalized;
+                           upAxis * Mathf.Sin(syncPitchRad)).normalized;
             aimTarget = aimOrigin + finalAimDir * 20f;
         }
 
